@@ -1,0 +1,10 @@
+namespace FilePreparation.Downloader
+{
+    using FilePreparationManager;
+    using System.Collections.Generic;
+
+    public interface IDetailRepresenter
+    {
+        IList<FileItemExtra> GetLoadedItems();
+    }
+}

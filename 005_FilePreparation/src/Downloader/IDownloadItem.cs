@@ -1,0 +1,24 @@
+namespace FilePreparation.Downloader
+{
+    using FilePreparationManager;
+    using System;
+
+    public interface IDownloadItem
+    {
+        FileItemExtra FileItem { get; }
+
+        string DownloadFullName { get; }
+
+        string LocalFileName { get; }
+
+        string DownloadPath { get; }
+
+        DownloadState DownloadState { get; }
+
+        int DownloadTryTime { get; }
+
+        DownloadPriority Priority { get; }
+
+        float Progress { get; }
+    }
+}

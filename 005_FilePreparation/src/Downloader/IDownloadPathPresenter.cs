@@ -1,0 +1,7 @@
+namespace FilePreparation.Downloader
+{
+    public interface IDownloadPathPresenter
+    {
+        string GetDownloadFullPath(DownloadItem downloadItem);
+    }
+}

@@ -1,0 +1,9 @@
+namespace FilePreparation.FileSystem
+{
+    using System;
+
+    public interface IExternalFileSystemRequest
+    {
+        ILoginResult LoginToExternalFileSystem(Guid externalGlobalID);
+    }
+}

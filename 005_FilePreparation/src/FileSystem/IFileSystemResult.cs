@@ -1,0 +1,9 @@
+namespace FilePreparation.FileSystem
+{
+    public interface IFileSystemResult
+    {
+        bool Succeeded { get; }
+
+        string Message { get; }
+    }
+}

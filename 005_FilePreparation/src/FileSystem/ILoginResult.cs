@@ -1,0 +1,7 @@
+namespace FilePreparation.FileSystem
+{
+    public interface ILoginResult: IFileSystemResult
+    {
+        ILoginToken LoginToken { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FilePreparation.FileSystem.Interfaces
+{
+    using System;
+
+    public interface IRootChangeRequest
+    {
+        event EventHandler<RootChangedEventArgs> RootChangeRequest;
+    }
+}

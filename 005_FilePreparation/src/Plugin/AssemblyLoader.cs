@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace FilePreparation.Plugin
+{
+    public static class AssemblyLoader
+    {
+        private static readonly Dictionary<string, AssemblyDirectoryInfo> _assemblyDirectoryInfos =
+            new Dictionary<string, AssemblyDirectoryInfo>();
+
+        private static List<Assembly> _requestedAssemblies = new List<Assembly>();
+
+        static AssemblyLoader()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>{
+                                                       
+                var path = Path.GetDirectoryName(args.RequestingAssembly.Location);
+                if (!_assemblyDirectoryInfos.ContainsKey(path))
+                    return null;
+
+                var result =
+                    _assemblyDirectoryInfos[path].Assemblies.FirstOrDefault(
+                        assembly => assembly.ToString().Equals(args.Name));
+                return result;
+            };
+        }
+
+
+        public static Assembly LoadAssembly(string path)
+        {
+            var loadAssembly = Assembly.LoadFile(path);
+
+            var dir = Path.GetDirectoryName(path);
+
+            var reqAssembl = _requestedAssemblies.FirstOrDefault(assembly => assembly.Location.Equals(loadAssembly.Location));
+            if (reqAssembl != null)
+            {
+                UnloadAssembly(reqAssembl);
+            }
+            _requestedAssemblies.Add(loadAssembly);
+
+
+            var assemblies =
+                Directory.GetFiles(dir).Select(s =>
+                                               {
+                                                   try
+                                                   {
+                                                       return Assembly.LoadFile(s);
+                                                   }
+                                                   catch (System.Exception)
+                                                   {
+
+                                                       return null;
+                                                   }
+                                               }).Where(assembly => assembly != null).ToList();
+
+
+            if (_assemblyDirectoryInfos.ContainsKey(dir))
+            {
+                _assemblyDirectoryInfos[dir].Assemblies = assemblies;
+            }
+            else
+            {
+                _assemblyDirectoryInfos.Add(dir, new AssemblyDirectoryInfo {Assemblies = assemblies, Path = dir});
+            }
+            return loadAssembly;
+        }
+
+        public static void UnloadAssembly(Assembly assembly)
+        {
+            var path = Path.GetDirectoryName(assembly.Location);
+            var reqAsm =
+                _requestedAssemblies.Where(assembly1 => path.Equals(Path.GetDirectoryName(assembly1.Location))).ToList();
+            if (reqAsm.Count == 1 && _assemblyDirectoryInfos.ContainsKey(path))
+            {
+                _assemblyDirectoryInfos.Remove(path);
+            }
+            _requestedAssemblies.Remove(assembly);
+
+        }
+
+        private class AssemblyDirectoryInfo
+        {
+            public string Path { get; set; }
+            public List<Assembly> Assemblies { get; set; }
+        }
+    }
+}

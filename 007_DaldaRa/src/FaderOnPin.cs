@@ -1,0 +1,12 @@
+namespace DaldaRa
+{
+    /// <summary>
+    /// Serial port input line that carries the fader signal.
+    /// </summary>
+    public enum FaderOnPin
+    {
+        CD,
+        DSR,
+        CTS
+    }
+}

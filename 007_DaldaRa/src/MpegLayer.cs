@@ -1,0 +1,9 @@
+namespace DaldaRa
+{
+    public enum MpegLayer
+    {
+        LayerI = 3,
+        LayerII = 2,
+        LayerIII = 1
+    }
+}

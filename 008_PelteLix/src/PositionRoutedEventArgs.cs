@@ -1,0 +1,7 @@
+namespace PelteLix
+{
+    /// <summary>
+    /// Handler shape for events that pass PositionRoutedEventArgs to listeners.
+    /// </summary>
+    public delegate void PositionRoutedEventHandler(object sender, PositionRoutedEventArgs e);  
+}
