@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text;
 
 namespace GALROVEL.LOGGER.Starter
 {
@@ -191,15 +194,76 @@ namespace GALROVEL.LOGGER.Starter
 
     }
 
+    /// <summary>
+    /// Entry of FileLogger: Save appends it as one line to the program's log file.
+    /// </summary>
+    class FileLog : Log
+    {
+        private FileLogger LoggerVar;
+
+        public FileLog(FileLogger Logger, ushort LOGType, ushort LOGCode, DateTime DateH)
+            : base(LOGType, LOGCode, DateH)
+        {
+            this.LoggerVar = Logger;
+        }
+
+        /// <summary>
+        /// Appends date, program id and name, logger id, LOGType, LOGCode and every field
+        /// name=value as one line to [ProgramName].log beside this assembly.
+        /// </summary>
+        /// <returns>1 after saving</returns>
+        public override ushort Save()
+        {
+            StringBuilder line = new StringBuilder();
+            line.AppendFormat("{0:yyyy-MM-dd HH:mm:ss}\t{1}\t{2}\t{3}\t{4}\t{5}", DateH, LoggerVar.ProgramID,
+                LoggerVar.ProgramName, LoggerVar.LoggerID, LOGType, LOGCode);
+            foreach (LogField field in ListFields)
+            {
+                line.AppendFormat("\t{0}={1}", field.Name, field.Value);
+            }
+            File.AppendAllText(LoggerVar.LogFileName, line.ToString() + Environment.NewLine);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Logger whose entries are saved to a text log file named after the program, in the folder of
+    /// the executing assembly.
+    /// </summary>
+    class FileLogger : Logger
+    {
+        private uint LoggerIDVar;
+
+        public uint LoggerID
+        {
+            get { return LoggerIDVar; }
+        }
+
+        public string LogFileName
+        {
+            get { return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), ProgramName + ".log"); }
+        }
+
+        public FileLogger(ushort ProgramID, string ProgramName, DateTime DateH, uint LoggerID)
+            : base(ProgramID, ProgramName, DateH, LoggerID)
+        {
+            this.LoggerIDVar = LoggerID;
+        }
+
+        public override Log AddLogC(ushort LOGType, ushort LOGCode, DateTime DateH)
+        {
+            return new FileLog(this, LOGType, LOGCode, DateH);
+        }
+    }
+
     public class PStrater
     {
         /// <summary>
-        /// Always returns a TestLogger, whose entries accept fields and report saving without
-        /// storing anything.
+        /// Returns a FileLogger, whose entries are saved to the program's log file.
         /// </summary>
         public static Logger newLogger(ushort ProgramID, string ProgramName, DateTime DateH, uint LoggerID)
         {
-            return new TestLogger(ProgramID, ProgramName, DateH, LoggerID);
+            return new FileLogger(ProgramID, ProgramName, DateH, LoggerID);
         }
     }
 }
