@@ -12,6 +12,10 @@ namespace DaldaRa
         Paused,
         Playing,
         Armed,
-        Recording
+        Recording,
+        /// <summary>
+        /// A player has played its media to the end.
+        /// </summary>
+        Done
     }
 }

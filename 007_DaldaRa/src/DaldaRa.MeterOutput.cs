@@ -226,8 +226,9 @@ namespace DaldaRa
                     {
                         for (int i = _iWrite + _bytesPerSample - 1; i >= _iWrite; i--)
                         {
-                            _sum = _sum * 256 + (int)(_volumeFactor * _internalBuffer[i]);
+                            _sum = _sum * 256 + _internalBuffer[i];
                         }
+                        _sum = (int)(_volumeFactor * _sum);
                         for (int i = _iWrite; i < _iWrite + _bytesPerSample; i++)
                         {
                             _internalBuffer[i] = (byte)(_sum % 256);

@@ -35,13 +35,13 @@ namespace DaldaRa {
                 openedParser = GetParser(ext);
                 // && binds tighter than ||, so this succeeds when the parser opened the media. A
                 // failed or unknown type falls through to GenericUriParser.
-                if (openedParser != null && openedParser.OpenMedia(uri, preferredSampleStreamFromat) || openedParser is GenericUriParser) {
+                if (openedParser != null && openedParser.OpenMedia(uri, preferredSampleStreamFromat) || openedParser is MediaTypeParsers.GenericUriParser) {
 
                     return openedParser.HighLevelError;
                 }
             }
 
-            openedParser = new GenericUriParser();
+            openedParser = new MediaTypeParsers.GenericUriParser();
             openedParser.OpenMedia(uri, preferredSampleStreamFromat);
             return openedParser.HighLevelError;
 

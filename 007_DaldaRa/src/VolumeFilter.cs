@@ -112,9 +112,10 @@ namespace DaldaRa
 					//positive
 					else
 					{
-						//implements attenuation by multiplication.
+						//implements attenuation by multiplication of the whole value.
 						for (int i = sampleStart + _bytesPerSample - 1; i >= sampleStart; i--)
-							_sum = _sum * 256 + (int)(_volumeFactor * _internalBuffer[i]);
+							_sum = _sum * 256 + _internalBuffer[i];
+						_sum = (int)(_volumeFactor * _sum);
 
 						for (int d = sampleStart; d < sampleStart + _bytesPerSample; d++)
 						{

@@ -550,6 +550,7 @@ namespace DaldaRa {
                 if (MediaFormat.IsLive) {
                     // A live stream is handed out directly and is never converted, even when a
                     // preferred format was given.
+                    WavSampleStreamFormat = new WaveFormat((short)MediaFormat.Channels, (short)MediaFormat.BitsPerSample, MediaFormat.SamplesPerSecond);
                     return _wavSampleStream = _mediaStream;
                 } else {
                     //this will prevent any external function to take actions outside our serial stream.

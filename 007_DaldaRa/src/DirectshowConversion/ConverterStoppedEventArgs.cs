@@ -1,5 +1,4 @@
 using System;
-using DirectShowConvertor;
 
 namespace DaldaRa.DirectshowConversion
 {

@@ -10,22 +10,6 @@ using XStreams;
 
 namespace DaldaRa.DirectshowConversion
 {
-    public class ConverterStoppedEventArgs : System.EventArgs
-    {
-        public ConverterStopType StopType { get; private set; }
-
-        public ConverterStoppedEventArgs(ConverterStopType stopType)
-        {
-            StopType = stopType;
-        }
-    }
-
-    public enum ConverterStopType
-    {
-        UserStop,
-        ConversionCompleted
-    }
-
     public abstract partial class DirectShowConvertor : IDisposable
     {
         /// <summary>

@@ -12,9 +12,9 @@ namespace DaldaRa.DirectshowConversion
     public class InputStream : Stream
     {
         private CircularBuffer _internalStream;
-        private DirectShowConvertor.DirectShowConvertor _convertor;
+        private DirectShowConvertor _convertor;
 
-        internal InputStream(CircularBuffer buffer,DirectShowConvertor.DirectShowConvertor convertor)
+        internal InputStream(CircularBuffer buffer,DirectShowConvertor convertor)
         {
             _internalStream = buffer;
             _convertor = convertor;
@@ -121,7 +121,7 @@ namespace DaldaRa.DirectshowConversion
         {
             // Only ConversionCompleted disposes the converter; other stop types leave the handler
             // attached and the converter alive.
-            if (e.CompletionType == DirectShowConvertor.ConverterStopType.ConversionCompleted)
+            if (e.CompletionType == ConverterStopType.ConversionCompleted)
             {
                 _convertor.ConverterStopped -=
                     new EventHandler<ConverterStoppedEventArgs>(_convertor_ConverterStoppedAfterDispose);

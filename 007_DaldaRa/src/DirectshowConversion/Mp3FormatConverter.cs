@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using DirectShowLib;
 using System.Runtime.InteropServices;
-using DirectShowConvertor;
-using DaldaRa.Acm.Format;
 
 namespace DaldaRa.DirectshowConversion
 {
@@ -191,7 +189,7 @@ namespace DaldaRa.DirectshowConversion
         /// Reads only the first media type the pin enumerates and treats its format block as
         /// WaveFormatEx; the media type is freed after copying.
         /// </summary>
-        private WaveFormatEx GetDecoderOutputPinFormat(IPin prePin)
+        internal static WaveFormatEx GetDecoderOutputPinFormat(IPin prePin)
         {
             IEnumMediaTypes enumType;
             int hr = prePin.EnumMediaTypes(out enumType);
@@ -290,7 +288,7 @@ namespace DaldaRa.DirectshowConversion
         /// <summary>
         /// Same pattern as CreateLameFilter: a failed activation yields null.
         /// </summary>
-        private IBaseFilter GetDecoder()
+        internal static IBaseFilter GetDecoder()
         {
             Type elecardType = Type.GetTypeFromCLSID(_elecardDecoder);
             try
@@ -308,7 +306,7 @@ namespace DaldaRa.DirectshowConversion
         /// The format block is allocated with AllocHGlobal and owned by the returned AMMediaType
         /// from then on.
         /// </summary>
-        private AMMediaType CreateMediaType(MP3FormatInfo fi)
+        internal static AMMediaType CreateMediaType(MP3FormatInfo fi)
         {
 
 

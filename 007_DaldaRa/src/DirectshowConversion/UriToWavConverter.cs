@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 using DirectShowLib.Utils;
 using System.ComponentModel;
 using System.IO;
-using DaldaRa.Acm.Format;
-using DirectShowConvertor;
 
 namespace DaldaRa.DirectshowConversion
 {
@@ -14,7 +12,7 @@ namespace DaldaRa.DirectshowConversion
     /// Lets DirectShow render any playable file or URI, then replaces the sound renderer with this
     /// converter's output to pull PCM, optionally reshaped to OutputFormat.
     /// </summary>
-    public class UriToWavConverter : DirectShowConvertor.DirectShowConvertor
+    public class UriToWavConverter : DirectShowConvertor
     {
         /// <summary>
         /// With WaveFormat.Empty the output keeps whatever PCM format the rendered graph produces.
@@ -177,7 +175,7 @@ namespace DaldaRa.DirectshowConversion
 
         private static readonly Guid _directSoundGuid = new Guid("{79376820-07D0-11CF-A24D-0020AFD79767}");
 
-        protected override int BuildGraph(IFilterGraph2 graph, DirectShowConvertor.GraphBuildToolbox toolBox)
+        protected override int BuildGraph(IFilterGraph2 graph, GraphBuildToolbox toolBox)
         {
             // Any nonzero HRESULT, including success codes above zero, is treated as a failure.
             int hr = graph.RenderFile(InputURI, InputURI);

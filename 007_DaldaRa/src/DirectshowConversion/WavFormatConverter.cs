@@ -1,8 +1,6 @@
 using System;
 using DirectShowLib;
 using System.Runtime.InteropServices;
-using DaldaRa.Acm.Format;
-using DirectShowConvertor;
 
 namespace DaldaRa.DirectshowConversion
 {

@@ -298,14 +298,14 @@ namespace XStreams
         {
             _releaseReaderThread = true;
             _boolReleaseReaderIfReaderHasReadSomeData = ifHasReadData;
-            if( _synchronizationMode == SynchronizationMode.Blocking )
+            if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                 _readLocker.Set();
         }
 
         public void ReleaseWriterThread()
         {
             _releaseWriterThread = true;
-            if( _synchronizationMode == SynchronizationMode.Blocking )
+            if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                 _writeLocker.Set();
         }
 
@@ -317,7 +317,7 @@ namespace XStreams
         {
             _callByBlockedWriterThreadCallback = callback;
             _writerThreadCallbackParameter = userData;
-            if( _synchronizationMode == SynchronizationMode.Blocking )
+            if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                 _writeLocker.Set();
         }
 
@@ -450,7 +450,7 @@ namespace XStreams
                     _requiredSpaceByReaderThread.AtomicIfSet
                     (
                         ()=> localAvailableBytesToRead < size, 
-                        ()=> NonBlockingReaderThread != NonBlockingReaderMode.Never ? 1 : size - localAvailableBytesToRead 
+                        ()=> NonBlockingReaderThread != NonBlockingReaderMode.Disabled ? 1 : size - localAvailableBytesToRead 
                     )
                 )
                 {
@@ -492,7 +492,7 @@ namespace XStreams
 
                             // Wake the writer only when enough space is free for the amount it
                             // published.
-                            if( _synchronizationMode == SynchronizationMode.Blocking &&
+                            if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
                                 _requiredSpaceByWriterThread != -1 && size > 0 &&
                                 _internalBuffer.Length - _availableBytesToRead >= _requiredSpaceByWriterThread )
                             {
@@ -542,7 +542,7 @@ namespace XStreams
                         }
 
                         // wait for data in buffer
-                        if( _synchronizationMode == SynchronizationMode.Blocking )
+                        if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                         {
                             _readLocker.WaitOne();
                         }
@@ -582,7 +582,7 @@ namespace XStreams
 
                 Interlocked.Add( ref _availableBytesToRead, -size );
 
-                if( _synchronizationMode == SynchronizationMode.Blocking &&
+                if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
                     _requiredSpaceByWriterThread != -1 && size > 0 &&
                     _internalBuffer.Length - _availableBytesToRead >= _requiredSpaceByWriterThread )
                 {
@@ -632,7 +632,7 @@ namespace XStreams
                     _requiredSpaceByReaderThread.AtomicIfSet
                     (
                         ()=> localAvailableBytesToRead < size, 
-                        ()=> NonBlockingReaderThread != NonBlockingReaderMode.Never ? 1 : size - localAvailableBytesToRead 
+                        ()=> NonBlockingReaderThread != NonBlockingReaderMode.Disabled ? 1 : size - localAvailableBytesToRead 
                     )
                 )
                 {
@@ -668,7 +668,7 @@ namespace XStreams
 
                             Interlocked.Add( ref _availableBytesToRead, -localAvailableBytesToRead );
 
-                            if( _synchronizationMode == SynchronizationMode.Blocking &&
+                            if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
                                 _requiredSpaceByWriterThread != -1 && size > 0 &&
                                 _internalBuffer.Length - _availableBytesToRead >= _requiredSpaceByWriterThread )
                             {
@@ -711,7 +711,7 @@ namespace XStreams
                         }
 
                         // wait for data in buffer
-                        if( _synchronizationMode == SynchronizationMode.Blocking )
+                        if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                         {
                             _readLocker.WaitOne();
                         }
@@ -748,7 +748,7 @@ namespace XStreams
 
                 Interlocked.Add( ref _availableBytesToRead, -size );
 
-                if( _synchronizationMode == SynchronizationMode.Blocking &&
+                if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
                     _requiredSpaceByWriterThread != -1 && size > 0 &&
                     _internalBuffer.Length - _availableBytesToRead >= _requiredSpaceByWriterThread )
                 {
@@ -819,7 +819,7 @@ namespace XStreams
                     }
 
                     // wait for space in buffer
-                    if( _synchronizationMode == SynchronizationMode.Blocking )
+                    if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                     {
                         _writeLocker.WaitOne();
                     }
@@ -852,7 +852,7 @@ namespace XStreams
 
             Interlocked.Add( ref _availableBytesToRead, size );
 
-            if( _synchronizationMode == SynchronizationMode.Blocking &&
+            if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
                 _requiredSpaceByReaderThread != -1 && size > 0 &&
                  _availableBytesToRead >= _requiredSpaceByReaderThread )
              {
@@ -909,7 +909,7 @@ namespace XStreams
                     }
 
                     // wait for space in buffer
-                    if( _synchronizationMode == SynchronizationMode.Blocking )
+                    if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                     {
                         _writeLocker.WaitOne();
                     }
@@ -947,7 +947,7 @@ namespace XStreams
 
             Interlocked.Add( ref _availableBytesToRead, r );
 
-            if( _synchronizationMode == SynchronizationMode.Blocking &&
+            if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
                 _requiredSpaceByReaderThread != -1 && r > 0 &&
                  _availableBytesToRead >= _requiredSpaceByReaderThread )
             {
