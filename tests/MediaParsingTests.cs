@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Text;
+using DaldaRa;
+using Xunit;
+
+namespace Tests
+{
+    public class MediaParsingTests
+    {
+        static byte[] Bext(string description, string originator, string date, string time, short version, string history)
+        {
+            var bext = new byte[602 + history.Length];
+            Encoding.ASCII.GetBytes(description).CopyTo(bext, 0);
+            Encoding.ASCII.GetBytes(originator).CopyTo(bext, 256);
+            Encoding.ASCII.GetBytes(date).CopyTo(bext, 320);
+            Encoding.ASCII.GetBytes(time).CopyTo(bext, 330);
+            BitConverter.GetBytes(version).CopyTo(bext, 346);
+            Encoding.ASCII.GetBytes(history).CopyTo(bext, 602);
+            return bext;
+        }
+
+        static byte[] ReadAll(Stream s)
+        {
+            var ms = new MemoryStream();
+            s.CopyTo(ms);
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void WavWithBextOpensThroughTheProvider()
+        {
+            byte[] samples = TestWav.StereoRamp(4800, 3);
+            string path = TestWav.WriteTemp(TestWav.Build(2, 48000, samples,
+                Bext("Morning news", "Studio 2", "2019-03-04", "05:06:07", 1, "A=PCM,F=48000")));
+            try
+            {
+                IMediaParser parser = MediaParserProvider.GetParser("WAV");
+                Assert.True(parser.OpenMedia(new MediaUri(path)));
+
+                var format = (WaveFormatInfo)parser.MediaFormat;
+                Assert.Equal(Channels.Stereo, format.Channels);
+                Assert.Equal(48000, format.SamplesPerSecond);
+                Assert.Equal(16, format.BitsPerSample);
+                Assert.Equal(TimeSpan.FromMilliseconds(100), format.Duration);
+                Assert.Equal("Morning news", format.BwfInformation.Description);
+                Assert.Equal("Studio 2", format.BwfInformation.Originator);
+                Assert.Equal(new DateTime(2019, 3, 4, 5, 6, 7), format.BwfInformation.Origination);
+                Assert.Equal(1, format.BwfInformation.Version);
+                Assert.Equal("A=PCM,F=48000", format.BwfInformation.CodingHistory);
+                Assert.Equal(48000, format.BwfInformation.SampleRate);
+
+                Assert.Equal(samples, ReadAll(parser.WavSampleStream));
+                Assert.Equal(new WaveFormat(2, 16, 48000), parser.WavSampleStreamFormat);
+                parser.CloseMedia();
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void LiveWavStreamGivesFormatAndSamples()
+        {
+            byte[] samples = TestWav.Samples(1, -2, 300, -400);
+            var parser = new WavParser();
+            Assert.True(parser.OpenMedia(new MemoryStream(TestWav.Build(1, 22050, samples)), true));
+
+            Stream sampleStream = parser.WavSampleStream;
+            Assert.Equal(new WaveFormat(1, 16, 22050), parser.WavSampleStreamFormat);
+            Assert.Equal(samples, ReadAll(sampleStream));
+        }
+
+        [Fact]
+        public void BadWavFilesGiveTheirErrors()
+        {
+            var notRiff = new WavParser();
+            Assert.False(notRiff.OpenMedia(new MemoryStream(Encoding.ASCII.GetBytes("This is not a RIFF file at all"))));
+            Assert.Equal(WavParseResult.NotAWaveMedia, notRiff.ParseResult);
+
+            byte[] noData = TestWav.Build(1, 8000, new byte[0]);
+            var empty = new WavParser();
+            Assert.False(empty.OpenMedia(new MemoryStream(noData)));
+            Assert.Equal(ParseHighLevelError.ErrorInMedia, empty.HighLevelError);
+            Assert.Equal(WavParseResult.NoDataOrFormatChunk, empty.ParseResult);
+
+            var missing = new WavParser();
+            Assert.False(missing.OpenMedia(new MediaUri(Path.Combine(Path.GetTempPath(), "no-such-file.wav"))));
+            Assert.Equal(ParseHighLevelError.FileNotFound, missing.HighLevelError);
+        }
+
+        [Theory]
+        [InlineData(0x00, MpegChannelMode.Stereo, Channels.Stereo)]
+        [InlineData(0xC0, MpegChannelMode.Mono, Channels.Mono)]
+        public void Mp3HeaderIsParsed(byte modeBits, MpegChannelMode mode, Channels channels)
+        {
+            // An ID3-like prefix, then frames of MPEG-1 Layer III, 128 kbit/s, 44100 Hz.
+            var data = new byte[10 + 16000];
+            for (int frame = 10; frame + 4 <= data.Length; frame += 417)
+            {
+                data[frame] = 0xFF;
+                data[frame + 1] = 0xFB;
+                data[frame + 2] = 0x90;
+                data[frame + 3] = modeBits;
+            }
+            var parser = new Mp3Parser();
+            Assert.True(parser.OpenMedia(new MemoryStream(data)));
+
+            MP3FormatInfo format = parser.MediaFormat;
+            Assert.Equal(MpegAudioVersionID.MPEGVersion1, format.AudioVersionID);
+            Assert.Equal(MpegLayer.LayerIII, format.Layer);
+            Assert.Equal(128, format.Bitrate);
+            Assert.Equal(44100, format.SamplesPerSecond);
+            Assert.Equal(mode, format.ChannelMode);
+            Assert.Equal(channels, format.Channels);
+            Assert.Equal(10u, parser.FirstFramePosInMediaStream);
+            Assert.Equal(TimeSpan.FromSeconds(1), format.Duration);
+        }
+
+        [Fact]
+        public void Mp3GarbageIsRefused()
+        {
+            var parser = new Mp3Parser();
+            Assert.False(parser.OpenMedia(new MemoryStream(Encoding.ASCII.GetBytes("no frame header in here"))));
+            Assert.Equal(ParseHighLevelError.FormatNotSupported, parser.HighLevelError);
+        }
+
+        [Fact]
+        public void ProviderLooksUpExtensionsAndRefusesDuplicates()
+        {
+            Assert.IsType<WavParser>(MediaParserProvider.GetParser("Wav"));
+            Assert.IsType<Mp3Parser>(MediaParserProvider.GetParser("MP3"));
+            Assert.Null(MediaParserProvider.GetParser("ogg"));
+            Assert.Throws<InvalidOperationException>(() => MediaParserProvider.RegisterParser("wav", typeof(WavParser)));
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Threading;
+using DaldaRa;
+using Xunit;
+using XStreams;
+
+namespace Tests
+{
+    public class SoundProcessingTests
+    {
+        static readonly WaveFormat Mono16 = new WaveFormat(1, 16, 48000);
+
+        static byte[] Apply(ISoundFilter filter, WaveFormat input, byte[] samples)
+        {
+            filter.SetInputFormat(input);
+            var output = new MemoryStream();
+            filter.Apply(new MemoryStream(samples), output, samples.Length / input.BlockAlign);
+            return output.ToArray();
+        }
+
+        [Fact]
+        public void FiltersTransformKnownSamples()
+        {
+            var volume = new VolumeFilter { Volume = 0.5f };
+            Assert.Equal(TestWav.Samples(128, -128, 255, 16000, -16000, 0),
+                Apply(volume, Mono16, TestWav.Samples(256, -256, 511, 32000, -32000, 0)));
+
+            var mono = new MonoToStereoFilter();
+            Assert.Equal(TestWav.Samples(5, 5, -7, -7), Apply(mono, Mono16, TestWav.Samples(5, -7)));
+            Assert.Equal(new WaveFormat(2, 16, 48000), mono.OutputFormat);
+
+            var widen = new BitDepth16To24Filter();
+            Assert.Equal(new byte[] { 0, 0x34, 0x12, 0, 0xFE, 0xFF }, Apply(widen, Mono16, TestWav.Samples(0x1234, -2)));
+            Assert.Equal(new WaveFormat(1, 24, 48000), widen.OutputFormat);
+
+            var halfer = new SampleRateHalferFilter();
+            Assert.Equal(TestWav.Samples(1, -1, 3, -3), Apply(halfer, new WaveFormat(2, 16, 96000), TestWav.Samples(1, -1, 2, -2, 3, -3, 4, -4)));
+            Assert.Equal(new WaveFormat(2, 16, 48000), halfer.OutputFormat);
+        }
+
+        [Fact]
+        public void FilterCollectionChainsFormatsAndLengths()
+        {
+            var chain = new FilterCollection();
+            chain.Add(new MonoToStereoFilter());
+            chain.Add(new BitDepth16To24Filter());
+            chain.SetInputFormat(Mono16);
+
+            Assert.Equal(new WaveFormat(2, 24, 48000), chain.OutputFormat);
+            Assert.Equal(600, chain.QueryOutputLength(200));
+
+            var output = new MemoryStream();
+            chain.Apply(new MemoryStream(TestWav.Samples(0x0102)), output, 1);
+            Assert.Equal(new byte[] { 0, 2, 1, 0, 2, 1 }, output.ToArray());
+        }
+
+        [Fact]
+        public void FilteredStreamReadsAndWritesThroughItsFilter()
+        {
+            var filter = new VolumeFilter { Volume = 0.5f };
+            filter.SetInputFormat(Mono16);
+            var reader = new FilteredStream(filter, new MemoryStream(TestWav.Samples(100, -100, 2000)), true);
+            var read = new byte[6];
+            Assert.Equal(6, reader.Read(read, 0, 6));
+            Assert.Equal(TestWav.Samples(50, -50, 1000), read);
+
+            var target = new MemoryStream();
+            var writer = new FilteredStream(filter, target, false);
+            writer.Write(TestWav.Samples(400, -400), 0, 4);
+            Assert.Equal(TestWav.Samples(200, -200), target.ToArray());
+        }
+
+        [Fact]
+        public void CircularBufferMovesDataBetweenThreads()
+        {
+            var data = new byte[100000];
+            new Random(1).NextBytes(data);
+            var buffer = new CircularBuffer(4096);
+            var writer = new Thread(() =>
+            {
+                for (int i = 0; i < data.Length; i += 1000)
+                    buffer.Write(data, i, 1000);
+                buffer.SetNoMoreDataToWrite(true);
+            });
+            writer.Start();
+
+            var received = new MemoryStream();
+            var chunk = new byte[3000];
+            int n;
+            while ((n = buffer.Read(chunk, 0, chunk.Length)) > 0)
+                received.Write(chunk, 0, n);
+
+            Assert.True(writer.Join(5000));
+            Assert.Equal(data, received.ToArray());
+        }
+
+        [Fact]
+        public void MeterOutputMeasuresRmsAndPeak()
+        {
+            var meter = new MeterOutput();
+            try
+            {
+                meter.SetParameters(2, 48000, 1024, 576);
+                meter.Enabled = true;
+                // A square wave of +-1000: RMS and peak are both 1000.
+                var values = new short[1024];
+                for (int i = 0; i < values.Length; i++)
+                    values[i] = (short)(i % 2 == 0 ? 1000 : -1000);
+                byte[] samples = TestWav.Samples(values);
+                for (int round = 0; round < 20; round++)
+                {
+                    meter.WriteToBufferHalf(samples, 0, values.Length);
+                    Thread.Sleep(20);
+                }
+
+                Assert.Equal(1000, meter.GetRmsValue());
+                Assert.Equal(1000, meter.GetMaxPeak());
+
+                meter.Enabled = false;
+                meter.Volume = 0.5f;
+                meter.Enabled = true;
+                for (int round = 0; round < 20; round++)
+                {
+                    meter.WriteToBufferHalf(samples, 0, values.Length);
+                    Thread.Sleep(20);
+                }
+                Assert.Equal(500, meter.GetRmsValue());
+            }
+            finally
+            {
+                meter.Dispose();
+            }
+        }
+    }
+}
