@@ -46,8 +46,10 @@ namespace DaldaRa
             // form of its own.
             _dxDevice.SetCooperativeLevel(desktop, CooprativeLevel.Priority);
             // The fill loop runs for the life of the player and waits on the half-buffer events,
-            // which only fire once a secondary buffer exists and is playing.
-            ThreadPool.QueueUserWorkItem(FillSecondaryBuffer);
+            // which only fire once a secondary buffer exists and is playing. It has a background
+            // thread of its own, as the recorder's drain loop has: a pool thread held for the
+            // player's life would delay the loops of players made later.
+            new Thread(FillSecondaryBuffer) { IsBackground = true }.Start();
             AntiAliaseSampleLength = 480;
         }
 
@@ -420,9 +422,9 @@ namespace DaldaRa
             {
                 case AudioUnitStatus.Armed:
                 case AudioUnitStatus.Recording:
-                    // The capture buffer is created only when leaving Closed. Other transitions
-                    // reuse the existing buffer.
-                    if(e.PreviousStatus == AudioUnitStatus.Closed)
+                    // The capture buffer is made (or kept, when its format is unchanged) on each
+                    // start from Stopped. Other transitions reuse the existing buffer.
+                    if(e.PreviousStatus == AudioUnitStatus.Stopped)
                     {
                         UpdateCaptureBuffer();
                     }

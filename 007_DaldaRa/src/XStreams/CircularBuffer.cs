@@ -465,6 +465,11 @@ namespace XStreams
                             _hasDataWriteFinished 
                         )
                         {
+                            // The count was taken before the writer's last write may have
+                            // landed; once writing has finished it is final, so it is read again.
+                            if( _hasDataWriteFinished )
+                                localAvailableBytesToRead = _availableBytesToRead;
+
                             // bail out if there was no employment at all
                             if( localAvailableBytesToRead == 0 )
                             {
@@ -645,6 +650,11 @@ namespace XStreams
                             _hasDataWriteFinished 
                         )
                         {
+                            // The count was taken before the writer's last write may have
+                            // landed; once writing has finished it is final, so it is read again.
+                            if( _hasDataWriteFinished )
+                                localAvailableBytesToRead = _availableBytesToRead;
+
                             // bail out if there was no employment at all
                             if( localAvailableBytesToRead == 0 )
                             {

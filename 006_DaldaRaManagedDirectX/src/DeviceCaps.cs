@@ -1,0 +1,11 @@
+namespace DaldaRa.ManagedDirectX
+{
+    /// <summary>
+    /// Capabilities of a playback device (DSCAPS).
+    /// </summary>
+    public struct DeviceCaps
+    {
+        public int MinSecondarySampleRate;
+        public int MaxSecondarySampleRate;
+    }
+}
