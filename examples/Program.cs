@@ -12,6 +12,7 @@ namespace Examples
         {
             { "registerable", RegisterableExample.Run },
             { "storage", StorageExample.Run },
+            { "play", PlayExample.Run },
         };
 
         static int Main(string[] args)

@@ -1,0 +1,37 @@
+using System;
+using System.Threading;
+using DaldaRa;
+
+namespace Examples
+{
+    /// <summary>
+    /// Plays the WAV file given as argument through DirectSoundPlayer to its end, printing each
+    /// status change, and the position and left/right meter RMS every half second.
+    /// </summary>
+    static class PlayExample
+    {
+        public static void Run(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("usage: Examples.exe play <file.wav>");
+                return;
+            }
+            var player = new DirectSoundPlayer(32768, 48);
+            player.StatusChanged += (s, e) => Console.WriteLine("status: " + e.PreviousStatus + " -> " + e.CurrentStatus);
+            if (!player.Load(new PlayItem(new MediaUri(args[0]))))
+            {
+                Console.WriteLine("cannot load " + args[0]);
+                return;
+            }
+            Console.WriteLine("loaded " + args[0] + ", duration " + player.MediaDuration);
+            player.Play();
+            while (player.Status == AudioUnitStatus.Playing)
+            {
+                Thread.Sleep(500);
+                Console.WriteLine("position {0}  meters L {1} R {2}", player.GetPositionDuration(), player.LeftMeter.GetRmsValue(), player.RightMeter.GetRmsValue());
+            }
+            player.Dispose();
+        }
+    }
+}
