@@ -13,6 +13,7 @@ namespace Examples
             { "registerable", RegisterableExample.Run },
             { "storage", StorageExample.Run },
             { "play", PlayExample.Run },
+            { "xmlinfo", XmlInfoExample.Run },
         };
 
         static int Main(string[] args)

@@ -7,7 +7,7 @@ using FilePreparation.Downloader;
 using FilePreparation.FileSystem;
 using FilePreparation.ListProviding;
 using FilePreparation.Plugin;
-using FilePreparation.Plugin.Settings;
+using static FilePreparation.Plugin.Settings;
 using AplFileManager;
 using System.Xml;
 
@@ -1209,12 +1209,12 @@ namespace FilePreparation
                         DaldaRa.MediaParserProvider.GetParser(Path.GetExtension(FileItem.Name).Remove(0, 1));
                     // URI parsers read from the network path and their format is not cached, so
                     // every call opens the media again.
-                    if (parser is DaldaRa.GenericUriParser)
+                    if (parser is DaldaRa.MediaTypeParsers.GenericUriParser)
                     {
                         var networkPath = FileItem.NetworkPath;
                         if (networkPath == null)
                             return null;
-                        parser.OpenMedia(networkPath.ToString());
+                        parser.OpenMedia(new DaldaRa.MediaUri(networkPath.ToString()));
                         return parser.MediaFormat;
                     }
                     else
@@ -1262,46 +1262,47 @@ namespace FilePreparation
                         var reader = System.Xml.XmlReader.Create(xMLStream);
                         try
                         {
-                            while (reader.Read())
+                            reader.Read();
+                            while (!reader.EOF)
                             {
                                 // Element names are matched case-sensitively; the title element is
-                                // lowercase "onvan". ReadElementString moves the reader past the
-                                // element, and the next Read then steps past the node after it, so
-                                // a listed element that sits directly after another one may be
-                                // missed.
+                                // lowercase "onvan". ReadElementString already moves the reader to
+                                // the node after the element, so the loop goes on from there
+                                // without another Read; any other node is stepped over.
                                 switch (reader.LocalName)
                                 {
                                     case "AhangSaz":
                                         xmlInfo.AhangSaz = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "Halat":
                                         xmlInfo.Halat = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "NoeMoosighi":
                                         xmlInfo.NoeMoosighi = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "Mozoo":
                                         xmlInfo.Mozoo = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "NoeManba":
                                         xmlInfo.NoeManba = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "onvan":
                                         xmlInfo.Onvan = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "AddreseArchive":
                                         xmlInfo.AddreseArchive = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "Moddat":
                                         xmlInfo.Moddat = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "GhabeliatePakhsh":
                                         xmlInfo.GhabeliatePakhsh = reader.ReadElementString();
-                                        break;
+                                        continue;
                                     case "ID":
                                         xmlInfo.ID = reader.ReadElementString();
-                                        break;
+                                        continue;
                                 }
+                                reader.Read();
                             }
                         }
                         finally

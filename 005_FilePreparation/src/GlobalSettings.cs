@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Permissions;
 using System.Xml.Serialization;
-using DaldaRaLib.AudioFileFormat;
 
 namespace FilePreparation
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.IO;
 using FilePreparation.Plugin;
 using Registerable;
-using FilePreparationManager;
+using static FilePreparation.FilePreparationManager;
 using System.Xml.Serialization;
 using System.ComponentModel;
 using AplFileManager;

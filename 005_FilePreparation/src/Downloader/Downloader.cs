@@ -1,10 +1,6 @@
 using System;
-using CalvetoCore.Account;
-using CalvetoCore.Repository;
 using System.IO;
-using CalvetoCore;
 using System.Threading;
-using CalvetoCore.Services;
 using Registerable;
 using WaveForm;
 
@@ -161,7 +157,7 @@ namespace FilePreparation.Downloader
             DownloadItem = downloadItem;
             // Items without a file or with private read access are refused before any file is
             // created.
-            if (downloadItem.FileItem == null || downloadItem.FileItem.FileItem.FileAccess == Service3FileAccess.PrivateRead)
+            if (downloadItem.FileItem == null || downloadItem.FileItem.FileItem.FileAccess == FileSystem.FileAccess.Prohibited)
             {
 
                 OnDownloaderChanged(0, DownLoaderState.CanNotDownload, downloadItem);

@@ -1,6 +1,6 @@
 namespace FilePreparation.Downloader
 {
-    using FilePreparationManager;
+    using static FilePreparation.FilePreparationManager;
     using System;
 
     public interface IDownloadItem

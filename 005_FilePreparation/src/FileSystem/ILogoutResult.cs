@@ -1,0 +1,9 @@
+namespace FilePreparation.FileSystem
+{
+    /// <summary>
+    /// Outcome of IFileSystem.Logout.
+    /// </summary>
+    public interface ILogoutResult : IFileSystemResult
+    {
+    }
+}

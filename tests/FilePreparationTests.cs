@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using FilePreparation;
+using FilePreparation.FileSystem;
+using Xunit;
+using XMLInfo = FilePreparation.FilePreparationManager.FileItemExtraInfo.XMLInfo;
+
+namespace Tests
+{
+    public class FilePreparationTests
+    {
+        const string Fields = "<AhangSaz>a</AhangSaz><Halat>b</Halat><NoeMoosighi>c</NoeMoosighi><Mozoo>d</Mozoo>" +
+                              "<NoeManba>e</NoeManba><onvan>f</onvan><AddreseArchive>g</AddreseArchive><Moddat>h</Moddat>" +
+                              "<GhabeliatePakhsh>i</GhabeliatePakhsh><ID>j</ID>";
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("\n  ")]
+        public void XmlInfoReadsAllTenArchiveFields(string whitespace)
+        {
+            string xml = "<Archive>" + whitespace + Fields.Replace("><", ">" + whitespace + "<") + whitespace + "</Archive>";
+            string path = TestWav.WriteTemp(Encoding.UTF8.GetBytes(xml), ".xml");
+            try
+            {
+                XMLInfo info = XMLInfo.Load(path);
+                Assert.Equal(new[] { "a", "b", "c", "d", "e", "f", "g", "h", "i", "j" },
+                    new[] { info.AhangSaz, info.Halat, info.NoeMoosighi, info.Mozoo, info.NoeManba, info.Onvan, info.AddreseArchive, info.Moddat, info.GhabeliatePakhsh, info.ID });
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            Assert.Null(XMLInfo.Load(path));
+        }
+
+        [Fact]
+        public void GlobalSettingsAreWrittenWithDefaultsAndReadBack()
+        {
+            string path = Path.GetDirectoryName(typeof(GlobalSettings).Assembly.Location) + "\\FPSettings.xml";
+            FieldInfo cache = typeof(GlobalSettings).GetField("_settings", BindingFlags.Static | BindingFlags.NonPublic);
+            File.Delete(path);
+            cache.SetValue(null, null);
+            try
+            {
+                GlobalSettings settings = GlobalSettings.Instance;
+                Assert.True(File.Exists(path));
+                Assert.Contains("<ServerName>192.168.10.50</ServerName>", File.ReadAllText(path));
+                Assert.Equal(10, settings.FileRemainDayAfterDownload);
+
+                settings.FileRemainDayAfterDownload = 3;
+                settings.AutomationVersion = AutomationVersion.V3;
+                settings.Save();
+                cache.SetValue(null, null);
+                Assert.Equal(3, GlobalSettings.Instance.FileRemainDayAfterDownload);
+                Assert.Equal(AutomationVersion.V3, GlobalSettings.Instance.AutomationVersion);
+            }
+            finally
+            {
+                File.Delete(path);
+                cache.SetValue(null, null);
+            }
+        }
+
+        [Fact]
+        public void NetworkPathServesItsStreamOverLoopback()
+        {
+            var content = new byte[5000];
+            new Random(3).NextBytes(content);
+            using (var networkPath = new NetworkPath(new MemoryStream(content)))
+            {
+                Assert.StartsWith("http://localhost:8080/", networkPath.ToString());
+                using (var client = new WebClient())
+                {
+                    Assert.Equal(content, client.DownloadData(networkPath.Path));
+                    var error = Assert.Throws<WebException>(() => client.DownloadData("http://localhost:8080/nobody"));
+                    Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
+                }
+            }
+        }
+
+        [Fact]
+        public void InitializationResultMergesFailedStatus()
+        {
+            var combined = new FilePreparationInitializationResult();
+            combined.Add(new FilePreparationInitializationResult());
+            Assert.Equal(FilePreparationStatus.NoError, combined.FilePreparationStatus);
+
+            var failed = new FilePreparationInitializationResult { Ok = false, FilePreparationStatus = FilePreparationStatus.FtpError };
+            failed.ProblemMessages.Add("ftp");
+            combined.Add(failed);
+            Assert.False(combined.Ok);
+            Assert.Equal(FilePreparationStatus.FtpError, combined.FilePreparationStatus);
+
+            combined.Add(new FilePreparationInitializationResult { FilePreparationStatus = FilePreparationStatus.ServerError });
+            Assert.Equal(FilePreparationStatus.MultipleError, combined.FilePreparationStatus);
+        }
+    }
+}
