@@ -40,7 +40,7 @@ namespace DaldaRa
         }
 
         public WMRecorder(int bufferDrainBlockSize, int bufferDrainBlockCount)
-            : this(bufferDrainBlockSize, bufferDrainBlockCount, null)
+            : this(bufferDrainBlockSize, bufferDrainBlockCount, (ISynchronizeInvoke)null)
         {
         }
 

@@ -236,7 +236,7 @@ namespace PelteLix
             _waveFromat = waveFromat;
             switch (waveFromat.Channels)
             {
-                case Channels.Mone:
+                case Channels.Mono:
 
                     var waveformSingleChannel = new WaveFormSingleChannel();
                     _grChannels.Children.Add(waveformSingleChannel);

@@ -46,7 +46,7 @@ namespace PlayerUI
             WaveFormatInfo waveFormatInfo = WaveHelper.ToWaveFormatInfo(spkStream.SpkHeader.WaveFormat);
             // If the file does not open as WAV, the control is never initialized and the window
             // shows an empty waveform.
-            if (parser.OpenMedia(fileName))
+            if (parser.OpenMedia(new MediaUri(fileName)))
             {
                 waveFormatInfo.SamplesByteLength = parser.WavSampleStream.Length;
                 _uctWaveForm.Initialize(waveFormatInfo, null, spkStream.SpkSampleStream);

@@ -6,7 +6,6 @@ namespace StandAlonePlayer
 
     using DaldaRa;
 
-    using global::Setting;
 
     /// <summary>
     /// Watches a serial port pin that reports the state of a fader.
