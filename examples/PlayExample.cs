@@ -5,8 +5,9 @@ using DaldaRa;
 namespace Examples
 {
     /// <summary>
-    /// Plays the WAV file given as argument through DirectSoundPlayer to its end, printing each
-    /// status change, and the position and left/right meter RMS every half second.
+    /// Plays the WAV file given as argument through DirectSoundPlayer (or, with a second argument
+    /// "waveout", through WMPlayer) to its end, printing each status change, and the position and
+    /// left/right meter RMS every half second.
     /// </summary>
     static class PlayExample
     {
@@ -14,10 +15,12 @@ namespace Examples
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: Examples.exe play <file.wav>");
+                Console.WriteLine("usage: Examples.exe play <file.wav> [waveout]");
                 return;
             }
-            var player = new DirectSoundPlayer(32768, 48);
+            Player player = args.Length > 1 && args[1] == "waveout"
+                ? (Player)new WMPlayer(32768, 48)
+                : new DirectSoundPlayer(32768, 48);
             player.StatusChanged += (s, e) => Console.WriteLine("status: " + e.PreviousStatus + " -> " + e.CurrentStatus);
             if (!player.Load(new PlayItem(new MediaUri(args[0]))))
             {

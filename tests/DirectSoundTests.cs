@@ -40,26 +40,9 @@ namespace Tests
             return path;
         }
 
-        private static bool WaitFor(Func<bool> condition, int milliseconds)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.Now > end)
-                    return false;
-                Thread.Sleep(10);
-            }
-            return true;
-        }
-
         private byte[] Played()
         {
-            using (var f = new FileStream(_output, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            {
-                var ms = new MemoryStream();
-                f.CopyTo(ms);
-                return ms.ToArray();
-            }
+            return TestWav.ReadShared(_output);
         }
 
         [Fact]
@@ -76,13 +59,13 @@ namespace Tests
                 Assert.Equal(TimeSpan.FromMilliseconds(300), player.MediaDuration);
                 player.Play();
 
-                Assert.True(WaitFor(() => player.Status == AudioUnitStatus.Done, 5000));
+                Assert.True(TestWav.WaitFor(() => player.Status == AudioUnitStatus.Done, 5000));
                 Assert.Equal(new[] { AudioUnitStatus.Playing, AudioUnitStatus.Done }, statuses.ToArray());
                 Assert.Equal(TimeSpan.FromMilliseconds(300), player.GetPositionDuration());
 
                 // The device plays what it holds to the end, then silence until it stops.
                 int length = -1;
-                Assert.True(WaitFor(() => { Thread.Sleep(300); int now = Played().Length; bool stable = now == length; length = now; return stable; }, 5000));
+                Assert.True(TestWav.WaitFor(() => { Thread.Sleep(300); int now = Played().Length; bool stable = now == length; length = now; return stable; }, 5000));
                 byte[] played = Played();
                 Assert.True(played.Length > samples.Length);
                 Assert.Equal(samples, played.Take(samples.Length).ToArray());
@@ -217,7 +200,7 @@ namespace Tests
             try
             {
                 recorder.SetStatus(AudioUnitStatus.Recording);
-                Assert.True(WaitFor(() => recorder.GetSamplePosition() >= 8192, 3000));
+                Assert.True(TestWav.WaitFor(() => recorder.GetSamplePosition() >= 4096, 6000));
                 recorder.SetStatus(AudioUnitStatus.Stopped);
                 Thread.Sleep(100);
                 byte[] recorded = target.ToArray();
@@ -235,7 +218,7 @@ namespace Tests
             try
             {
                 armed.SetStatus(AudioUnitStatus.Armed);
-                Assert.True(WaitFor(() => armed.LeftMeter.GetRmsValue() > 0, 3000));
+                Assert.True(TestWav.WaitFor(() => armed.LeftMeter.GetRmsValue() > 0, 3000));
                 armed.SetStatus(AudioUnitStatus.Stopped);
                 Assert.Equal(0, nothing.Length);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace Tests
 {
@@ -71,6 +72,33 @@ namespace Tests
             string path = Path.Combine(Path.GetTempPath(), "daldara-test-" + Guid.NewGuid().ToString("N") + extension);
             File.WriteAllBytes(path, content);
             return path;
+        }
+    
+        public static bool WaitFor(Func<bool> condition, int milliseconds)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The bytes of a file a device stand-in may still be writing.
+        /// </summary>
+        public static byte[] ReadShared(string path)
+        {
+            if (!File.Exists(path))
+                return new byte[0];
+            using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                var ms = new MemoryStream();
+                f.CopyTo(ms);
+                return ms.ToArray();
+            }
         }
     }
 }

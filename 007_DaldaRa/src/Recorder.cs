@@ -137,8 +137,9 @@ namespace DaldaRa
         {
             while (!IsDisposed)
             {
-                // Nothing is read before the first start has set the recording format.
-                int read = SoundCardFeedSampleFormat.BlockAlign == 0 ? 0 : OutBufferStream.Read(_drainBuffer, 0, _drainBuffer.Length);
+                // Nothing is read before the first start has set the recording format and it has
+                // reached the output chain.
+                int read = OutStreamBufferFilter.InputFormat.BlockAlign == 0 ? 0 : OutBufferStream.Read(_drainBuffer, 0, _drainBuffer.Length);
                 Stream target = TargetStream;
                 if (read > 0 && Status == AudioUnitStatus.Recording && target != null)
                 {

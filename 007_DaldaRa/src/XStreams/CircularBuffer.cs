@@ -504,7 +504,8 @@ namespace XStreams
                                 _writeLocker.Set();
                             }
 
-                            return localAvailableBytesToRead;
+                            // What earlier passes of this call read counts too.
+                            return bytesRead + localAvailableBytesToRead;
                         }
 
                         if( _releaseReaderThread )
@@ -685,7 +686,8 @@ namespace XStreams
                                 _writeLocker.Set();
                             }
 
-                            return localAvailableBytesToRead;
+                            // What earlier passes of this call read counts too.
+                            return bytesRead + localAvailableBytesToRead;
                         }
 
                         if( _releaseReaderThread )
