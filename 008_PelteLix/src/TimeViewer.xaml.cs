@@ -41,6 +41,7 @@ namespace PelteLix
 
         private static void OnTurnedOnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            ((TimeViewer)d).PassStateToChildren();
         }
 
         //.....
@@ -58,6 +59,7 @@ namespace PelteLix
 
         static void OnMinOpacityChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            ((TimeViewer)d).PassStateToChildren();
         }
 
         //.....
@@ -75,6 +77,7 @@ namespace PelteLix
 
         static void OnAnimatableChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            ((TimeViewer)d).PassStateToChildren();
         }
 
         //.....
@@ -170,6 +173,34 @@ namespace PelteLix
         }
 
         /// <summary>
+        /// Gives every Digit, Colon and Dot the viewer's TurnedOn, Animatable and MinOpacity.
+        /// </summary>
+        private void PassStateToChildren()
+        {
+            foreach (UIElement child in _sp.Children)
+            {
+                if (child is Digit digit)
+                {
+                    digit.TurnedOn = TurnedOn;
+                    digit.Animatable = Animatable;
+                    digit.MinOpacity = MinOpacity;
+                }
+                else if (child is Colon colon)
+                {
+                    colon.ColonTurnedOn = TurnedOn;
+                    colon.ColonAnimatable = Animatable;
+                    colon.MinOpacity = MinOpacity;
+                }
+                else if (child is Dot dot)
+                {
+                    dot.DotTurnedOn = TurnedOn;
+                    dot.DotAnimatable = Animatable;
+                    dot.MinOpacity = MinOpacity;
+                }
+            }
+        }
+
+        /// <summary>
         /// One child is built per format character: Colon, Dot or Digit. Child i therefore lines up
         /// with character i of the string SetDuration builds.
         /// </summary>
@@ -200,6 +231,7 @@ namespace PelteLix
                     _sp.Children.Add(new Digit());
                 }
             }
+            PassStateToChildren();
             // The flag is set before SetDuration so that SetDuration does not call back into this
             // method.
             formated = true;

@@ -290,9 +290,10 @@ namespace StandAlonePlayer
             lock (this)
             {
                 // The extension without its leading dot picks the parser, so "a.wav" gives "wav".
-                // A uri with no extension makes Remove throw.
+                // A uri with no extension makes Remove throw; an extension with no parser is
+                // refused.
                 IMediaParser parser = MediaParserProvider.GetParser(Path.GetExtension(uri).Remove(0, 1));
-                if (parser.OpenMedia(new MediaUri(uri)))
+                if (parser != null && parser.OpenMedia(new MediaUri(uri)))
                 {
                     var playItem = new PlayItem(parser.WavSampleStream, parser.WavSampleStreamFormat);
                     bool isSucess = this._underlyingPlayer.Load(playItem);
