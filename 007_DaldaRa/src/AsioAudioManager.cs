@@ -135,13 +135,14 @@ namespace DaldaRa
                 _criticalResetThread.Start();
             }
 
+            // ASIO reports the buffer sizes only after init.
+            ManagedAsio.ManagedAsio.Init();
             BufferSizeInfo ba = ManagedAsio.ManagedAsio.BufferSize;
             // A MaxSize of 0 is taken as "no size reported" and falls back to 512 samples.
             if (ba.MaxSize == 0)
                 _bufferLen = 512; //default
             else _bufferLen = ba.MaxSize;
 
-            ManagedAsio.ManagedAsio.Init();
             if (ManagedAsio.ManagedAsio.SetSampleRate(48000) != ErrorCode.OK)
                 throw new ApplicationException("Unable to set sample rate.");
 
@@ -422,7 +423,7 @@ namespace DaldaRa
                         return 2;
                     case AsioSelector.SupportsInputMonitor:
                         return 1;
-                    case AsioSelector.SupportsTimeCode:
+                    case AsioSelector.ResetRequest:
                         // This only signals the reset thread and returns at once. The rebuild must
                         // not run inside the driver's own callback.
                         CriticalResetAre.Set();

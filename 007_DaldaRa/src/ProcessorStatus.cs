@@ -7,6 +7,10 @@ namespace DaldaRa
     {
         Stopped,
         Paused,
-        Processing
+        Processing,
+        /// <summary>
+        /// Made and bound, not yet processed: the first start rewinds seekable streams.
+        /// </summary>
+        Initialized
     }
 }
