@@ -6,7 +6,7 @@ namespace Examples
 {
     /// <summary>
     /// Plays the WAV file given as argument through DirectSoundPlayer (or, with a second argument
-    /// "waveout", through WMPlayer) to its end, printing each status change, and the position and
+    /// "waveout" or "asio", through WMPlayer or AsioPlayer on the first ASIO driver) to its end, printing each status change, and the position and
     /// left/right meter RMS every half second.
     /// </summary>
     static class PlayExample
@@ -15,12 +15,15 @@ namespace Examples
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: Examples.exe play <file.wav> [waveout]");
+                Console.WriteLine("usage: Examples.exe play <file.wav> [waveout|asio]");
                 return;
             }
-            Player player = args.Length > 1 && args[1] == "waveout"
-                ? (Player)new WMPlayer(32768, 48)
-                : new DirectSoundPlayer(32768, 48);
+            string device = args.Length > 1 ? args[1] : "directsound";
+            if (device == "asio")
+                AsioAudioManager.InitializeAudioDriver(AsioAudioManager.GetDriverNames()[0]);
+            Player player = device == "waveout" ? new WMPlayer(32768, 48)
+                : device == "asio" ? new AsioPlayer(32768, 48, 0, 1)
+                : (Player)new DirectSoundPlayer(32768, 48);
             player.StatusChanged += (s, e) => Console.WriteLine("status: " + e.PreviousStatus + " -> " + e.CurrentStatus);
             if (!player.Load(new PlayItem(new MediaUri(args[0]))))
             {
@@ -37,6 +40,8 @@ namespace Examples
             // Done comes when the device has taken the last samples; give it time to play them.
             Thread.Sleep(500);
             player.Dispose();
+            if (device == "asio")
+                AsioAudioManager.CloseAudioDriver();
         }
     }
 }

@@ -257,24 +257,23 @@ namespace DaldaRa
                 MediaUrl = item.MediaURI != null ? item.MediaURI.URI : null;
                 _currentItem = item;
                 PositionFeeder(item.IsLive ? 0 : item.MarkInSamplePos);
-            }
 
-            try
-            {
-                OnStreamLoaded(new PlayerEventArgs(item));
-            }
-            catch (InvalidWaveFormatException ex)
-            {
-                Load(null);
-                OnLoadFailed(new LoadFailedEventArgs(item, ProcessMediaResult.CreateFormatError(ex.Message), isNextItem));
-                return false;
-            }
-            if (_speed != 1)
-                OnSpeedChanged(new PlayerEventArgs(item));
+                // Still under the feed lock: the device may add filters for the format here, and
+                // nothing is fed before it has.
+                try
+                {
+                    OnStreamLoaded(new PlayerEventArgs(item));
+                }
+                catch (InvalidWaveFormatException ex)
+                {
+                    Load(null);
+                    OnLoadFailed(new LoadFailedEventArgs(item, ProcessMediaResult.CreateFormatError(ex.Message), isNextItem));
+                    return false;
+                }
+                if (_speed != 1)
+                    OnSpeedChanged(new PlayerEventArgs(item));
 
-            // Filled now, so Play right after Load has data.
-            lock (_feedLock)
-            {
+                // Filled now, so Play right after Load has data.
                 FeedWhileRoom();
             }
             return true;
