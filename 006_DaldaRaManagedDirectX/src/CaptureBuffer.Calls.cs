@@ -20,12 +20,12 @@ namespace DaldaRa.ManagedDirectX
         /// </summary>
         public unsafe void Start()
         {
-            Check(internalBuffer->Start(DSCBSTART_LOOPING), "Start");
+            NativeFormat.Check(internalBuffer->Start(DSCBSTART_LOOPING), "Start");
         }
 
         public unsafe void Stop()
         {
-            Check(internalBuffer->Stop(), "Stop");
+            NativeFormat.Check(internalBuffer->Stop(), "Stop");
         }
 
         /// <summary>
@@ -36,11 +36,11 @@ namespace DaldaRa.ManagedDirectX
         {
             void* p1, p2;
             uint b1, b2;
-            Check(internalBuffer->Lock((uint)bufferOffset, (uint)count, &p1, &b1, &p2, &b2, 0), "Lock");
+            NativeFormat.Check(internalBuffer->Lock((uint)bufferOffset, (uint)count, &p1, &b1, &p2, &b2, 0), "Lock");
             Marshal.Copy((IntPtr)p1, data, dataOffset, (int)b1);
             if (p2 != null)
                 Marshal.Copy((IntPtr)p2, data, dataOffset + (int)b1, (int)b2);
-            Check(internalBuffer->Unlock(p1, b1, p2, b2), "Unlock");
+            NativeFormat.Check(internalBuffer->Unlock(p1, b1, p2, b2), "Unlock");
         }
 
         public unsafe void SetNotificationPositions(PositionNotify[] positions)
@@ -49,16 +49,10 @@ namespace DaldaRa.ManagedDirectX
             {
                 Guid iid = DSound.IID_IDirectSoundNotify;
                 IDirectSoundNotify* notify;
-                Check(internalBuffer->QueryInterface((_GUID*)&iid, (void**)&notify), "QueryInterface");
+                NativeFormat.Check(internalBuffer->QueryInterface((_GUID*)&iid, (void**)&notify), "QueryInterface");
                 internalNotify = notify;
             }
-            Check(NativeFormat.SetNotificationPositions(internalNotify, positions), "SetNotificationPositions");
-        }
-
-        private static void Check(int hr, string call)
-        {
-            if (hr < 0)
-                throw new ExternalException(call + " failed.", hr);
+            NativeFormat.Check(NativeFormat.SetNotificationPositions(internalNotify, positions), "SetNotificationPositions");
         }
 
         private void Destroy()

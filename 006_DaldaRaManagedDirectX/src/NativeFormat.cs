@@ -1,7 +1,10 @@
+using System.Runtime.InteropServices;
+
 namespace DaldaRa.ManagedDirectX
 {
     /// <summary>
-    /// Builds the WAVEFORMATEX of a PCM buffer.
+    /// Helpers of the buffer calls: the WAVEFORMATEX of a PCM buffer, HRESULT checks and
+    /// notifications.
     /// </summary>
     internal static class NativeFormat
     {
@@ -16,6 +19,15 @@ namespace DaldaRa.ManagedDirectX
             wfx.nAvgBytesPerSec = wfx.nSamplesPerSec * wfx.nBlockAlign;
             wfx.cbSize = 0;
             return wfx;
+        }
+
+        /// <summary>
+        /// Throws for a failed HRESULT of a DirectSound call.
+        /// </summary>
+        public static void Check(int hr, string call)
+        {
+            if (hr < 0)
+                throw new ExternalException(call + " failed.", hr);
         }
 
         /// <summary>

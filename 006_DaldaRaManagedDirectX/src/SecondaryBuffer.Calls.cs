@@ -17,27 +17,27 @@ namespace DaldaRa.ManagedDirectX
 
         public unsafe void SetFrequncy(int frequency)
         {
-            Check(internalBuffer->SetFrequency((uint)frequency), "SetFrequency");
+            NativeFormat.Check(internalBuffer->SetFrequency((uint)frequency), "SetFrequency");
         }
 
         public unsafe void Play(int priority, bool looping)
         {
-            Check(internalBuffer->Play(0, (uint)priority, looping ? DSBPLAY_LOOPING : 0), "Play");
+            NativeFormat.Check(internalBuffer->Play(0, (uint)priority, looping ? DSBPLAY_LOOPING : 0), "Play");
         }
 
         public unsafe void Stop()
         {
-            Check(internalBuffer->Stop(), "Stop");
+            NativeFormat.Check(internalBuffer->Stop(), "Stop");
         }
 
         public unsafe void SetPosition(int position)
         {
-            Check(internalBuffer->SetCurrentPosition((uint)position), "SetCurrentPosition");
+            NativeFormat.Check(internalBuffer->SetCurrentPosition((uint)position), "SetCurrentPosition");
         }
 
         public unsafe void SetVolume(int volume)
         {
-            Check(internalBuffer->SetVolume(volume), "SetVolume");
+            NativeFormat.Check(internalBuffer->SetVolume(volume), "SetVolume");
         }
 
         /// <summary>
@@ -48,11 +48,11 @@ namespace DaldaRa.ManagedDirectX
         {
             void* p1, p2;
             uint b1, b2;
-            Check(internalBuffer->Lock((uint)bufferOffset, (uint)count, &p1, &b1, &p2, &b2, 0), "Lock");
+            NativeFormat.Check(internalBuffer->Lock((uint)bufferOffset, (uint)count, &p1, &b1, &p2, &b2, 0), "Lock");
             Marshal.Copy(data, dataOffset, (IntPtr)p1, (int)b1);
             if (p2 != null)
                 Marshal.Copy(data, dataOffset + (int)b1, (IntPtr)p2, (int)b2);
-            Check(internalBuffer->Unlock(p1, b1, p2, b2), "Unlock");
+            NativeFormat.Check(internalBuffer->Unlock(p1, b1, p2, b2), "Unlock");
         }
 
         public unsafe void SetNotificationPositions(PositionNotify[] positions)
@@ -61,16 +61,10 @@ namespace DaldaRa.ManagedDirectX
             {
                 Guid iid = DSound.IID_IDirectSoundNotify;
                 IDirectSoundNotify* notify;
-                Check(internalBuffer->QueryInterface((_GUID*)&iid, (void**)&notify), "QueryInterface");
+                NativeFormat.Check(internalBuffer->QueryInterface((_GUID*)&iid, (void**)&notify), "QueryInterface");
                 internalNotify = notify;
             }
-            Check(NativeFormat.SetNotificationPositions(internalNotify, positions), "SetNotificationPositions");
-        }
-
-        private static void Check(int hr, string call)
-        {
-            if (hr < 0)
-                throw new ExternalException(call + " failed.", hr);
+            NativeFormat.Check(NativeFormat.SetNotificationPositions(internalNotify, positions), "SetNotificationPositions");
         }
 
         private unsafe void Release()
