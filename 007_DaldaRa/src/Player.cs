@@ -373,12 +373,11 @@ namespace DaldaRa
             {
                 if (_segments.Count == 0 || SoundCardFeedSampleFormat.BlockAlign == 0)
                     return 0;
+                // Segments are added in ring order; those the device has read past are dropped, so
+                // a looping item does not make the list (and this hot path) grow.
+                while (_segments.Count > 1 && _segments[1].RingByte <= _ringBytesConsumed)
+                    _segments.RemoveAt(0);
                 Segment segment = _segments[0];
-                foreach (Segment s in _segments)
-                {
-                    if (s.RingByte <= _ringBytesConsumed)
-                        segment = s;
-                }
                 long inputBytes = InBufferStream.TranslateBaseStreamLen(_ringBytesConsumed - segment.RingByte);
                 return segment.SamplePos + (uint)(inputBytes / SoundCardFeedSampleFormat.BlockAlign);
             }
