@@ -38,6 +38,13 @@ namespace Tests
                 Assert.Equal(TimeSpan.FromMilliseconds(300), player.Position);
                 Assert.Equal(AudioUnitStatus.Playing, statuses[0]);
 
+                // After Done the play button shows paused: Pause refuses, Play plays it again.
+                statuses.Clear();
+                Assert.False(player.Pause());
+                Assert.True(player.Play());
+                Assert.True(TestWav.WaitFor(() => statuses.Contains(AudioUnitStatus.Done), 5000));
+                Assert.Contains(AudioUnitStatus.Playing, statuses);
+
                 Assert.True(player.Unload());
                 Assert.False(player.IsLoaded);
                 Assert.Equal(string.Empty, player.LoadedUri);

@@ -47,6 +47,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AFileThatIsNotWavGivesNoPeaks()
+        {
+            string path = TestWav.WriteTemp(new byte[] { 0xFF, 0xFB, 0x90, 0x64, 0, 0, 0, 0 }, ".mp3");
+            try
+            {
+                SpkStream spk = WaveFormHelper.GetSpkFromWaveFileName(path, true);
+                Assert.Equal(0, spk.SpkSampleStream.Length);
+                Assert.Equal(16, spk.SpkHeader.WaveFormat.BitsPerSample);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void ListenerPassesBytesThroughAndCollectsTheSamePeaks()
         {
             byte[] wav = TestWav.Build(2, 48000, TestWav.StereoRamp(512, 10));

@@ -264,19 +264,19 @@ namespace StandAlonePlayer
             {
                 switch (e.CurrentStatus)
                 {
-                    // Stopped and Paused both show the play button as paused.
+                    // Stopped, Paused and Done all show the play button as paused.
                     case AudioUnitStatus.Stopped:
                         _usPlayButton.PlayState = PlayPauseState.Paused;
                         break;
                     case AudioUnitStatus.Paused:
+                    case AudioUnitStatus.Done:
                         _usPlayButton.PlayState = PlayPauseState.Paused;
                         break;
                     case AudioUnitStatus.Playing:
                         _usPlayButton.PlayState = PlayPauseState.Playing;
                         break;
-                    // Recording and Done leave the button unchanged.
+                    // Recording leaves the button unchanged.
                     case AudioUnitStatus.Recording:
-                    case AudioUnitStatus.Done:
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();

@@ -11,7 +11,8 @@ namespace WaveForm
     {
         /// <summary>
         /// The peaks of a WAV file. With useSpkFile an SPK file beside it (same name, extension
-        /// SPK) is read instead, when its time stamp is the WAV's last write time.
+        /// SPK) is read instead, when its time stamp is the WAV's last write time. A file that is
+        /// not WAV gives a stream with no peaks.
         /// </summary>
         public static SpkStream GetSpkFromWaveFileName(string fileName, bool useSpkFile)
         {
@@ -25,8 +26,9 @@ namespace WaveForm
             }
 
             var parser = new WavParser();
+            // A file that does not open as WAV gives no peaks, under a plain PCM header.
             if (!parser.OpenMedia(new MediaUri(fileName)))
-                throw new InvalidDataException(parser.ParseResultMessage);
+                return new SpkStream(new SpkHeader(new WaveFormat(2, 16, 48000), stamp, PeakBuilder.FramesPerPeak), new byte[0]);
             try
             {
                 // The sample stream is made first: it sets the format read after it.
