@@ -37,8 +37,6 @@ namespace Examples
                 Thread.Sleep(500);
                 Console.WriteLine("position {0}  meters L {1} R {2}", player.GetPositionDuration(), player.LeftMeter.GetRmsValue(), player.RightMeter.GetRmsValue());
             }
-            // Done comes when the device has taken the last samples; give it time to play them.
-            Thread.Sleep(500);
             player.Dispose();
             if (device == "asio")
                 AsioAudioManager.CloseAudioDriver();

@@ -115,6 +115,8 @@ namespace Tests
             {
                 Assert.Throws<InvalidOperationException>(() => AsioAudioManager.CreateMonoRecorder(0, 16, 48000));
                 recorder.Streams["Mono"].UnderlyingStream = target;
+                // Made and bound, the processor rewinds its stream when it first starts.
+                target.WriteByte(0xFF);
                 recorder.Status = ProcessorStatus.Processing;
                 Assert.True(TestWav.WaitFor(() => target.Length >= 2048 * 2 * 2, 3000));
                 recorder.Status = ProcessorStatus.Stopped;

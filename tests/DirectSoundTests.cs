@@ -15,9 +15,6 @@ namespace Tests
 
         public DirectSoundTests()
         {
-            // Each DirectSoundPlayer keeps a pool thread for its fill loop as long as the process
-            // lives; enough pool threads keep a new player's loop from starting late.
-            ThreadPool.SetMinThreads(64, 64);
             Environment.SetEnvironmentVariable("DSOUND_STANDIN_OUTPUT", _output);
         }
 
@@ -101,7 +98,7 @@ namespace Tests
                 player.Seek(TimeSpan.FromSeconds(1.5));
                 Assert.Equal(AudioUnitStatus.Paused, player.Status);
                 TimeSpan seeked = player.GetPositionDuration();
-                Assert.InRange(seeked.TotalSeconds, 1.5, 1.7);
+                Assert.Equal(1.5, seeked.TotalSeconds, 3);
 
                 player.Play();
                 Thread.Sleep(200);

@@ -140,25 +140,9 @@ namespace DaldaRa {
 		/// </summary>
 		/// <returns>根据目前已播放的文件部分，加上实际声卡播放的部分，得出文件当前的播放采样数。</returns>
 		public override uint GetSamplePosition() {
-			if (!this.HasMediaLoaded) {
-				return 0;
-			}
-
-			const uint BUFFER_OFFSET = 0;
-			if (this.Status != AudioUnitStatus.Playing) {
-				return base.GetSamplePosition();
-			}
-
-			// While playing, the base position runs ahead of what is heard by one ASIO buffer half
-			// still queued for the card. That half is converted from output-stream bytes back
-			// through both buffer streams to input-stream bytes, then divided by the feed
-			// BlockAlign to get samples, so speed or rate changes between the streams are
-			// accounted for.
-			long drivenSamplePosition = base.GetSamplePosition() - ((uint)this.InBufferStream.TranslateBaseStreamLen(this.OutBufferStream.TranslateToBaseStreamLen(AsioAudioManager.SamplesInEachBufferHalf * this.OutStreamBufferFilter.OutputFormat.BlockAlign)) + BUFFER_OFFSET) / (this.SoundCardFeedSampleFormat.BlockAlign);
-
-			// The subtraction can go negative just after playback starts, before a full buffer
-			// half has been consumed, so the result is clamped to zero.
-			return drivenSamplePosition > 0 ? (uint)drivenSamplePosition : 0;
+			// The base already leaves out the two buffer halves the card holds: the one it plays
+			// and the one read for it next.
+			return base.GetSamplePosition();
 		}
 
 		/// <summary>

@@ -38,6 +38,7 @@ namespace DaldaRa
 
             AsioAudioManager.ProcessBuffer += this.AudioManager_ProcessBuffer;
             BindingStreamsValues = streams;
+            _status = ProcessorStatus.Initialized;
         }
 
         public Dictionary<string, ChannelStreamBinding> Streams

@@ -23,6 +23,7 @@ namespace DaldaRa
         private WaveFormat _formatOfSecondaryBuffer;
         private int _bufferHalfLength;
         private byte[] _buffer;
+        private bool _refillOnPlay;
 
         private readonly PlaybackDevice _dxDevice;
 
@@ -122,6 +123,10 @@ namespace DaldaRa
             {
                 RefillSecondaryBuffer();
             }
+            else if(Status != AudioUnitStatus.Playing)
+            {
+                _refillOnPlay = true;
+            }
             base.OnSeeked(e);
         }
         
@@ -141,6 +146,7 @@ namespace DaldaRa
         protected override void OnStreamLoaded(PlayerEventArgs e)
         {
             UpdateSecondaryBuffer();
+            _refillOnPlay = true;
             base.OnStreamLoaded(e);
         }
 
@@ -154,28 +160,6 @@ namespace DaldaRa
             }
         }
         
-        // H: Player
-        public override uint GetSamplePosition()
-        {
-            if(!HasMediaLoaded)
-            {
-                return 0;
-            }
-            if(Status != AudioUnitStatus.Playing)
-            {
-                return base.GetSamplePosition();
-            }
-            // While playing, the two halves already written to the secondary buffer are ahead of
-            // the listener, so one half-buffer's worth of samples is subtracted from the base
-            // position, converted back through the out and in stream length translations and
-            // divided by BlockAlign. The result is clamped at 0 so that the first moments of
-            // playback never yield a negative position.
-            long res = base.GetSamplePosition() - (long)(InBufferStream.TranslateBaseStreamLen(OutBufferStream.TranslateToBaseStreamLen(_bufferHalfLength)) / SoundCardFeedSampleFormat.BlockAlign);
-            return res > 0
-                ? (uint)res
-                : 0;
-        }
-
         // H: Player
         internal override void DeviceVolumeUpdated(float factor)
         {
@@ -199,11 +183,17 @@ namespace DaldaRa
         {
             switch(e.CurrentStatus)
             {
+                // After a load, or a seek while neither paused nor playing, the buffer is refilled;
+                // after a pause it plays on from where it stopped.
                 case AudioUnitStatus.Playing:
-                    RefillSecondaryBuffer();
+                    if(_refillOnPlay)
+                    {
+                        RefillSecondaryBuffer();
+                    }
                     _secondaryBuffer.Play(0, true);
                     break;
                 case AudioUnitStatus.Paused:
+                    _secondaryBuffer.Stop();
                     break;
                 case AudioUnitStatus.Stopped:
                     _secondaryBuffer.Stop();
@@ -218,6 +208,7 @@ namespace DaldaRa
             // Both halves are rewritten from offset 0 so that data from before a seek, a Next or a
             // new start is not played. Each half is cleared before it is read so that a short read
             // leaves silence behind it rather than stale bytes.
+            _refillOnPlay = false;
             _secondaryBuffer.SetPosition(0);
             Array.Clear(_buffer, 0, _bufferHalfLength);
             OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
@@ -285,7 +276,9 @@ namespace DaldaRa
             while((fillNr = WaitHandle.WaitAny(_aResetEvent)) >= 0)
             {
                 Array.Clear(_buffer, 0, _bufferHalfLength);
-                if(Status == AudioUnitStatus.Playing)
+                // A half that played out as the buffer was paused is filled too: the buffer plays
+                // it next when it plays on.
+                if(Status == AudioUnitStatus.Playing || Status == AudioUnitStatus.Paused)
                 {
                     inactiveCounter = 0;
                     OutBufferStream.Read(_buffer, 0, _bufferHalfLength);

@@ -10,6 +10,8 @@ namespace DaldaRa
     /// Base of the playback units. A feeder thread moves the current item's samples through
     /// InBufferStream into the ring buffer, while the device of the derived class reads
     /// OutBufferStream. Positions are counted in samples of the item's RawSampleStreamFormat.
+    /// Every device plays from two buffer halves: the half it reads now is heard after the one it
+    /// read before, so what it read before that one has been played.
     /// </summary>
     public abstract class Player : AudioUnit, IVolumeable
     {
@@ -42,6 +44,8 @@ namespace DaldaRa
         private bool _isItemFed;
         private long _ringBytesWritten;
         private long _ringBytesConsumed;
+        private long _ringBytesPlayed;
+        private long _lastReadRingBytes;
         private long _endRingByte = -1;
         private float _speed = 1;
         private float _volume = 1;
@@ -243,6 +247,11 @@ namespace DaldaRa
             {
                 PlayItem previous = _currentItem;
                 _currentItem = null;
+                if (previous != null)
+                {
+                    previous.LoopChanged -= CurrentItem_LoopOrMarkoutChanged;
+                    previous.MarkoutChanged -= CurrentItem_LoopOrMarkoutChanged;
+                }
                 if (previous != null && previous != item)
                     previous.CloseIfCanReopen();
                 ResetRing();
@@ -256,6 +265,8 @@ namespace DaldaRa
                 InStreamBufferFilter.SetInputFormat(item.RawSampleStreamFormat);
                 MediaUrl = item.MediaURI != null ? item.MediaURI.URI : null;
                 _currentItem = item;
+                item.LoopChanged += CurrentItem_LoopOrMarkoutChanged;
+                item.MarkoutChanged += CurrentItem_LoopOrMarkoutChanged;
                 PositionFeeder(item.IsLive ? 0 : item.MarkInSamplePos);
 
                 // Still under the feed lock: the device may add filters for the format here, and
@@ -365,7 +376,7 @@ namespace DaldaRa
         }
 
         /// <summary>
-        /// Samples of the item the device has consumed.
+        /// Samples of the item the device has played.
         /// </summary>
         public override uint GetSamplePosition()
         {
@@ -373,13 +384,11 @@ namespace DaldaRa
             {
                 if (_segments.Count == 0 || SoundCardFeedSampleFormat.BlockAlign == 0)
                     return 0;
-                // Segments are added in ring order; those the device has read past are dropped, so
-                // a looping item does not make the list (and this hot path) grow.
-                while (_segments.Count > 1 && _segments[1].RingByte <= _ringBytesConsumed)
+                // Segments are added in ring order; those the device has played past are dropped,
+                // so a looping item does not make the list (and this hot path) grow.
+                while (_segments.Count > 1 && _segments[1].RingByte <= _ringBytesPlayed)
                     _segments.RemoveAt(0);
-                Segment segment = _segments[0];
-                long inputBytes = InBufferStream.TranslateBaseStreamLen(_ringBytesConsumed - segment.RingByte);
-                return segment.SamplePos + (uint)(inputBytes / SoundCardFeedSampleFormat.BlockAlign);
+                return SampleAt(_ringBytesPlayed);
             }
         }
 
@@ -407,8 +416,8 @@ namespace DaldaRa
         }
 
         /// <summary>
-        /// Counts what the device read, checks the item's position notifications and ends the
-        /// media once all of it has been read.
+        /// Counts what the device read and played, checks the item's position notifications and
+        /// ends the media once all of it has been played.
         /// </summary>
         private void OutBufferStream_ProcessSamples(object sender, ProcessSamplesEventArgs e)
         {
@@ -416,8 +425,10 @@ namespace DaldaRa
             bool ended;
             lock (_positionLock)
             {
-                _ringBytesConsumed += OutBufferStream.TranslateToBaseStreamLen(e.Count);
-                ended = _endRingByte >= 0 && _ringBytesConsumed >= _endRingByte;
+                _ringBytesPlayed = _ringBytesConsumed - _lastReadRingBytes;
+                _lastReadRingBytes = OutBufferStream.TranslateToBaseStreamLen(e.Count);
+                _ringBytesConsumed += _lastReadRingBytes;
+                ended = _endRingByte >= 0 && _ringBytesPlayed >= _endRingByte;
             }
             if (item == null)
                 return;
@@ -458,14 +469,60 @@ namespace DaldaRa
         {
             lock (_positionLock)
             {
-                CircularBuffer.Reset();
-                InBufferStream.BeginWritingANewSoundStream();
-                OutBufferStream.SetBaseStream(CircularBuffer);
                 _segments.Clear();
-                _ringBytesWritten = 0;
                 _ringBytesConsumed = 0;
-                _endRingByte = -1;
-                _isItemFed = false;
+                _ringBytesPlayed = 0;
+                _lastReadRingBytes = 0;
+                DropUnreadData();
+            }
+        }
+
+        /// <summary>
+        /// Drops what the ring holds and the device has not read, so that feeding goes on from
+        /// there; callers hold both locks.
+        /// </summary>
+        private void DropUnreadData()
+        {
+            CircularBuffer.Reset();
+            InBufferStream.BeginWritingANewSoundStream();
+            OutBufferStream.SetBaseStream(CircularBuffer);
+            _segments.RemoveAll(segment => segment.RingByte >= _ringBytesConsumed);
+            _ringBytesWritten = _ringBytesConsumed;
+            _endRingByte = -1;
+            _isItemFed = false;
+        }
+
+        /// <summary>
+        /// The item's sample at a byte of the ring; callers hold the position lock.
+        /// </summary>
+        private uint SampleAt(long ringByte)
+        {
+            int i = _segments.Count - 1;
+            while (i > 0 && _segments[i].RingByte > ringByte)
+                i--;
+            Segment segment = _segments[i];
+            long inputBytes = InBufferStream.TranslateBaseStreamLen(Math.Max(0, ringByte - segment.RingByte));
+            return segment.SamplePos + (uint)(inputBytes / SoundCardFeedSampleFormat.BlockAlign);
+        }
+
+        /// <summary>
+        /// What the ring holds past the device's reading point was fed under the item's old loop
+        /// and mark-out: it is dropped and fed again from there.
+        /// </summary>
+        private void CurrentItem_LoopOrMarkoutChanged(object sender, EventArgs e)
+        {
+            lock (_feedLock)
+            {
+                if (sender != _currentItem)
+                    return;
+                uint next;
+                lock (_positionLock)
+                {
+                    next = SampleAt(_ringBytesConsumed);
+                    DropUnreadData();
+                }
+                PositionFeeder(next);
+                FeedWhileRoom();
             }
         }
 

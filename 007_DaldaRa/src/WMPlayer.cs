@@ -109,20 +109,6 @@ namespace DaldaRa
             base.OnSeeked(e);
         }
 
-        /// <summary>
-        /// The consumed position less what is queued in the device and not yet played.
-        /// </summary>
-        public override uint GetSamplePosition()
-        {
-            if (!HasMediaLoaded)
-                return 0;
-            if (Status != AudioUnitStatus.Playing || _waveoutDevice == null)
-                return base.GetSamplePosition();
-            long queued = InBufferStream.TranslateBaseStreamLen(OutBufferStream.TranslateToBaseStreamLen(_waveoutDevice.QueuedBytes)) / SoundCardFeedSampleFormat.BlockAlign;
-            long res = base.GetSamplePosition() - queued;
-            return res > 0 ? (uint)res : 0;
-        }
-
         internal override void DeviceVolumeUpdated(float factor)
         {
             _volume = factor;

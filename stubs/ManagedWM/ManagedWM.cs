@@ -342,13 +342,18 @@ namespace DaldaRa.ManagedWM
             if (string.IsNullOrEmpty(path))
                 return;
             int bytesPerSample = Format.BitsPerSample / 8;
-            if (_volume < 1 && bytesPerSample == 2)
+            if (_volume < 1 && bytesPerSample > 0)
             {
-                for (int i = 0; i + 1 < half.Length; i += 2)
+                // 8-bit samples are unsigned, wider ones signed; all are little-endian.
+                int offset = bytesPerSample == 1 ? 128 : 0;
+                for (int i = 0; i + bytesPerSample <= half.Length; i += bytesPerSample)
                 {
-                    short sample = (short)Math.Round(BitConverter.ToInt16(half, i) * _volume);
-                    half[i] = (byte)sample;
-                    half[i + 1] = (byte)(sample >> 8);
+                    int sample = bytesPerSample == 1 ? half[i] - offset : (sbyte)half[i + bytesPerSample - 1];
+                    for (int b = bytesPerSample - 2; b >= 0; b--)
+                        sample = (sample << 8) | half[i + b];
+                    sample = (int)Math.Round(sample * (double)_volume) + offset;
+                    for (int b = 0; b < bytesPerSample; b++)
+                        half[i + b] = (byte)(sample >> (8 * b));
                 }
             }
             using (var output = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
