@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using DaldaRa;
 using Xunit;
@@ -90,14 +91,61 @@ namespace Tests
             Assert.Equal(ParseHighLevelError.FileNotFound, missing.HighLevelError);
         }
 
+        [Fact]
+        public void OddSizedAndRepeatedChunksAreWalked()
+        {
+            byte[] samples = TestWav.StereoRamp(100, 5);
+            var parser = new WavParser();
+            Assert.True(parser.OpenMedia(new MemoryStream(TestWav.Riff(TestWav.Fmt(1, 2, 48000, 16),
+                TestWav.Chunk("LIST", new byte[17]), TestWav.Chunk("LIST", new byte[4]), TestWav.Chunk("data", samples)))));
+            Assert.Equal(36, parser.GetChunkOffset("LIST"));
+            Assert.Equal(samples, ReadAll(parser.WavSampleStream));
+
+            var oddData = new WavParser();
+            Assert.True(oddData.OpenMedia(new MemoryStream(TestWav.Riff(TestWav.Fmt(1, 1, 8000, 8),
+                TestWav.Chunk("data", new byte[801]), TestWav.Chunk("LIST", new byte[4])))));
+            Assert.Equal(801, oddData.MediaFormat.SamplesByteLength);
+        }
+
+        [Fact]
+        public void FloatAndNonWavMediaAreNotSupported()
+        {
+            var floatWav = new WavParser();
+            Assert.False(floatWav.OpenMedia(new MemoryStream(TestWav.Riff(TestWav.Fmt(3, 2, 48000, 32), TestWav.Chunk("data", new byte[64])))));
+            Assert.Equal(WavParseResult.ParserOnlySupportsPCM, floatWav.ParseResult);
+            Assert.Equal(ParseHighLevelError.FormatNotSupported, floatWav.HighLevelError);
+
+            var reused = new WavParser();
+            Assert.True(reused.OpenMedia(new MemoryStream(TestWav.Build(1, 8000, TestWav.Samples(1, 2)))));
+            Assert.False(reused.OpenMedia(new MemoryStream(Encoding.ASCII.GetBytes("This is not a RIFF file at all"))));
+            Assert.Equal(ParseHighLevelError.FormatNotSupported, reused.HighLevelError);
+        }
+
+        /// <summary>
+        /// An ID3v2.3 tag holding a title in UTF-16 with its byte-order mark (FF FE).
+        /// </summary>
+        static byte[] Id3Tag(string title)
+        {
+            byte[] text = new byte[] { 1, 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes(title)).ToArray();
+            var tag = new MemoryStream();
+            tag.Write(Encoding.ASCII.GetBytes("ID3"), 0, 3);
+            tag.Write(new byte[] { 3, 0, 0, 0, 0, 0, (byte)(10 + text.Length) }, 0, 7);
+            tag.Write(Encoding.ASCII.GetBytes("TIT2"), 0, 4);
+            tag.Write(new byte[] { 0, 0, 0, (byte)text.Length, 0, 0 }, 0, 6);
+            tag.Write(text, 0, text.Length);
+            return tag.ToArray();
+        }
+
         [Theory]
         [InlineData(0x00, MpegChannelMode.Stereo, Channels.Stereo)]
         [InlineData(0xC0, MpegChannelMode.Mono, Channels.Mono)]
         public void Mp3HeaderIsParsed(byte modeBits, MpegChannelMode mode, Channels channels)
         {
-            // An ID3-like prefix, then frames of MPEG-1 Layer III, 128 kbit/s, 44100 Hz.
-            var data = new byte[10 + 16000];
-            for (int frame = 10; frame + 4 <= data.Length; frame += 417)
+            // An ID3 tag, then frames of MPEG-1 Layer III, 128 kbit/s, 44100 Hz.
+            byte[] tag = Id3Tag("Morning news");
+            var data = new byte[tag.Length + 16000];
+            tag.CopyTo(data, 0);
+            for (int frame = tag.Length; frame + 4 <= data.Length; frame += 417)
             {
                 data[frame] = 0xFF;
                 data[frame + 1] = 0xFB;
@@ -114,7 +162,7 @@ namespace Tests
             Assert.Equal(44100, format.SamplesPerSecond);
             Assert.Equal(mode, format.ChannelMode);
             Assert.Equal(channels, format.Channels);
-            Assert.Equal(10u, parser.FirstFramePosInMediaStream);
+            Assert.Equal((uint)tag.Length, parser.FirstFramePosInMediaStream);
             Assert.Equal(TimeSpan.FromSeconds(1), format.Duration);
         }
 

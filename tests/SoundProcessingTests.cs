@@ -96,6 +96,57 @@ namespace Tests
         }
 
         [Fact]
+        public void CircularBufferReadsNoMoreThanAskedWhenTheWriterFinishes()
+        {
+            var data = new byte[3000];
+            for (int round = 0; round < 5000; round++)
+            {
+                var buffer = new CircularBuffer(4096) { SynchronizationMode = SynchronizationMode.ThreadBusyWaiting, ReaderBusyWaitingSleepDuration = 0 };
+                var writer = new Thread(() =>
+                {
+                    buffer.Write(data, 0, data.Length);
+                    buffer.SetNoMoreDataToWrite(true);
+                });
+                writer.Start();
+                var chunk = new byte[1000];
+                int total = 0, n;
+                while ((n = buffer.Read(chunk, 0, chunk.Length)) > 0)
+                    total += n;
+                writer.Join();
+                Assert.Equal(data.Length, total);
+            }
+        }
+
+        [Fact]
+        public void CircularBufferReaderAndWriterNeverBothWait()
+        {
+            var data = new byte[100 * 1024];
+            for (int round = 0; round < 1000; round++)
+            {
+                var buffer = new CircularBuffer(4096);
+                var writer = new Thread(() =>
+                {
+                    for (int i = 0; i < data.Length; i += 1000)
+                        buffer.Write(data, i, Math.Min(1000, data.Length - i));
+                    buffer.SetNoMoreDataToWrite(true);
+                }) { IsBackground = true };
+                writer.Start();
+                int total = 0;
+                var reader = new Thread(() =>
+                {
+                    var chunk = new byte[4096];
+                    int n;
+                    while ((n = buffer.Read(chunk, 0, chunk.Length)) > 0)
+                        total += n;
+                }) { IsBackground = true };
+                reader.Start();
+                Assert.True(reader.Join(5000), "both waited in round " + round);
+                writer.Join();
+                Assert.Equal(data.Length, total);
+            }
+        }
+
+        [Fact]
         public void MeterOutputMeasuresRmsAndPeak()
         {
             var meter = new MeterOutput();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -11,7 +12,8 @@ namespace Tests
     static class TestWav
     {
         /// <summary>
-        /// A 16-bit PCM WAV; when bext is given it is written as a bext chunk before the data.
+        /// A 16-bit PCM WAV; when bext is given it is written as a bext chunk before the data,
+        /// padded to an even length.
         /// </summary>
         public static byte[] Build(short channels, int sampleRate, byte[] samples, byte[] bext = null, short bitsPerSample = 16)
         {
@@ -33,6 +35,8 @@ namespace Tests
                 w.Write(Encoding.ASCII.GetBytes("bext"));
                 w.Write(bext.Length);
                 w.Write(bext);
+                if (bext.Length % 2 == 1)
+                    w.Write((byte)0);
             }
             w.Write(Encoding.ASCII.GetBytes("data"));
             w.Write(samples.Length);
@@ -41,6 +45,47 @@ namespace Tests
             byte[] result = ms.ToArray();
             BitConverter.GetBytes(result.Length - 8).CopyTo(result, 4);
             return result;
+        }
+
+        /// <summary>
+        /// A RIFF WAVE file of the given chunks.
+        /// </summary>
+        public static byte[] Riff(params byte[][] chunks)
+        {
+            var ms = new MemoryStream();
+            ms.Write(Encoding.ASCII.GetBytes("RIFF"), 0, 4);
+            ms.Write(BitConverter.GetBytes(4 + chunks.Sum(c => c.Length)), 0, 4);
+            ms.Write(Encoding.ASCII.GetBytes("WAVE"), 0, 4);
+            foreach (byte[] chunk in chunks)
+                ms.Write(chunk, 0, chunk.Length);
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// A chunk with its id and size, padded to an even length as RIFF asks.
+        /// </summary>
+        public static byte[] Chunk(string id, byte[] body)
+        {
+            var chunk = new byte[8 + body.Length + body.Length % 2];
+            Encoding.ASCII.GetBytes(id).CopyTo(chunk, 0);
+            BitConverter.GetBytes(body.Length).CopyTo(chunk, 4);
+            body.CopyTo(chunk, 8);
+            return chunk;
+        }
+
+        /// <summary>
+        /// A fmt chunk of the given format tag (1 is PCM, 3 float).
+        /// </summary>
+        public static byte[] Fmt(short tag, short channels, int sampleRate, short bitsPerSample)
+        {
+            var body = new byte[16];
+            BitConverter.GetBytes(tag).CopyTo(body, 0);
+            BitConverter.GetBytes(channels).CopyTo(body, 2);
+            BitConverter.GetBytes(sampleRate).CopyTo(body, 4);
+            BitConverter.GetBytes(sampleRate * channels * bitsPerSample / 8).CopyTo(body, 8);
+            BitConverter.GetBytes((short)(channels * bitsPerSample / 8)).CopyTo(body, 12);
+            BitConverter.GetBytes(bitsPerSample).CopyTo(body, 14);
+            return Chunk("fmt ", body);
         }
 
         /// <summary>

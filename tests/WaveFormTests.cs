@@ -63,6 +63,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ListenerTakesPeaksPastAChunkBeforeTheData()
+        {
+            byte[] wav = TestWav.Riff(TestWav.Fmt(1, 2, 48000, 16), TestWav.Chunk("LIST", new byte[17]), TestWav.Chunk("data", TestWav.StereoRamp(512, 10)));
+            var peaks = new MemoryStream();
+            bool enabled;
+            Stream reader = WaveStreamListener.CreateReader(new MemoryStream(wav), peaks, out enabled);
+            Assert.True(enabled);
+            reader.CopyTo(Stream.Null);
+            Assert.Equal(RampPeaks, Shorts(peaks.ToArray()));
+        }
+
+        [Fact]
         public void ListenerPassesBytesThroughAndCollectsTheSamePeaks()
         {
             byte[] wav = TestWav.Build(2, 48000, TestWav.StereoRamp(512, 10));

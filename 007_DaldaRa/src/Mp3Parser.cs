@@ -481,6 +481,21 @@ namespace DaldaRa
             long streamScanSize = 1024 * 100;
             int tPos = 0;
 
+            // An ID3v2 tag at the start ("ID3", version, flags and a synchsafe size) is passed over
+            // by its declared size, as its text and pictures can hold bytes that look like a frame
+            // header; the scan limit counts from its end.
+            if (s.CanSeek)
+            {
+                long start = s.Position;
+                byte[] tag = new byte[10];
+                if (s.Read(tag, 0, 10) == 10 && tag[0] == 'I' && tag[1] == 'D' && tag[2] == '3')
+                {
+                    tPos = 10 + (tag[6] << 21 | tag[7] << 14 | tag[8] << 7 | tag[9]) + ((tag[5] & 0x10) != 0 ? 10 : 0);
+                    streamScanSize += tPos;
+                }
+                s.Seek(start + tPos, SeekOrigin.Begin);
+            }
+
             // Search the start of the stream for the 4 bytes and parse them
             MP3FormatInfo mp3FormatInfo = null;
             // When a candidate fails validation, mp3FormatInfo is reset and the scan resumes after

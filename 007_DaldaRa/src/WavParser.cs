@@ -177,6 +177,11 @@ namespace DaldaRa {
                             return WavParseResult.WaveIsCorrupt;
                         }
                         currentPosition += formatChunkBodyLength;
+                        // RIFF pads an odd-sized chunk with one byte.
+                        if ((formatChunkBodyLength & 1) == 1 && currentPosition < maxPosition) {
+                            r.ReadByte();
+                            currentPosition++;
+                        }
                     } else if (currentChunkName == "data") {
                         chunkPositions.Add("data", (currentPosition - 4));
                         dataChunkLength = r.ReadInt32();
@@ -196,7 +201,7 @@ namespace DaldaRa {
 
                         // Skips the audio to look for chunks that follow it, such as fmt or bext
                         // placed after data.
-                        currentPosition = s.Seek(dataChunkLength, SeekOrigin.Current);
+                        currentPosition = s.Seek(dataChunkLength + (dataChunkLength & 1), SeekOrigin.Current);
                     } else if (currentChunkName == "bext") {
                         chunkPositions.Add("bext", (currentPosition - 4));
                         int chunkLength = r.ReadInt32();
@@ -211,6 +216,10 @@ namespace DaldaRa {
                             return WavParseResult.WaveIsCorrupt;
                         }
                         currentPosition += chunkLength;
+                        if ((chunkLength & 1) == 1 && currentPosition < maxPosition) {
+                            r.ReadByte();
+                            currentPosition++;
+                        }
                     } else {
                         //unsupported data found at an arbitrary position
 
@@ -228,7 +237,10 @@ namespace DaldaRa {
                             break;
                         }
 
-                        chunkPositions.Add(currentChunkName, (currentPosition - 4));
+                        // Of two chunks with one ID, such as two LIST chunks, the first is recorded.
+                        if (!chunkPositions.ContainsKey(currentChunkName)) {
+                            chunkPositions.Add(currentChunkName, (currentPosition - 4));
+                        }
                         currentPosition += 4;
                         // Without seeking, the body of an unknown chunk cannot be skipped here, so
                         // the walk ends.
@@ -236,7 +248,7 @@ namespace DaldaRa {
                             break;
                         }
 
-                        currentPosition += chunkBodyLength;
+                        currentPosition += chunkBodyLength + (chunkBodyLength & 1);
                         s.Position = currentPosition;
                     }
 
@@ -339,8 +351,13 @@ namespace DaldaRa {
         /// <param name="header"></param>
         private WavParseResult PopulateWaveFormat(byte[] header) {
             // Offsets are 8 more than the fmt layout because of the reserved header bytes. The
-            // format tag is read but never stored, so FormatTagCode stays 0 for parsed media.
+            // format tag is not stored, so FormatTagCode stays 0 for parsed media; a tag other
+            // than PCM (1) is refused. WAVE_FORMAT_EXTENSIBLE (0xFFFE) holds the tag at the start
+            // of its sub-format.
             Int16 formatTag = BitConverter.ToInt16(header, 8);
+            if (formatTag == -2 && header.Length >= 34) {
+                formatTag = BitConverter.ToInt16(header, 32);
+            }
 
             WaveFormatInfo waveFormatInfo = new WaveFormatInfo();
             try {
@@ -350,7 +367,7 @@ namespace DaldaRa {
                 waveFormatInfo.BlockAlign = BitConverter.ToInt16(header, 20);
                 waveFormatInfo.BitsPerSample = BitConverter.ToInt16(header, 22);
                 MediaFormat = waveFormatInfo;
-                return WavParseResult.NoError;
+                return formatTag == 1 ? WavParseResult.NoError : WavParseResult.ParserOnlySupportsPCM;
             } catch {
                 return WavParseResult.GeneralError;
             }
@@ -477,8 +494,8 @@ namespace DaldaRa {
             try {
                 ParseResult = ReadWaveDirectly(waveStream, isLive);
             } catch (Exception e) {
-                // Any exception from parsing, including duplicate chunk IDs, ends up here as
-                // GeneralError and is kept in ParseError.
+                // Any exception from parsing ends up here as GeneralError and is kept in
+                // ParseError.
                 _firstSamplePosInStream = 0;
                 ParseError = e;
                 HighLevelError = ParseHighLevelError.ErrorInParser;
@@ -491,6 +508,7 @@ namespace DaldaRa {
                 case WavParseResult.NoError:
                     HighLevelError = ParseHighLevelError.None;
                     break;
+                case WavParseResult.NotAWaveMedia:
                 case WavParseResult.ParserOnlySupportsPCM:
                     _firstSamplePosInStream = 0;
                     HighLevelError = ParseHighLevelError.FormatNotSupported;

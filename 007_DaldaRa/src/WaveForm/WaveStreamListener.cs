@@ -35,7 +35,7 @@ namespace WaveForm
 
             var header = new MemoryStream(_prefix);
             var parser = new WavParser();
-            if (parser.OpenMedia(header, true))
+            if (parser.OpenMedia(header, false))
             {
                 WaveFormat = new WaveFormat((short)parser.MediaFormat.Channels, (short)parser.MediaFormat.BitsPerSample, parser.MediaFormat.SamplesPerSecond);
                 if (PeakBuilder.Supports(WaveFormat))

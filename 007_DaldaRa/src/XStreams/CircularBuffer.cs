@@ -449,7 +449,7 @@ namespace XStreams
                 (
                     _requiredSpaceByReaderThread.AtomicIfSet
                     (
-                        ()=> localAvailableBytesToRead < size, 
+                        ()=> ( localAvailableBytesToRead = _availableBytesToRead ) < size, 
                         ()=> NonBlockingReaderThread != NonBlockingReaderMode.Disabled ? 1 : size - localAvailableBytesToRead 
                     )
                 )
@@ -466,9 +466,10 @@ namespace XStreams
                         )
                         {
                             // The count was taken before the writer's last write may have
-                            // landed; once writing has finished it is final, so it is read again.
+                            // landed; once writing has finished it is final, so it is read again,
+                            // up to what was asked for.
                             if( _hasDataWriteFinished )
-                                localAvailableBytesToRead = _availableBytesToRead;
+                                localAvailableBytesToRead = Math.Min( _availableBytesToRead, size );
 
                             // bail out if there was no employment at all
                             if( localAvailableBytesToRead == 0 )
@@ -637,7 +638,7 @@ namespace XStreams
                 (
                     _requiredSpaceByReaderThread.AtomicIfSet
                     (
-                        ()=> localAvailableBytesToRead < size, 
+                        ()=> ( localAvailableBytesToRead = _availableBytesToRead ) < size, 
                         ()=> NonBlockingReaderThread != NonBlockingReaderMode.Disabled ? 1 : size - localAvailableBytesToRead 
                     )
                 )
@@ -652,9 +653,10 @@ namespace XStreams
                         )
                         {
                             // The count was taken before the writer's last write may have
-                            // landed; once writing has finished it is final, so it is read again.
+                            // landed; once writing has finished it is final, so it is read again,
+                            // up to what was asked for.
                             if( _hasDataWriteFinished )
-                                localAvailableBytesToRead = _availableBytesToRead;
+                                localAvailableBytesToRead = Math.Min( _availableBytesToRead, size );
 
                             // bail out if there was no employment at all
                             if( localAvailableBytesToRead == 0 )
