@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
 using FilePreparation;
 using FilePreparation.FileSystem;
+using FilePreparation.ListProviding;
+using AplFileManager;
 using Xunit;
 using XMLInfo = FilePreparation.FilePreparationManager.FileItemExtraInfo.XMLInfo;
 
@@ -49,13 +52,18 @@ namespace Tests
                 Assert.True(File.Exists(path));
                 Assert.Contains("<ServerName>192.168.10.50</ServerName>", File.ReadAllText(path));
                 Assert.Equal(10, settings.FileRemainDayAfterDownload);
+                Assert.Equal(new[] { "wav" }, settings.LegitimateFileExtensions);
 
                 settings.FileRemainDayAfterDownload = 3;
                 settings.AutomationVersion = AutomationVersion.V3;
+                settings.LegitimateFileExtensions = new List<string> { "mp3" };
                 settings.Save();
                 cache.SetValue(null, null);
                 Assert.Equal(3, GlobalSettings.Instance.FileRemainDayAfterDownload);
                 Assert.Equal(AutomationVersion.V3, GlobalSettings.Instance.AutomationVersion);
+                // The lists read from the file are the file's lists.
+                Assert.Equal(new[] { "mp3" }, GlobalSettings.Instance.LegitimateFileExtensions);
+                Assert.Single(GlobalSettings.Instance.LegitimateAudioFormats);
             }
             finally
             {
@@ -75,9 +83,34 @@ namespace Tests
                 using (var client = new WebClient())
                 {
                     Assert.Equal(content, client.DownloadData(networkPath.Path));
+                    Assert.Equal(content, client.DownloadData(networkPath.Path));
                     var error = Assert.Throws<WebException>(() => client.DownloadData("http://localhost:8080/nobody"));
                     Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
                 }
+            }
+        }
+
+        [Fact]
+        public void ListLeavesOutAnItemNoPlugInResolves()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "apl-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "list.apl"), "[Item]\nGlobalid=662\nSourcePath=nowhere://archive/a.wav\nFilePath=\nDownloaded=False\n");
+            Environment.SetEnvironmentVariable("APL_FOLDER", folder);
+            EventHandler<FileSystemLoginRequestEventArgs> login = (s, e) => e.Succeded = true;
+            ListProvider.LoginRequest += login;
+            Condactor.FtpInfo = new Condactor.FtpServerInfo { Host = new Uri("ftp://localhost/") };
+            try
+            {
+                Assert.True(AplManager.Initialize().Ok);
+                Assert.Empty(new ListProvider().GetLoadedItems());
+            }
+            finally
+            {
+                Condactor.FtpInfo = null;
+                ListProvider.LoginRequest -= login;
+                Environment.SetEnvironmentVariable("APL_FOLDER", null);
+                Directory.Delete(folder, true);
             }
         }
 

@@ -21,14 +21,6 @@ namespace FilePreparation
             FileRemainDayAfterDownload = 10;
             InitializeListProvider = true;
             CreateSpk = false;
-            LegitimateAudioFormats = new List<AudioFormat> { new AudioFormat
-            {
-                SampleRate = 48000,
-                BitPerSample = 24,
-                MonoAllowd = false,
-                StereoAllowd = true,
-            } };
-            LegitimateFileExtensions  = new List<string> {"wav"};
 
 
         }
@@ -106,6 +98,16 @@ namespace FilePreparation
             else
             {
                 settings = new GlobalSettings();
+                // The lists get their defaults here rather than in the constructor, as
+                // XmlSerializer adds a file's entries to the lists that the constructor made.
+                settings.LegitimateAudioFormats = new List<AudioFormat> { new AudioFormat
+                {
+                    SampleRate = 48000,
+                    BitPerSample = 24,
+                    MonoAllowd = false,
+                    StereoAllowd = true,
+                } };
+                settings.LegitimateFileExtensions  = new List<string> {"wav"};
                 var fs = File.Create(path);
                 serializer.Serialize(fs, settings);
                 fs.Close();

@@ -146,6 +146,8 @@ namespace AplFileManager
 
         internal Dictionary<string, string> Values { get; private set; }
 
+        internal CondactorItem CondactorItem { get; set; }
+
         public int Globalid
         {
             get { return int.Parse(Get("Globalid") ?? "0"); }
@@ -210,16 +212,24 @@ namespace AplFileManager
 
     public static class Helper
     {
+        /// <summary>
+        /// The item's conductor row, the same row on every call; it is read from the item's
+        /// section on the first.
+        /// </summary>
         public static CondactorItem GetCondactorItem(AplItem aplItem)
         {
-            string download, fileName;
-            aplItem.Values.TryGetValue("Download", out download);
-            aplItem.Values.TryGetValue("FileName", out fileName);
-            return new CondactorItem(aplItem)
+            if (aplItem.CondactorItem == null)
             {
-                Download = string.Equals(download, "True", StringComparison.OrdinalIgnoreCase),
-                FileName = fileName
-            };
+                string download, fileName;
+                aplItem.Values.TryGetValue("Download", out download);
+                aplItem.Values.TryGetValue("FileName", out fileName);
+                aplItem.CondactorItem = new CondactorItem(aplItem)
+                {
+                    Download = string.Equals(download, "True", StringComparison.OrdinalIgnoreCase),
+                    FileName = fileName
+                };
+            }
+            return aplItem.CondactorItem;
         }
     }
 

@@ -58,6 +58,8 @@ namespace FilePreparation.FileSystem
 				response.ContentLength64 = networkPath.Stream.Length;
 
 				var output = response.OutputStream;
+				// Each request is served from the stream's start, wherever the last one left it.
+				networkPath.Stream.Position = 0;
 
 				const int bufferSize = 1024;
 				var buffer = new byte[bufferSize];

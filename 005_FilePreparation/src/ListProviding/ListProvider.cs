@@ -112,7 +112,9 @@ namespace FilePreparation.ListProviding
                             save = true;
                         }
 
-                        list.Add(downloadItem);
+                        // An item that no plug-in resolves is left out of the list.
+                        if (downloadItem != null)
+                            list.Add(downloadItem);
                     }
                     if(save)
                         aplFile.Save();
