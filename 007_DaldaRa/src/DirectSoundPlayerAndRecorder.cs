@@ -286,10 +286,10 @@ namespace DaldaRa
                 else
                 {
                     inactiveCounter++;
-                    // Zeroed halves keep being written while the player is not playing. Stopping
-                    // on the third inactive notification lets the silence already queued in both
-                    // halves play out first, and since the counter only equals 3 once, Stop is
-                    // called just once per inactive stretch.
+                    // Zeroed halves keep being written while the player is neither playing nor
+                    // paused (done). Stopping on the third inactive notification lets the silence
+                    // already queued in both halves play out first, and since the counter only
+                    // equals 3 once, Stop is called just once per inactive stretch.
                     if(inactiveCounter == 3) // ensure empty buffers are played out
                     {
                         _secondaryBuffer.Stop();
