@@ -17,34 +17,9 @@ namespace Tests
         /// </summary>
         public static byte[] Build(short channels, int sampleRate, byte[] samples, byte[] bext = null, short bitsPerSample = 16)
         {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(Encoding.ASCII.GetBytes("RIFF"));
-            w.Write(0);
-            w.Write(Encoding.ASCII.GetBytes("WAVE"));
-            w.Write(Encoding.ASCII.GetBytes("fmt "));
-            w.Write(16);
-            w.Write((short)1);
-            w.Write(channels);
-            w.Write(sampleRate);
-            w.Write(sampleRate * channels * bitsPerSample / 8);
-            w.Write((short)(channels * bitsPerSample / 8));
-            w.Write(bitsPerSample);
-            if (bext != null)
-            {
-                w.Write(Encoding.ASCII.GetBytes("bext"));
-                w.Write(bext.Length);
-                w.Write(bext);
-                if (bext.Length % 2 == 1)
-                    w.Write((byte)0);
-            }
-            w.Write(Encoding.ASCII.GetBytes("data"));
-            w.Write(samples.Length);
-            w.Write(samples);
-            w.Flush();
-            byte[] result = ms.ToArray();
-            BitConverter.GetBytes(result.Length - 8).CopyTo(result, 4);
-            return result;
+            byte[] fmt = Fmt(1, channels, sampleRate, bitsPerSample);
+            byte[] data = Chunk("data", samples);
+            return bext == null ? Riff(fmt, data) : Riff(fmt, Chunk("bext", bext), data);
         }
 
         /// <summary>
