@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using DaldaRa;
@@ -164,6 +165,33 @@ namespace Tests
             Assert.Equal(channels, format.Channels);
             Assert.Equal((uint)tag.Length, parser.FirstFramePosInMediaStream);
             Assert.Equal(TimeSpan.FromSeconds(1), format.Duration);
+        }
+
+        [Fact]
+        public void Mp3TagIsSkippedInAStreamThatCannotSeek()
+        {
+            // MPEG-1 Layer III, 160 kbit/s, 48000 Hz behind a UTF-16 title, as read from an http URL.
+            byte[] tag = Id3Tag("Evening news");
+            var data = new byte[tag.Length + 8000];
+            tag.CopyTo(data, 0);
+            for (int frame = tag.Length; frame + 4 <= data.Length; frame += 480)
+            {
+                data[frame] = 0xFF;
+                data[frame + 1] = 0xFB;
+                data[frame + 2] = 0xA4;
+            }
+            var zipped = new MemoryStream();
+            using (var zip = new GZipStream(zipped, CompressionMode.Compress, true))
+            {
+                zip.Write(data, 0, data.Length);
+            }
+            zipped.Position = 0;
+
+            var parser = new Mp3Parser();
+            Assert.True(parser.OpenMedia(new GZipStream(zipped, CompressionMode.Decompress), true));
+            Assert.Equal(MpegLayer.LayerIII, parser.MediaFormat.Layer);
+            Assert.Equal(160, parser.MediaFormat.Bitrate);
+            Assert.Equal((uint)tag.Length, parser.FirstFramePosInMediaStream);
         }
 
         [Fact]

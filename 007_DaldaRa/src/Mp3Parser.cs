@@ -483,17 +483,37 @@ namespace DaldaRa
 
             // An ID3v2 tag at the start ("ID3", version, flags and a synchsafe size) is passed over
             // by its declared size, as its text and pictures can hold bytes that look like a frame
-            // header; the scan limit counts from its end.
+            // header; the scan limit counts from its end. A stream that cannot seek is not rewound:
+            // its first byte tells whether a tag ("I") or a frame header (0xFF, kept for the scan
+            // below) can follow, and the bytes of a tag are read and dropped.
+            long start = s.CanSeek ? s.Position : 0;
+            byte[] tag = new byte[10];
+            bool syncByteRead = false;
+            int tagBytesRead = s.CanSeek ? s.Read(tag, 0, 10) : 0;
+            if (!s.CanSeek)
+            {
+                syncByteRead = (intReadResult = s.ReadByte()) == 0xFF;
+                for (tag[0] = (byte)intReadResult, tagBytesRead = 1; tagBytesRead < 10 && tag[0] == 'I'; tagBytesRead++)
+                {
+                    tag[tagBytesRead] = (byte)s.ReadByte();
+                }
+            }
+            if (tagBytesRead == 10 && tag[0] == 'I' && tag[1] == 'D' && tag[2] == '3')
+            {
+                tPos = 10 + (tag[6] << 21 | tag[7] << 14 | tag[8] << 7 | tag[9]) + ((tag[5] & 0x10) != 0 ? 10 : 0);
+                streamScanSize += tPos;
+            }
             if (s.CanSeek)
             {
-                long start = s.Position;
-                byte[] tag = new byte[10];
-                if (s.Read(tag, 0, 10) == 10 && tag[0] == 'I' && tag[1] == 'D' && tag[2] == '3')
-                {
-                    tPos = 10 + (tag[6] << 21 | tag[7] << 14 | tag[8] << 7 | tag[9]) + ((tag[5] & 0x10) != 0 ? 10 : 0);
-                    streamScanSize += tPos;
-                }
                 s.Seek(start + tPos, SeekOrigin.Begin);
+            }
+            else
+            {
+                for (int dropped = tagBytesRead; dropped < tPos; dropped++)
+                {
+                    s.ReadByte();
+                }
+                tPos = Math.Max(tPos, tagBytesRead);
             }
 
             // Search the start of the stream for the 4 bytes and parse them
@@ -504,7 +524,8 @@ namespace DaldaRa
             {
                 mp3FormatInfo = null;
                 // we look for the start of the first 11 bit mask
-                while ((intReadResult = s.ReadByte()) != -1 && tPos++ < streamScanSize && intReadResult != 0xFF) ;
+                while (!syncByteRead && (intReadResult = s.ReadByte()) != -1 && tPos++ < streamScanSize && intReadResult != 0xFF) ;
+                syncByteRead = false;
 
                 // get the 2nd part of the header
                 intReadResult = s.ReadByte();
