@@ -4,9 +4,12 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using FilePreparation;
+using FilePreparation.Downloader;
 using FilePreparation.FileSystem;
 using FilePreparation.ListProviding;
+using FilePreparation.Plugin;
 using AplFileManager;
 using Xunit;
 using XMLInfo = FilePreparation.FilePreparationManager.FileItemExtraInfo.XMLInfo;
@@ -91,6 +94,110 @@ namespace Tests
         }
 
         [Fact]
+        public void NetworkPathServesClientsAtOnce()
+        {
+            var content = new byte[4 << 20];
+            new Random(5).NextBytes(content);
+            using (var networkPath = new NetworkPath(new MemoryStream(content)))
+            {
+                // The first client reads a little and waits while a second one takes the whole file.
+                var request = (HttpWebRequest)WebRequest.Create(networkPath.Path);
+                using (var response = request.GetResponse())
+                using (var first = response.GetResponseStream())
+                {
+                    var head = new byte[65536];
+                    int got = 0;
+                    while (got < head.Length)
+                        got += first.Read(head, got, head.Length - got);
+                    Thread.Sleep(300);
+                    using (var client = new WebClient())
+                        Assert.Equal(content, client.DownloadData(networkPath.Path));
+                    var rest = new MemoryStream();
+                    rest.Write(head, 0, head.Length);
+                    first.CopyTo(rest);
+                    Assert.Equal(content, rest.ToArray());
+                }
+            }
+        }
+
+        [Fact]
+        public void ResolversPassOverALoadWithNoRequestingAssembly()
+        {
+            // The plug-in manager and the plug-in assembly loader each add a resolver.
+            FilePreparationManager.PluginManager.Initialize();
+            AssemblyLoader.UnloadAssembly(typeof(AssemblyLoader).Assembly);
+            Assert.Throws<FileNotFoundException>(() => Assembly.Load("NoSuchPlugIn"));
+        }
+
+        [Fact]
+        public void FastDownloaderFinishesOnlyACopyThatWasWholeAndStopsOnCancel()
+        {
+            var content = new byte[150000];
+            new Random(7).NextBytes(content);
+            var copy = new MemoryStream();
+            var finished = new ManualResetEvent(false);
+            var downloader = new FastDownloader(new MemoryStream(content), copy);
+            downloader.Finished += (s, e) => finished.Set();
+            downloader.Start();
+            Assert.True(finished.WaitOne(5000));
+            Assert.Equal(content, copy.ToArray());
+
+            // A failed write of the last block is an error, not a finished copy.
+            finished.Reset();
+            var errored = new ManualResetEvent(false);
+            downloader = new FastDownloader(new MemoryStream(content, 0, 100), new TestStream(null, () => { Thread.Sleep(300); throw new IOException("disk full"); }));
+            downloader.Finished += (s, e) => finished.Set();
+            downloader.Errored += (s, e) => errored.Set();
+            downloader.Start();
+            Assert.True(errored.WaitOne(5000));
+            Assert.False(finished.WaitOne(500));
+
+            // Cancel while paused.
+            var canceled = new ManualResetEvent(false);
+            downloader = new FastDownloader(new MemoryStream(content), new MemoryStream());
+            downloader.Canceled += (s, e) => canceled.Set();
+            downloader.Pause();
+            downloader.Start();
+            Thread.Sleep(300);
+            downloader.Cancel();
+            Assert.True(canceled.WaitOne(5000));
+
+            // Cancel while the queue is full and the writer is held in a write.
+            canceled.Reset();
+            int reads = 0;
+            var gate = new ManualResetEvent(false);
+            downloader = new FastDownloader(new TestStream(() => Interlocked.Increment(ref reads), null), new TestStream(null, () => gate.WaitOne()));
+            downloader.Canceled += (s, e) => canceled.Set();
+            downloader.Start();
+            Assert.True(TestWav.WaitFor(() => reads > 1000, 10000));
+            Thread.Sleep(300);
+            downloader.Cancel();
+            gate.Set();
+            Assert.True(canceled.WaitOne(5000));
+        }
+
+        [Fact]
+        public void ListAsksForTheFtpLoginAgainAfterAFailedOne()
+        {
+            int requests = 0;
+            EventHandler<FileSystemLoginRequestEventArgs> login = (s, e) => requests++;
+            ListProvider.LoginRequest += login;
+            Condactor.FtpInfo = new Condactor.FtpServerInfo { Host = new Uri("ftp://localhost/") };
+            try
+            {
+                var provider = new ListProvider();
+                Assert.Empty(provider.GetLoadedItems());
+                Assert.Empty(provider.GetLoadedItems());
+                Assert.Equal(2, requests);
+            }
+            finally
+            {
+                Condactor.FtpInfo = null;
+                ListProvider.LoginRequest -= login;
+            }
+        }
+
+        [Fact]
         public void ListLeavesOutAnItemNoPlugInResolves()
         {
             string folder = Path.Combine(Path.GetTempPath(), "apl-" + Guid.NewGuid().ToString("N"));
@@ -129,6 +236,42 @@ namespace Tests
 
             combined.Add(new FilePreparationInitializationResult { FilePreparationStatus = FilePreparationStatus.ServerError });
             Assert.Equal(FilePreparationStatus.MultipleError, combined.FilePreparationStatus);
+        }
+
+        /// <summary>
+        /// An endless source or a sink whose reads and writes call the given actions, for the copy
+        /// tests.
+        /// </summary>
+        class TestStream : Stream
+        {
+            readonly Action onRead;
+            readonly Action onWrite;
+
+            public TestStream(Action onRead, Action onWrite)
+            {
+                this.onRead = onRead;
+                this.onWrite = onWrite;
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { return long.MaxValue; } }
+            public override long Position { get; set; }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                this.onRead();
+                return count;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                this.onWrite();
+            }
         }
     }
 }

@@ -29,6 +29,10 @@ namespace FilePreparation
 
         private static Assembly OnCurrentDomainOnAssemblyResolve(object sender, ResolveEventArgs args)
         {
+            // A load by name or a type lookup from a string has no requesting assembly to look
+            // beside.
+            if (args.RequestingAssembly == null)
+                return null;
             var splitedName = args.Name.Split(',');
             var dllPath = Path.Combine(Path.GetDirectoryName(args.RequestingAssembly.Location), splitedName[0] + ".dll");
             if(File.Exists(dllPath))

@@ -539,8 +539,8 @@ namespace FilePreparation
             #region Refresh To The Dictionary
 
             /// <summary>
-            /// This runs outside LockObject, so _downloadItems can be replaced while another thread
-            /// is reading DownloadItems.
+            /// This runs outside LockObject, so a changed list is put in place of _downloadItems
+            /// whole, and a thread reading DownloadItems keeps the list it got unchanged.
             /// </summary>
             private IList<DownloadItem> Refresh()
             {
@@ -557,8 +557,7 @@ namespace FilePreparation
                 // items are reordered as well as when items are added or removed.
                 if (!result.SequenceEqual(_downloadItems))
                 {
-                    _downloadItems.Clear();
-                    _downloadItems.AddRange(result);
+                    _downloadItems = result;
                     if (ListChanged != null)
                         ListChanged(this, EventArgs.Empty);
                 }
@@ -1324,8 +1323,10 @@ namespace FilePreparation
                 {
                     try
                     {
-                        // The file stream is closed by the stream overload on success only.
-                        return Load(File.OpenRead(xMLFilename));
+                        // The stream overload closes the file on success, and this closes it
+                        // when the file cannot be read.
+                        using (var xMLStream = File.OpenRead(xMLFilename))
+                            return Load(xMLStream);
                     }
                     catch (Exception)
                     {

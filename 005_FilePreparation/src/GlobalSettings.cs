@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Permissions;
 using System.Xml.Serialization;
 
@@ -146,6 +147,16 @@ namespace FilePreparation
             UserType = UserType.Regular;
             AllPluggins = true;
             LegitimatePlugins = new List<Guid>();
+        }
+
+        /// <summary>
+        /// A salted PBKDF2 hash of the password, as Base64 salt and hash joined by a colon, so
+        /// that saved data holds no password in plain form.
+        /// </summary>
+        public static string HashPassword(string password)
+        {
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password, 16, 10000, HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(pbkdf2.Salt) + ":" + Convert.ToBase64String(pbkdf2.GetBytes(32));
         }
     }
 }

@@ -54,7 +54,7 @@ namespace FilePreparation
                 }
 
                 SavedData result = new SavedData();
-                result.UserCollection.Add(new User() { UserName = "admin", Password = "admin", UserType = UserType.Admin });
+                result.UserCollection.Add(new User() { UserName = "admin", Password = User.HashPassword("admin"), UserType = UserType.Admin });
                 result.Save();
                 return result;
             }

@@ -507,9 +507,8 @@ namespace FilePreparation.Downloader
                     DownloadItemInFileSettings result;
                     if (File.Exists(fileName))
                     {
-                        FileStream fs = File.OpenRead(fileName);
-                        result = (DownloadItemInFileSettings)s.Deserialize(fs);
-                        fs.Close();
+                        using (FileStream fs = File.OpenRead(fileName))
+                            result = (DownloadItemInFileSettings)s.Deserialize(fs);
                     }
                     else
                     {

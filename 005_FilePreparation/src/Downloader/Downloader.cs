@@ -212,9 +212,9 @@ namespace FilePreparation.Downloader
                         // 2,000,000/3,000,000 = 0.33, and 1 is sent only after the loop.
                         OnDownloaderChanged(1 - (float)total / packFileStream.Length, DownLoaderState.Downloading, downloadItem);
                         total -= readCount;
-                        // Pausing blocks this thread between chunks, checking once a second; the
-                        // open streams stay open meanwhile.
-                        while (Paused)
+                        // Pausing blocks this thread between chunks, checking once a second, until
+                        // a resume or a cancel; the open streams stay open meanwhile.
+                        while (Paused && !Canceled)
                             Thread.Sleep(1000);
                     }
                     cacheStream.Close();
@@ -249,7 +249,7 @@ namespace FilePreparation.Downloader
                             spkFile.Close();
                         }
 
-                        OnDownloaderChanged(1, DownLoaderState.Downloading, downloadItem);
+                        OnDownloaderChanged(1, DownLoaderState.Succeeded, downloadItem);
                         downloadItem.DownloadState = DownloadState.DownLoaded;
                         downloadItem.DownloadInProgram = true;
                         downloadItem.DownloadCompleted();

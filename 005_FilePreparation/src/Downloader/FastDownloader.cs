@@ -90,7 +90,7 @@ namespace FilePreparation.Downloader
                     OnErrored();
                 }
             }
-            if (!this._canceled)
+            if (!this._canceled && !this._errored)
                 OnFinished();
         }
 
@@ -101,8 +101,9 @@ namespace FilePreparation.Downloader
                 try
                 {
                     // The queue holds at most 1000 blocks of 60000 bytes, about 60,000,000 bytes.
-                    // The reader waits here until the writer drains a block.
-                    while (this._bufferQueue.Count >= _maxQueueSize)
+                    // The reader waits here until the writer drains a block, or a cancel or an
+                    // error stops the writer.
+                    while (this._bufferQueue.Count >= _maxQueueSize && !this._canceled && !this._errored)
                         Thread.Sleep(100);
 
                     if (this._canceled)
@@ -115,9 +116,10 @@ namespace FilePreparation.Downloader
                     if (this._errored) return;
 
                     // Pause stops only the reader. The writer keeps writing blocks already queued.
-                    // The pause is polled every 1000 ms.
-                    while (this._paused)
+                    // The pause is polled every 1000 ms, and a cancel or an error ends it.
+                    while (this._paused && !this._canceled && !this._errored)
                         Thread.Sleep(_maxQueueSize);
+                    if (this._canceled || this._errored) continue;
                     // A new array is made for every block because queued blocks keep their arrays
                     // until written. Reusing one array would overwrite pending data.
                     var buffer = new DownloaderBuffer(new byte[_blockSize], 0);

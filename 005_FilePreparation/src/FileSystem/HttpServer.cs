@@ -18,6 +18,8 @@ namespace FilePreparation.FileSystem
 		{
 			_listener = new HttpListener();
 			_listener.Prefixes.Add(_prefix);
+			// A client that goes away mid-download must not end the process from the callback.
+			_listener.IgnoreWriteExceptions = true;
 			_listener.Start();
 
 			StartNewSession();
@@ -35,7 +37,16 @@ namespace FilePreparation.FileSystem
 			// The callback also runs when listening stops, and EndGetContext would then throw.
 			if (_listener.IsListening)
 			{
-				var context = _listener.EndGetContext(result);
+				HttpListenerContext context;
+				try
+				{
+					context = _listener.EndGetContext(result);
+				}
+				catch (HttpListenerException)
+				{
+					// Listening stopped between the check above and this call.
+					return;
+				}
 
 				// Accept the next request before serving this one, so requests keep being taken
 				// while this response streams.
@@ -58,16 +69,25 @@ namespace FilePreparation.FileSystem
 				response.ContentLength64 = networkPath.Stream.Length;
 
 				var output = response.OutputStream;
-				// Each request is served from the stream's start, wherever the last one left it.
-				networkPath.Stream.Position = 0;
+				// Each request is served from the stream's start and keeps its own place in it, as
+				// requests for the same path, one after another or at once, share the stream.
+				long position = 0;
 
 				const int bufferSize = 1024;
 				var buffer = new byte[bufferSize];
 
 				int bytesRead;
 
-				while ((bytesRead = networkPath.Stream.Read(buffer, 0, buffer.Length)) != 0)
+				while (true)
 				{
+					lock (networkPath.Stream)
+					{
+						networkPath.Stream.Position = position;
+						bytesRead = networkPath.Stream.Read(buffer, 0, buffer.Length);
+					}
+					if (bytesRead == 0)
+						break;
+					position += bytesRead;
 					output.Write(buffer, 0, bytesRead);
 				}
 

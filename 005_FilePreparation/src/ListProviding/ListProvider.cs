@@ -59,7 +59,8 @@ namespace FilePreparation.ListProviding
                 {
                     Registerable.InitializationResult.OnInitializationStatusChanged(new Registerable.InitializationResult() { Ok = false, ProblemMessages = { "Can Not Connect To Ftp Server." } });
                 }
-                _loggedIn = true;
+                else
+                    _loggedIn = true;
             }
            
             if (!_loggedIn)

@@ -17,6 +17,8 @@ namespace FilePreparation.Plugin
         {
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>{
                                                        
+                if (args.RequestingAssembly == null)
+                    return null;
                 var path = Path.GetDirectoryName(args.RequestingAssembly.Location);
                 if (!_assemblyDirectoryInfos.ContainsKey(path))
                     return null;
