@@ -58,6 +58,27 @@ namespace Tests
         }
 
         [Fact]
+        public void FileInfoOfALoadedWavNamesItPcm()
+        {
+            var player = new PreviewPlayer(PlaybackDeviceType.DirectSound);
+            try
+            {
+                Assert.True(player.Load(_wav));
+                // The file info panel's audio part, as FileInfo.CreateNew builds it.
+                Type audioInfo = Type.GetType("GeneralUI.FileInfoMediaFormatDataObject, GeneralUI", true);
+                object info = Activator.CreateInstance(audioInfo, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { player.MediaFormatInfo }, null);
+                Assert.Contains("Format: Windows PCM", info.ToString());
+                // A PCM format made with its tag, 1, as a file system's own format is.
+                info = Activator.CreateInstance(audioInfo, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { new WaveFormatInfo(Channels.Stereo, 16, 48000, 1) }, null);
+                Assert.Contains("Format: Windows PCM", info.ToString());
+            }
+            finally
+            {
+                player.Dispose();
+            }
+        }
+
+        [Fact]
         public void LoadsAWavStreamSetsSpeedAndRefusesUnknownFiles()
         {
             var player = new PreviewPlayer(PlaybackDeviceType.DirectSound);

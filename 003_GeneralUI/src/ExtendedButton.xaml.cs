@@ -212,16 +212,17 @@ namespace GeneralUI
                 this.DisabledElement, this.ActiveElement);
         }
         /// <summary>
-        /// Clicked is raised only while the pointer is still over the control; releasing outside
-        /// cancels the click.
+        /// Clicked is raised only for a press that began on the control, while the pointer is
+        /// still over it; releasing outside cancels the click.
         /// </summary>
         private void UserControl_MouseUp(object sender, MouseButtonEventArgs e)
         {
+            bool wasPressed = _isPressed;
             _isPressed = false;
             this.RefreshUI(this.NormalElement, this.MouseOverElement, this.PressedElement,
                 this.DisabledElement, this.ActiveElement);
 
-            if (_isMouseOver)
+            if (_isMouseOver && wasPressed)
             {
                 RaiseEvent(new RoutedEventArgs(ClickedEvent, this));
             }

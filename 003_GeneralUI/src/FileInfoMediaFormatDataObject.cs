@@ -16,8 +16,9 @@ namespace GeneralUI
             this.FormatTagCode = -1;
             this.BitsPerSample = mediaFormat.BitsPerSample;
             // Bytes per sample frame, worked out from the header values, e.g. 16 bits / 8 * 2
-            // channels = 4. The integer division truncates, so 12 bits gives 1 byte per channel.
-            this.BlockAlign = mediaFormat.BitsPerSample / 8 * (Int16)mediaFormat.Channels;
+            // channels = 4. A partly used byte still takes a whole one, so 12 bits gives 2 bytes per
+            // channel.
+            this.BlockAlign = (mediaFormat.BitsPerSample + 7) / 8 * (Int16)mediaFormat.Channels;
 
             if (mediaFormat is DaldaRa.WaveFormatInfo)
             {
@@ -56,11 +57,11 @@ namespace GeneralUI
             sb.AppendLine("Sampling Rate : " + SamplesPerSecond.ToString());
             sb.AppendLine("Bits Per Sample : " + BitsPerSample.ToString());
             sb.AppendLine("Channels : " + Channels.ToString());
-            // Only wave formats carry a tag; 0 is shown as Windows PCM and any other value as None
-            // PCM.
+            // Only wave formats carry a tag; PCM's tag 1 is shown as Windows PCM and any other value
+            // as None PCM.
             if (this.FormatTagCode != -1)
             {
-                sb.AppendLine("Format: " + (this.FormatTagCode == 0 ? "Windows PCM" : "None PCM"));
+                sb.AppendLine("Format: " + (this.FormatTagCode == 1 ? "Windows PCM" : "None PCM"));
             }
             sb.AppendLine("Duration : " + GlobalFunctions.TimeSpanToStr(this.Duration));
             sb.AppendLine("Sample Size(BlockAlign) : " + BlockAlign.ToString());

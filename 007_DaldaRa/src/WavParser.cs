@@ -351,9 +351,8 @@ namespace DaldaRa {
         /// <param name="header"></param>
         private WavParseResult PopulateWaveFormat(byte[] header) {
             // Offsets are 8 more than the fmt layout because of the reserved header bytes. The
-            // format tag is not stored, so FormatTagCode stays 0 for parsed media; a tag other
-            // than PCM (1) is refused. WAVE_FORMAT_EXTENSIBLE (0xFFFE) holds the tag at the start
-            // of its sub-format.
+            // format tag is stored as FormatTagCode; a tag other than PCM (1) is refused.
+            // WAVE_FORMAT_EXTENSIBLE (0xFFFE) holds the tag at the start of its sub-format.
             Int16 formatTag = BitConverter.ToInt16(header, 8);
             if (formatTag == -2 && header.Length >= 34) {
                 formatTag = BitConverter.ToInt16(header, 32);
@@ -361,6 +360,7 @@ namespace DaldaRa {
 
             WaveFormatInfo waveFormatInfo = new WaveFormatInfo();
             try {
+                waveFormatInfo.FormatTagCode = formatTag;
                 waveFormatInfo.Channels = (Channels)BitConverter.ToInt16(header, 10);
                 waveFormatInfo.SamplesPerSecond = BitConverter.ToInt32(header, 12);
                 waveFormatInfo.ByteRate = BitConverter.ToInt32(header, 16);
