@@ -56,7 +56,7 @@ namespace Tests
                 Assert.Equal(TimeSpan.FromMilliseconds(300), player.MediaDuration);
                 player.Play();
 
-                Assert.True(TestWav.WaitFor(() => player.Status == AudioUnitStatus.Done, 5000));
+                Assert.True(TestWav.WaitFor(() => statuses.Contains(AudioUnitStatus.Done), 5000));
                 Assert.Equal(new[] { AudioUnitStatus.Playing, AudioUnitStatus.Done }, statuses.ToArray());
                 Assert.Equal(TimeSpan.FromMilliseconds(300), player.GetPositionDuration());
 

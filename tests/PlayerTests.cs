@@ -229,8 +229,8 @@ namespace Tests
                 Assert.True(player.Load(Ramp(24000)));
                 player.NextItem = Ramp(12000);
                 player.Play();
-                Assert.True(TestWav.WaitFor(() => player.Status == AudioUnitStatus.Done, 3000));
-                Assert.True(endHeardAtDone);
+                // Waits for the handler itself, which runs just after Status turns Done.
+                Assert.True(TestWav.WaitFor(() => endHeardAtDone, 3000));
                 player.Next(false);
                 Assert.True(TestWav.WaitFor(() => player.Status == AudioUnitStatus.Done, 3000));
 
