@@ -114,6 +114,9 @@ namespace Tests
             try
             {
                 Assert.Throws<InvalidOperationException>(() => AsioAudioManager.CreateMonoRecorder(0, 16, 48000));
+                // A refused processor leaves its free channels free.
+                Assert.Throws<InvalidOperationException>(() => AsioAudioManager.CreateStereoRecorder(1, 0, 16, 48000));
+                AsioAudioManager.CreateMonoRecorder(1, 16, 48000).Dispose();
                 recorder.Streams["Mono"].UnderlyingStream = target;
                 // Made and bound, the processor rewinds its stream when it first starts.
                 target.WriteByte(0xFF);

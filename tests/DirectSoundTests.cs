@@ -67,6 +67,10 @@ namespace Tests
                 Assert.True(played.Length > samples.Length);
                 Assert.Equal(samples, played.Take(samples.Length).ToArray());
                 Assert.All(played.Skip(samples.Length), b => Assert.Equal(0, b));
+
+                // An item made from the file's stream opens the same media.
+                Assert.True(player.Load(new PlayItem(new MemoryStream(File.ReadAllBytes(path)))));
+                Assert.Equal(TimeSpan.FromMilliseconds(300), player.MediaDuration);
             }
             finally
             {

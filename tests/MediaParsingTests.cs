@@ -55,6 +55,10 @@ namespace Tests
                 Assert.Equal(samples, ReadAll(parser.WavSampleStream));
                 Assert.Equal(new WaveFormat(2, 16, 48000), parser.WavSampleStreamFormat);
                 parser.CloseMedia();
+
+                // The same parser opens media again after closing.
+                Assert.True(parser.OpenMedia(new MediaUri(path)));
+                parser.CloseMedia();
             }
             finally
             {
@@ -192,6 +196,31 @@ namespace Tests
             Assert.Equal(MpegLayer.LayerIII, parser.MediaFormat.Layer);
             Assert.Equal(160, parser.MediaFormat.Bitrate);
             Assert.Equal((uint)tag.Length, parser.FirstFramePosInMediaStream);
+
+            // Not live, such a stream has no length to reckon a duration from.
+            zipped.Position = 0;
+            parser = new Mp3Parser();
+            Assert.True(parser.OpenMedia(new GZipStream(zipped, CompressionMode.Decompress), false));
+            Assert.Equal(160, parser.MediaFormat.Bitrate);
+        }
+
+        [Theory]
+        [InlineData(0xFD, 44100, 417)]
+        [InlineData(0xF3, 22050, 208)]
+        public void Mp3FrameSizeFollowsLayerAndVersion(byte versionAndLayer, int sampleRate, int frameSize)
+        {
+            // MPEG-1 Layer II at 128 kbit/s, or MPEG-2 Layer III at 64 kbit/s.
+            var data = new byte[16000];
+            for (int frame = 0; frame + 4 <= data.Length; frame += frameSize)
+            {
+                data[frame] = 0xFF;
+                data[frame + 1] = versionAndLayer;
+                data[frame + 2] = 0x80;
+            }
+            var parser = new Mp3Parser();
+            Assert.True(parser.OpenMedia(new MemoryStream(data)));
+            Assert.Equal(sampleRate, parser.MediaFormat.SamplesPerSecond);
+            Assert.Equal(frameSize, parser.MediaFormat.FrameSize);
         }
 
         [Fact]
@@ -199,6 +228,13 @@ namespace Tests
         {
             var parser = new Mp3Parser();
             Assert.False(parser.OpenMedia(new MemoryStream(Encoding.ASCII.GetBytes("no frame header in here"))));
+            Assert.Equal(ParseHighLevelError.FormatNotSupported, parser.HighLevelError);
+
+            // A header of the reserved layer is the last thing the scan reads.
+            var data = new byte[1024 * 100 + 1000];
+            new byte[] { 0xFF, 0xF9, 0x90, 0x00 }.CopyTo(data, 1024 * 100 - 4);
+            parser = new Mp3Parser();
+            Assert.False(parser.OpenMedia(new MemoryStream(data)));
             Assert.Equal(ParseHighLevelError.FormatNotSupported, parser.HighLevelError);
         }
 

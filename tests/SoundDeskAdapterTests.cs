@@ -88,6 +88,19 @@ namespace Tests
         }
 
         [Fact]
+        public void DebounceEndAfterThePortClosedReadsNoLevel()
+        {
+            var unit = new Unit();
+            var adapter = new SoundDeskAdapter(new[] { FaderOnPin.CD }, unit);
+            Assert.True(adapter.Initialize(new System.IO.Ports.SerialPort("COM1")));
+            adapter.SetEnabled(FaderOnPin.CD, true);
+            object p = ((IDictionary)typeof(SoundDeskAdapter).GetField("_pins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adapter))[FaderOnPin.CD];
+            // What the debounce timer runs on a pool thread when its interval ends.
+            p.GetType().GetMethod("Callback").Invoke(p, new object[] { null });
+            Assert.Empty(unit.Set);
+        }
+
+        [Fact]
         public void NewUnitsAreBoundToThePinsInOrder()
         {
             var adapter = new SoundDeskAdapter(new[] { FaderOnPin.DSR, FaderOnPin.CD }, new Unit(), new Unit());

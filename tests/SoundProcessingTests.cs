@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DaldaRa;
 using Xunit;
@@ -53,6 +54,13 @@ namespace Tests
             var output = new MemoryStream();
             chain.Apply(new MemoryStream(TestWav.Samples(0x0102)), output, 1);
             Assert.Equal(new byte[] { 0, 2, 1, 0, 2, 1 }, output.ToArray());
+
+            // Three 24-bit stereo frames out of a halver and a widener need six 16-bit frames in.
+            var halveAndWiden = new FilterCollection();
+            halveAndWiden.Add(new SampleRateHalferFilter());
+            halveAndWiden.Add(new BitDepth16To24Filter());
+            halveAndWiden.SetInputFormat(new WaveFormat(2, 16, 96000));
+            Assert.Equal(24, halveAndWiden.QueryInputLength(18));
         }
 
         [Fact]
@@ -64,6 +72,14 @@ namespace Tests
             var read = new byte[6];
             Assert.Equal(6, reader.Read(read, 0, 6));
             Assert.Equal(TestWav.Samples(50, -50, 1000), read);
+
+            // A read of less than a sample, and a seek from there past what it left buffered.
+            reader.Position = 0;
+            Assert.Equal(1, reader.Read(read, 0, 1));
+            Assert.Equal(2, reader.Read(read, 1, 2));
+            Assert.Equal(4, reader.Seek(1, SeekOrigin.Current));
+            Assert.Equal(2, reader.Read(read, 0, 2));
+            Assert.Equal(TestWav.Samples(1000), read.Take(2).ToArray());
 
             var target = new MemoryStream();
             var writer = new FilteredStream(filter, target, false);
@@ -93,6 +109,16 @@ namespace Tests
 
             Assert.True(writer.Join(5000));
             Assert.Equal(data, received.ToArray());
+        }
+
+        [Fact]
+        public void CircularBufferSkipThatLeavesNothingDropsAll()
+        {
+            var buffer = new CircularBuffer(4096);
+            buffer.Write(new byte[100], 0, 100);
+            buffer.SkipBytes(0);
+            buffer.SetNoMoreDataToWrite(true);
+            Assert.Equal(0, buffer.Read(new byte[100], 0, 100));
         }
 
         [Fact]

@@ -30,9 +30,13 @@ namespace DaldaRa
             for (int i = 0; i < _packs.Length; i++)
             {
                 // Two processors never share a channel; the first pack already engaged aborts
-                // construction.
+                // construction, and frees the packs engaged before it.
                 if (_packs[i].IsEngaged)
+                {
+                    for (int j = 0; j < i; j++)
+                        _packs[j].IsEngaged = false;
                     throw new InvalidOperationException("Channel is already engaged.");
+                }
                 _packs[i].IsEngaged = true;
             }
 

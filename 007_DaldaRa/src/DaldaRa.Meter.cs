@@ -472,6 +472,11 @@ namespace DaldaRa
                 {
                     throw new ArgumentException("Range cannot be larger than -10;");
                 }
+                // The scale has labels down to 120 dB below full scale.
+                if (value < -120)
+                {
+                    throw new ArgumentException("Range cannot be smaller than -120;");
+                }
                 this.range = value;
                 CalculateX0();
                 this.UpdateBrush();

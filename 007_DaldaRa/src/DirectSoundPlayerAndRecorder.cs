@@ -24,6 +24,9 @@ namespace DaldaRa
         private int _bufferHalfLength;
         private byte[] _buffer;
         private bool _refillOnPlay;
+        // Held while a half is read into _buffer and written to the device, by the fill thread
+        // and by a refill on the caller's thread alike.
+        private readonly object _fillLock = new object();
 
         private readonly PlaybackDevice _dxDevice;
 
@@ -208,15 +211,18 @@ namespace DaldaRa
             // Both halves are rewritten from offset 0 so that data from before a seek, a Next or a
             // new start is not played. Each half is cleared before it is read so that a short read
             // leaves silence behind it rather than stale bytes.
-            _refillOnPlay = false;
-            _secondaryBuffer.SetPosition(0);
-            Array.Clear(_buffer, 0, _bufferHalfLength);
-            OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
-            _secondaryBuffer.Write(0, _buffer, 0, _bufferHalfLength);
+            lock(_fillLock)
+            {
+                _refillOnPlay = false;
+                _secondaryBuffer.SetPosition(0);
+                Array.Clear(_buffer, 0, _bufferHalfLength);
+                OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
+                _secondaryBuffer.Write(0, _buffer, 0, _bufferHalfLength);
 
-            Array.Clear(_buffer, 0, _bufferHalfLength);
-            OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
-            _secondaryBuffer.Write(_bufferHalfLength, _buffer, 0, _bufferHalfLength);
+                Array.Clear(_buffer, 0, _bufferHalfLength);
+                OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
+                _secondaryBuffer.Write(_bufferHalfLength, _buffer, 0, _bufferHalfLength);
+            }
         }
         
         private void UpdateSecondaryBuffer()
@@ -275,27 +281,30 @@ namespace DaldaRa
             // _bufferHalfLength.
             while((fillNr = WaitHandle.WaitAny(_aResetEvent)) >= 0)
             {
-                Array.Clear(_buffer, 0, _bufferHalfLength);
-                // A half that played out as the buffer was paused is filled too: the buffer plays
-                // it next when it plays on.
-                if(Status == AudioUnitStatus.Playing || Status == AudioUnitStatus.Paused)
+                lock(_fillLock)
                 {
-                    inactiveCounter = 0;
-                    OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
-                }
-                else
-                {
-                    inactiveCounter++;
-                    // Zeroed halves keep being written while the player is neither playing nor
-                    // paused (done). Stopping on the third inactive notification lets the silence
-                    // already queued in both halves play out first, and since the counter only
-                    // equals 3 once, Stop is called just once per inactive stretch.
-                    if(inactiveCounter == 3) // ensure empty buffers are played out
+                    Array.Clear(_buffer, 0, _bufferHalfLength);
+                    // A half that played out as the buffer was paused is filled too: the buffer plays
+                    // it next when it plays on.
+                    if(Status == AudioUnitStatus.Playing || Status == AudioUnitStatus.Paused)
                     {
-                        _secondaryBuffer.Stop();
+                        inactiveCounter = 0;
+                        OutBufferStream.Read(_buffer, 0, _bufferHalfLength);
                     }
+                    else
+                    {
+                        inactiveCounter++;
+                        // Zeroed halves keep being written while the player is neither playing nor
+                        // paused (done). Stopping on the third inactive notification lets the silence
+                        // already queued in both halves play out first, and since the counter only
+                        // equals 3 once, Stop is called just once per inactive stretch.
+                        if(inactiveCounter == 3) // ensure empty buffers are played out
+                        {
+                            _secondaryBuffer.Stop();
+                        }
+                    }
+                    _secondaryBuffer.Write(fillNr * _bufferHalfLength, _buffer, 0, _bufferHalfLength);
                 }
-                _secondaryBuffer.Write(fillNr * _bufferHalfLength, _buffer, 0, _bufferHalfLength);
             }
         }
         

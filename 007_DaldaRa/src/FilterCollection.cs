@@ -339,10 +339,9 @@ namespace DaldaRa
 		/// <returns>Returns the byte length corresponding to $outputLength$.</returns>
 		public long QueryInputLength(long outputLength)
 		{
-			// The filters are walked first to last here too, the same order as QueryOutputLength,
-			// not reversed.
-			foreach (ISoundFilter filter in _filters)
-				outputLength = filter.QueryInputLength(outputLength);
+			// The filters are walked last to first, each undoing its own step of QueryOutputLength.
+			for (int i = _filters.Count - 1; i >= 0; i--)
+				outputLength = _filters[i].QueryInputLength(outputLength);
 
 			return outputLength;
 		}
@@ -354,8 +353,8 @@ namespace DaldaRa
 		/// <returns></returns>
 		public uint QueryInputSampleCount(uint outputSampleCount)
 		{
-			foreach (ISoundFilter filter in _filters)
-				outputSampleCount = filter.QueryInputSampleCount(outputSampleCount);
+			for (int i = _filters.Count - 1; i >= 0; i--)
+				outputSampleCount = _filters[i].QueryInputSampleCount(outputSampleCount);
 
 			return outputSampleCount;
 		}

@@ -268,6 +268,14 @@ namespace DaldaRa
 			if (_filter == null)
 				return _baseStream.Seek(offset, origin);			//accurate.
 
+			// A seek from the current place counts from Position, which leaves out the filtered
+			// bytes buffered but not yet read, so it is made from the start before they go.
+			if (origin == SeekOrigin.Current)
+			{
+				offset += Position;
+				origin = SeekOrigin.Begin;
+			}
+
 			if (_forRead)
 				_internalBuffer.SetLength(0);
 			else BeginWritingANewSoundStream();
@@ -428,7 +436,8 @@ namespace DaldaRa
 
 						/*Read into internal buffer from base stream:*/
 
-						_filter.Apply(_baseStream, _internalBuffer, count / _filter.InputFormat.BlockAlign);
+						// At least one block is filtered, so a count below a block still reads data.
+						_filter.Apply(_baseStream, _internalBuffer, Math.Max(1, count / _filter.InputFormat.BlockAlign));
 
 						/*And finish the loop where we will again try to read what we need to into the provided read buffer from the internal buffer:*/
 						_internalBuffer.Seek(0, SeekOrigin.Begin);

@@ -75,9 +75,10 @@ namespace DaldaRa
         {
             get
             {
-                // Example: Layer III at 128 kbit/s and 44100 Hz gives floor(1152000 * 128 /
-                // 352800) = 417 bytes; padding is not added.
-                return (int)Math.Floor((Layer == MpegLayer.LayerII ? 576000d : 1152000d) * Bitrate / (SamplesPerSecond * 8d));
+                // A frame holds 1152 samples, or 576 in MPEG-2 and 2.5 Layer III. Example: Layer III
+                // at 128 kbit/s and 44100 Hz gives floor(1152000 * 128 / 352800) = 417 bytes;
+                // padding is not added.
+                return (int)Math.Floor((Layer == MpegLayer.LayerIII && AudioVersionID != MpegAudioVersionID.MPEGVersion1 ? 576000d : 1152000d) * Bitrate / (SamplesPerSecond * 8d));
             }
         }
     }

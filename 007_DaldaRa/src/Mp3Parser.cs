@@ -641,10 +641,10 @@ namespace DaldaRa
                         }
                     }
                 }
+                mp3FormatInfo = null;
             }
-            // If the scan limit runs out while a candidate is set but incomplete, the incomplete
-            // candidate still reaches the else branch, because it is only cleared at the top of
-            // the loop.
+            // A candidate that fails a check is cleared at the end of its pass, so when the scan
+            // limit runs out just after it, it does not reach the else branch.
             if (mp3FormatInfo == null)
             {
                 return Mp3ParseResult.FormatNotSupported;
@@ -653,7 +653,7 @@ namespace DaldaRa
             {
                 this.MediaFormat = mp3FormatInfo;
                 MediaFormat.IsLive = isLive;
-                if (!isLive)
+                if (!isLive && s.CanSeek)
                 {
                     // Estimates duration from the bytes after the header plus the four header
                     // bytes, at a constant bitrate; for example, 1600000 bytes at 16000 bytes/s is

@@ -99,8 +99,8 @@ namespace DaldaRa
         }
 
         /// <summary>
-        /// This constructor stores the stream but leaves _uri null. ProcessMedia therefore fails
-        /// with "No media URI", and CloseIfCanReopen returns false.
+        /// This constructor stores the stream but leaves _uri null. ProcessMedia opens the stream
+        /// itself, and CloseIfCanReopen returns false.
         /// </summary>
         public PlayItem(Stream mediaStream, uint markInSamplePos, uint markOutSamplePos)
         {
@@ -527,12 +527,28 @@ namespace DaldaRa
             }
             try
             {
-                if (_uri == null)
+                if (_uri == null && _mediaStream == null)
                 {
                     return ProcessMediaResult.CreateFailed("No media URI");
                 }
                 IMediaParser parser;
-                ParseHighLevelError error = MediaParserProvider.OpenMedia(_uri, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, out parser);
+                ParseHighLevelError error;
+                if (_uri == null)
+                {
+                    // A media stream has no extension to pick its parser by: WAV is tried first,
+                    // then MP3 from the same place in the stream.
+                    long start = _mediaStream.CanSeek ? _mediaStream.Position : 0;
+                    parser = new WavParser();
+                    if (!parser.OpenMedia(_mediaStream, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, false) && _mediaStream.CanSeek)
+                    {
+                        _mediaStream.Position = start;
+                        parser = new Mp3Parser();
+                        parser.OpenMedia(_mediaStream, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, false);
+                    }
+                    error = parser.HighLevelError;
+                }
+                else
+                    error = MediaParserProvider.OpenMedia(_uri, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, out parser);
                 if (parser == null)
                 {
                     throw new NotSupportedException("No parser is registered for media at:" + _uri.ToString());
@@ -651,19 +667,19 @@ namespace DaldaRa
         }
 
         /// <summary>
-        /// This writes the fields directly, bypassing the setters. No range check, no filter unit
-        /// conversion and no change events take place. Example: 1.5 s at 48000 Hz gives sample
-        /// 72000.
+        /// This writes the fields directly, bypassing the setters. No range check and no change
+        /// events take place; the fields hold input units, so the times are counted at the input
+        /// rate. Example: 1.5 s at 48000 Hz gives sample 72000.
         /// </summary>
         private void ApplyCtorMarkInOutIfAvailable()
         {
             if (_ctorMarkin != TimeSpan.MinValue)
             {
-                _markInSamplePos = (uint)(_ctorMarkin.TotalSeconds * RawSampleStreamFormat.SamplesPerSecond);
+                _markInSamplePos = (uint)(_ctorMarkin.TotalSeconds * _filters.InputFormat.SamplesPerSecond);
             }
             if (_ctorMarkout != TimeSpan.MinValue)
             {
-                _markOutSamplePos = (uint)(_ctorMarkout.TotalSeconds * RawSampleStreamFormat.SamplesPerSecond);
+                _markOutSamplePos = (uint)(_ctorMarkout.TotalSeconds * _filters.InputFormat.SamplesPerSecond);
             }
         }
         private PositionNotificationHandle RegisterNotify(uint samplePosition, TimeSpan duration)

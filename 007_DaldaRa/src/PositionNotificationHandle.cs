@@ -94,15 +94,17 @@ namespace DaldaRa
                 _positionIsPassed = false; // handle is reused (probably after a seek is performed)
             }
             // With no subscriber the handle is not marked passed, so a handler added later still
-            // fires on the next check past the position.
-            if (curPos >= _samplePosition && PositionReachedHandler != null)
+            // fires on the next check past the position. The handler is read once, as another
+            // thread may remove it or dispose the handle meanwhile.
+            EventHandler handler = PositionReachedHandler;
+            if (curPos >= _samplePosition && handler != null)
             {
                 _positionIsPassed = true;
                 // BeginInvoke only queues the call and returns; the direct branch runs the handler
                 // on the caller's thread before CheckPosition returns.
                 if (eventSynchronizer != null && !DontSynchronizeInvoke)
-                    eventSynchronizer.BeginInvoke(PositionReachedHandler, new object[] { this, EventArgs.Empty });
-                else PositionReachedHandler(this, EventArgs.Empty);
+                    eventSynchronizer.BeginInvoke(handler, new object[] { this, EventArgs.Empty });
+                else handler(this, EventArgs.Empty);
             }
         }
     

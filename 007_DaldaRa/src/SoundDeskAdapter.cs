@@ -606,6 +606,9 @@ namespace DaldaRa
             public void Callback(object dummy)
             {
                 isDisabledForDebounce = false;
+                // A port closed within the interval has no level to read.
+                if (!adapter._port.IsOpen)
+                    return;
                 // Reports only if the level differs from the last report, since IssueFader filters
                 // repeats.
                 IssueFader(adapter.IsFaderOpen(pin));

@@ -140,7 +140,8 @@ namespace DaldaRa {
                 return WavParseResult.NotAWaveMedia;
             }
 
-            //let's try to open the chunks
+            //let's try to open the chunks; the positions of an earlier media's chunks go first.
+            chunkPositions.Clear();
             byte[] fmtData = null;
             byte[] bextData = null;
             string currentChunkName;

@@ -42,8 +42,9 @@ namespace DaldaRa.DirectshowConversion
                 if (_isStopping)
                     return 0;
 
+                // Growing keeps the bytes already batched for the push stream.
                 if (_internalBuffer == null || _internalBuffer.Length < bufferLen)
-                    _internalBuffer = new byte[bufferLen];
+                    Array.Resize(ref _internalBuffer, bufferLen);
 
                 if (StreamToPushBytes == null)
                 {

@@ -6,7 +6,7 @@ namespace DaldaRa.DirectshowConversion
 {
     /// <summary>
     /// COM settings interface of the LAME encoder filter. All members return HRESULTs through
-    /// PreserveSig, and getters fill a caller-supplied ref value.
+    /// PreserveSig, and getters fill a caller-supplied ref value; values are 32-bit DWORDs.
     /// </summary>
     [System.Runtime.InteropServices.Guid("ca7e9ef0-1cbe-11d3-8d29-00a0c94bbfee")]
     [SuppressUnmanagedCodeSecurity]
@@ -18,155 +18,155 @@ namespace DaldaRa.DirectshowConversion
         /// declaration order.
         /// </summary>
         [PreserveSig]
-        int get_PESOutputEnabled([In, Out] ref long dwEnabled);
+        int get_PESOutputEnabled([In, Out] ref int dwEnabled);
 
         [PreserveSig]
-        int set_PESOutputEnabled(long dwEnabled);
+        int set_PESOutputEnabled(int dwEnabled);
 
         [PreserveSig]
-        int get_Bitrate([In, Out] ref long dwBitrate);
+        int get_Bitrate([In, Out] ref int dwBitrate);
 
         [PreserveSig]
-        int set_Bitrate(long dwBitrate);
+        int set_Bitrate(int dwBitrate);
 
         [PreserveSig]
-        int get_Variable([In, Out] ref long dwVariable);
+        int get_Variable([In, Out] ref int dwVariable);
 
         [PreserveSig]
-        int set_Variable(long dwVariable);
+        int set_Variable(int dwVariable);
 
         [PreserveSig]
-        int get_VariableMin([In, Out] ref long dwmin);
+        int get_VariableMin([In, Out] ref int dwmin);
 
         [PreserveSig]
-        int set_VariableMin(long dwmin);
+        int set_VariableMin(int dwmin);
 
         [PreserveSig]
-        int get_VariableMax([In, Out] ref long dwmax);
+        int get_VariableMax([In, Out] ref int dwmax);
 
         [PreserveSig]
-        int set_VariableMax(long dwmax);
+        int set_VariableMax(int dwmax);
 
         [PreserveSig]
-        int get_Quality([In, Out] ref long dwQuality);
+        int get_Quality([In, Out] ref int dwQuality);
 
         [PreserveSig]
-        int set_Quality(long dwQuality);
+        int set_Quality(int dwQuality);
 
         [PreserveSig]
-        int get_VariableQ([In, Out] ref long dwVBRq);
+        int get_VariableQ([In, Out] ref int dwVBRq);
 
         [PreserveSig]
-        int set_VariableQ(long dwVBRq);
+        int set_VariableQ(int dwVBRq);
 
         /// <summary>
         /// The source rate and channel count are get-only, since they describe the incoming stream.
         /// </summary>
         [PreserveSig]
-        int get_SourceSampleRate([In, Out] ref long dwSampleRate);
+        int get_SourceSampleRate([In, Out] ref int dwSampleRate);
 
         [PreserveSig]
-        int get_SourceChannels([In, Out] ref long dwChannels);
+        int get_SourceChannels([In, Out] ref int dwChannels);
 
         [PreserveSig]
-        int get_SampleRate([In, Out] ref long dwSampleRate);
+        int get_SampleRate([In, Out] ref int dwSampleRate);
 
         [PreserveSig]
-        int set_SampleRate(long dwSampleRate);
+        int set_SampleRate(int dwSampleRate);
 
         [PreserveSig]
-        int get_ChannelMode([In, Out] ref long dwChannelMode);
+        int get_ChannelMode([In, Out] ref int dwChannelMode);
 
         [PreserveSig]
-        int set_ChannelMode(long dwChannelMode);
+        int set_ChannelMode(int dwChannelMode);
 
         [PreserveSig]
-        int get_CRCFlag([In, Out] ref long dwFlag);
+        int get_CRCFlag([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_CRCFlag(long dwFlag);
+        int set_CRCFlag(int dwFlag);
 
         [PreserveSig]
-        int get_ForceMono([In, Out] ref long dwFlag);
+        int get_ForceMono([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_ForceMono(long dwFlag);
+        int set_ForceMono(int dwFlag);
 
         [PreserveSig]
-        int get_SetDuration([In, Out] ref long dwFlag);
+        int get_SetDuration([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_SetDuration(long dwFlag);
+        int set_SetDuration(int dwFlag);
 
         [PreserveSig]
-        int get_OriginalFlag([In, Out] ref long dwFlag);
+        int get_OriginalFlag([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_OriginalFlag(long dwFlag);
+        int set_OriginalFlag(int dwFlag);
 
         [PreserveSig]
-        int get_CopyrightFlag([In, Out] ref long dwFlag);
+        int get_CopyrightFlag([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_CopyrightFlag(long dwFlag);
+        int set_CopyrightFlag(int dwFlag);
 
         [PreserveSig]
-        int get_EnforceVBRmin([In, Out] ref long dwFlag);
+        int get_EnforceVBRmin([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_EnforceVBRmin(long dwFlag);
+        int set_EnforceVBRmin(int dwFlag);
 
         [PreserveSig]
-        int get_VoiceMode([In, Out] ref long dwFlag);
+        int get_VoiceMode([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_VoiceMode(long dwFlag);
+        int set_VoiceMode(int dwFlag);
 
         [PreserveSig]
-        int get_KeepAllFreq([In, Out] ref long dwFlag);
+        int get_KeepAllFreq([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_KeepAllFreq(long dwFlag);
+        int set_KeepAllFreq(int dwFlag);
 
         [PreserveSig]
-        int get_StrictISO([In, Out] ref long dwFlag);
+        int get_StrictISO([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_StrictISO(long dwFlag);
+        int set_StrictISO(int dwFlag);
 
         [PreserveSig]
-        int get_NoShortBlock([In, Out] ref long dwDisable);
+        int get_NoShortBlock([In, Out] ref int dwDisable);
 
         [PreserveSig]
-        int set_NoShortBlock(long dwDisable);
+        int set_NoShortBlock(int dwDisable);
 
         [PreserveSig]
-        int get_XingTag([In, Out] ref long dwXingTag);
+        int get_XingTag([In, Out] ref int dwXingTag);
 
         [PreserveSig]
-        int set_XingTag(long dwXingTag);
+        int set_XingTag(int dwXingTag);
 
         [PreserveSig]
-        int get_ForceMS([In, Out] ref long dwFlag);
+        int get_ForceMS([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_ForceMS(long dwFlag);
+        int set_ForceMS(int dwFlag);
 
         [PreserveSig]
-        int get_ModeFixed([In, Out] ref long dwFlag);
+        int get_ModeFixed([In, Out] ref int dwFlag);
 
         [PreserveSig]
-        int set_ModeFixed(long dwFlag);
+        int set_ModeFixed(int dwFlag);
 
         /// <summary>
         /// pcBlock is passed by ref as the first byte of the block, and the size travels
         /// separately.
         /// </summary>
         [PreserveSig]
-        int get_ParameterBlockSize([In, Out] ref Byte pcBlock, [In, Out] ref long pdwSize);
+        int get_ParameterBlockSize([In, Out] ref Byte pcBlock, [In, Out] ref int pdwSize);
 
         [PreserveSig]
-        int set_ParameterBlockSize([In, Out] ref Byte pcBlock, long dwSize);
+        int set_ParameterBlockSize([In, Out] ref Byte pcBlock, int dwSize);
 
         /// <summary>
         /// These act on the whole property set rather than on a single value.
@@ -187,9 +187,9 @@ namespace DaldaRa.DirectshowConversion
         int ApplyChanges();
 
         [PreserveSig]
-        int set_SampleOverlap(long dwFlag);
+        int set_SampleOverlap(int dwFlag);
 
         [PreserveSig]
-        int get_SampleOverlap([In, Out] ref long dwFlag);
+        int get_SampleOverlap([In, Out] ref int dwFlag);
     }
 }

@@ -177,9 +177,10 @@ namespace DaldaRa.DirectshowConversion
 
         protected override int BuildGraph(IFilterGraph2 graph, GraphBuildToolbox toolBox)
         {
-            // Any nonzero HRESULT, including success codes above zero, is treated as a failure.
+            // Only a failing HRESULT fails; a success code above zero, such as a partial render
+            // where the video cannot be shown but the audio can, goes on.
             int hr = graph.RenderFile(InputURI, InputURI);
-            if (hr != 0) 
+            if (hr < 0) 
             {
                 ErrorStatusType error = ErrorStatusType.CannotRenderMedia;
                 ErrorStatus = error;

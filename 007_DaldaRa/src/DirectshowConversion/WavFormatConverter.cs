@@ -102,9 +102,9 @@ namespace DaldaRa.DirectshowConversion
         {
             WaveFormatEx wav = new WaveFormatEx();
 
-            // cbSize here is the whole structure size, and the same value sizes the allocation and
-            // formatSize below.
-            wav.cbSize = (short)Marshal.SizeOf(wav);
+            // cbSize counts the extra bytes after the structure, none for PCM; the structure's own
+            // size sizes the allocation and formatSize below.
+            wav.cbSize = 0;
             // Computed from the rate and block size, ignoring InputFormat.ByteRate: 44100 * 4 =
             // 176400 bytes per second.
             wav.nAvgBytesPerSec = InputFormat.SamplesPerSecond * InputFormat.BlockAlign; 
@@ -115,7 +115,7 @@ namespace DaldaRa.DirectshowConversion
             // Format tag 1 marks plain integer PCM, matching the PCM subtype below.
             wav.wFormatTag = 1;
             
-            IntPtr formatPtr = Marshal.AllocHGlobal(wav.cbSize);
+            IntPtr formatPtr = Marshal.AllocHGlobal(Marshal.SizeOf(wav));
             Marshal.StructureToPtr(wav, formatPtr, true);
 
             AMMediaType mediaType = new AMMediaType();
@@ -123,7 +123,7 @@ namespace DaldaRa.DirectshowConversion
             mediaType.majorType = MediaType.Audio;
             mediaType.subType = MediaSubType.PCM;
             mediaType.formatPtr = formatPtr;
-            mediaType.formatSize = wav.cbSize;
+            mediaType.formatSize = Marshal.SizeOf(wav);
             mediaType.fixedSizeSamples = true;
             mediaType.temporalCompression = false;
             mediaType.sampleSize = 1;

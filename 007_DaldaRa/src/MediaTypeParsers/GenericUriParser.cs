@@ -57,8 +57,8 @@ namespace DaldaRa.MediaTypeParsers
                     CloseMedia();
                 }
 
-                // GalrovelAc3FilterNotRegistered and NoSoundInMedia have no case here. HighLevelError
-                // then keeps its previous value.
+                // Media that cannot be decoded here, for want of the AC3 filter or of any sound, is
+                // not supported.
                 switch (ParseResult)
                 {
                     case GeneralURIParseResult.NoError:
@@ -68,6 +68,8 @@ namespace DaldaRa.MediaTypeParsers
                         HighLevelError = ParseHighLevelError.ErrorInMedia;    
                         break;
                     case GeneralURIParseResult.FormatNotSupported:
+                    case GeneralURIParseResult.GalrovelAc3FilterNotRegistered:
+                    case GeneralURIParseResult.NoSoundInMedia:
                         HighLevelError = ParseHighLevelError.FormatNotSupported;
                         break;
                     case GeneralURIParseResult.FileNotFound:

@@ -1152,8 +1152,8 @@ namespace XStreams
                         bytesToConsume = _internalBuffer.Length - _readHead + skipFromPosition;
 
                     // Too little data to skip: the request stays pending and is tried again on the
-                    // next read.
-                    if( _availableBytesToRead - bytesToConsume <= 0 )
+                    // next read. A skip that leaves no byte consumes all there is.
+                    if( _availableBytesToRead - bytesToConsume < 0 )
                         return;
 
                     int av = bytesToConsume;
