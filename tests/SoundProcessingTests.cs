@@ -173,6 +173,30 @@ namespace Tests
         }
 
         [Fact]
+        public void MeterNumberMovesWithTimeAndGathersSpeed()
+        {
+            // Pushed toward 1000 with a net acceleration of about 0.0005 a millisecond squared.
+            var number = new PelteLix.FreeFallNumber(0) { G = 1e-6f };
+            number.SetValue(1000);
+            number.GetCurrentNumber();
+            Thread.Sleep(1200);
+            // Over 1.2 s that is about 0.5 * 0.0005 * 1200 * 1200 = 360.
+            Assert.InRange(number.GetCurrentNumber(), 200, 600);
+
+            number = new PelteLix.FreeFallNumber(0) { G = 1e-6f };
+            number.SetValue(1000);
+            var heights = new double[4];
+            heights[0] = number.GetCurrentNumber();
+            for (int i = 1; i < 4; i++)
+            {
+                Thread.Sleep(300);
+                heights[i] = number.GetCurrentNumber();
+            }
+            // Steps of about 22, 67 and 112: each step adds the speed gathered before it.
+            Assert.True(heights[3] - heights[2] > 1.3 * (heights[2] - heights[1]), string.Join(" ", heights));
+        }
+
+        [Fact]
         public void MeterOutputMeasuresRmsAndPeak()
         {
             var meter = new MeterOutput();

@@ -28,7 +28,7 @@ namespace PelteLix
         private double _groundPos;
         private int _deltaT;
 
-        private TimeSpan _lastUpdate;
+        private DateTime _lastUpdate;
 
         public double InitialNumber
         {
@@ -38,7 +38,7 @@ namespace PelteLix
 
         public FreeFallNumber(double initialNumber)
         {
-            _lastUpdate = DateTime.Now.TimeOfDay;
+            _lastUpdate = DateTime.Now;
             _v0 = 0;
             _groundPos = initialNumber;
             _h = 0;
@@ -46,7 +46,7 @@ namespace PelteLix
 
         public double GetCurrentNumber()
         {
-            _deltaT = DateTime.Now.TimeOfDay.Subtract(_lastUpdate).Milliseconds;
+            _deltaT = (int)DateTime.Now.Subtract(_lastUpdate).TotalMilliseconds;
 
             // This steps h by ½·a·t² + v0·t, with net acceleration _f - _g and t in milliseconds.
             _h = _h + 0.5*(_f - _g)*_deltaT * _deltaT + _v0 * _deltaT;
@@ -58,7 +58,9 @@ namespace PelteLix
                 _v0 = 0;
             }
 
-            _v0 = (_f - _g) * _deltaT;
+            // The velocity grows by the net acceleration over the step, and stays 0 on the ground.
+            if (_h > 0)
+                _v0 += (_f - _g) * _deltaT;
 
             // The height is clamped to the target from the side it is moving toward, so it stops
             // there and does not overshoot.
@@ -80,7 +82,7 @@ namespace PelteLix
             }
             
 
-            _lastUpdate = DateTime.Now.TimeOfDay;
+            _lastUpdate = DateTime.Now;
             return _h + _groundPos;
         }
 

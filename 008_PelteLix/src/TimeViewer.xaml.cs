@@ -249,6 +249,9 @@ namespace PelteLix
             if (mmmDetected)
             {
                 string temp = "000";
+                // Milliseconds per shown digit's unit: 1 for thousandths, 10 for hundredths and
+                // 100 for tenths.
+                int unit = 1;
                 if (TimeFormat.EndsWith("fff"))
                 {
                     temp = "000";
@@ -256,15 +259,17 @@ namespace PelteLix
                 else if (TimeFormat.EndsWith("ff"))
                 {
                     temp = "00";
+                    unit = 10;
                 }
                 else
                 {
                     temp = "0";
+                    unit = 100;
                 }
 
                 // Example: 125.5 s gives "002" + ":" + "05" + "." + "500" = "002:05.500", ten
                 // characters for "mmm:ss.fff".
-                s = Math.Floor(duration.TotalMinutes).ToString("000") + ":" + duration.Seconds.ToString("00") + "." + duration.Milliseconds.ToString(temp);
+                s = Math.Floor(duration.TotalMinutes).ToString("000") + ":" + duration.Seconds.ToString("00") + "." + (duration.Milliseconds / unit).ToString(temp);
             }
             else
             {

@@ -59,6 +59,7 @@ namespace PelteLix
         /// refresh.
         /// </summary>
         private int _maxZoom = 10;
+        private int _loadCount;
 
         private List<Label> _labels = new List<Label>();
 
@@ -312,6 +313,8 @@ namespace PelteLix
             // (1000 * 2 * 4) = 500, and any result below 2 blocks all zooming in.
             _maxZoom = (int)(_spkSampleStream.Length / (1000 * (int)_waveFromat.Channels * (decimal)4));
             _txbLoading.Text = "  Loading . . . ";
+            // Only the newest load reaches the lanes, whichever pool thread ends last.
+            int load = ++_loadCount;
             ThreadPool.QueueUserWorkItem(
                 state =>
                 {
@@ -321,6 +324,8 @@ namespace PelteLix
                     global::WaveForm.WaveForm.GetSpkData(_spkSampleStream, (short)_waveFromat.Channels, zoom, position, max, min);
                     Dispatcher.BeginInvoke(new System.Action(() =>
                       {
+                          if (load != _loadCount)
+                              return;
                           for (int j = 0; j < (int)_waveFromat.Channels; j++)
                           {
                               // Relies on the channel count matching the lanes built in
@@ -408,6 +413,9 @@ namespace PelteLix
         /// </summary>
         void waveFormSingleChannel_Scrolled(object sender, ScrolledEventArgs e)
         {
+            // Before Initialize there is nothing to zoom.
+            if (_spkSampleStream == null)
+                return;
             int newZoom = Zoom;
             newZoom += (e.Delta > 0 ? 1 : -1);
             if (newZoom <= _maxZoom && newZoom >= 1)
@@ -417,7 +425,7 @@ namespace PelteLix
                 double d = global::WaveForm.WaveForm.GetSpkDataPosition(_spkSampleStream.Length, (short)_waveFromat.Channels, Zoom, Position, e.Position);
                 // Position is set first so that the reload from the Zoom change already uses the
                 // new position.
-                Position = d - (1d / (newZoom * 2));
+                Position = Math.Max(0, Math.Min(1, d - (1d / (newZoom * 2))));
                 Zoom = newZoom;
             }
         }
