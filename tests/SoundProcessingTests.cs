@@ -38,6 +38,11 @@ namespace Tests
             var halfer = new SampleRateHalferFilter();
             Assert.Equal(TestWav.Samples(1, -1, 3, -3), Apply(halfer, new WaveFormat(2, 16, 96000), TestWav.Samples(1, -1, 2, -2, 3, -3, 4, -4)));
             Assert.Equal(new WaveFormat(2, 16, 48000), halfer.OutputFormat);
+            // An unknown length stays unknown.
+            Assert.Equal(-1, halfer.QueryOutputLength(-1));
+
+            // 8-bit samples are unsigned around 128.
+            Assert.Equal(new byte[] { 128, 191, 64, 160 }, Apply(volume, new WaveFormat(1, 8, 48000), new byte[] { 128, 255, 0, 192 }));
         }
 
         [Fact]
@@ -61,6 +66,11 @@ namespace Tests
             halveAndWiden.Add(new BitDepth16To24Filter());
             halveAndWiden.SetInputFormat(new WaveFormat(2, 16, 96000));
             Assert.Equal(24, halveAndWiden.QueryInputLength(18));
+
+            // With no filter the input passes through, and the count is of blocks as well.
+            var none = new FilterCollection();
+            none.SetInputFormat(Mono16);
+            Assert.Equal(3, none.Apply(new MemoryStream(TestWav.Samples(1, 2, 3)), new MemoryStream(), 3));
         }
 
         [Fact]
@@ -111,14 +121,106 @@ namespace Tests
             Assert.Equal(data, received.ToArray());
         }
 
-        [Fact]
-        public void CircularBufferSkipThatLeavesNothingDropsAll()
+        static byte[] Counting(int from, int count)
         {
+            var bytes = new byte[count];
+            for (int i = 0; i < count; i++)
+                bytes[i] = (byte)(from + i);
+            return bytes;
+        }
+
+        [Fact]
+        public void CircularBufferSkipsAsAsked()
+        {
+            // A skip that leaves nothing drops all.
             var buffer = new CircularBuffer(4096);
             buffer.Write(new byte[100], 0, 100);
             buffer.SkipBytes(0);
             buffer.SetNoMoreDataToWrite(true);
             Assert.Equal(0, buffer.Read(new byte[100], 0, 100));
+
+            // The read head already inside the kept range, which wraps: nothing is dropped.
+            buffer = new CircularBuffer(100);
+            var chunk = new byte[100];
+            buffer.Write(new byte[90], 0, 90);
+            buffer.Read(chunk, 0, 90);
+            buffer.Write(Counting(0, 30), 0, 30);
+            buffer.Read(chunk, 0, 25);
+            buffer.SkipBytes(50);
+            buffer.Write(Counting(30, 60), 0, 60);
+            buffer.SetNoMoreDataToWrite(true);
+            Assert.Equal(65, buffer.Read(chunk, 0, 65));
+            Assert.Equal(Counting(25, 65), chunk.Take(65).ToArray());
+
+            // A skip refused by a handle held in its range throws, and the next read, once the
+            // handle is let go, skips.
+            buffer = new CircularBuffer(4096);
+            buffer.Write(Counting(0, 100), 0, 100);
+            CircularBufferNotificationHandle handle = buffer.SetNotification(50);
+            Assert.True(buffer.LockNotificationHandle(handle));
+            buffer.SkipBytes(10);
+            Assert.Throws<InvalidOperationException>(() => buffer.Read(chunk, 0, 10));
+            buffer.UnlockNotificationHandle(handle);
+            int read = 0;
+            var reader = new Thread(() => read = buffer.Read(chunk, 0, 10)) { IsBackground = true };
+            reader.Start();
+            Assert.True(reader.Join(3000));
+            Assert.Equal(10, read);
+            Assert.Equal(Counting(90, 10), chunk.Take(10).ToArray());
+        }
+
+        [Fact]
+        public void CircularBufferReadsStopAtHeldHandlesAndRaiseEveryPassedOne()
+        {
+            var buffer = new CircularBuffer(4096);
+            buffer.Write(new byte[100], 0, 100);
+            buffer.SetNotification(1);
+            CircularBufferNotificationHandle held = buffer.SetNotification(70);
+            Assert.True(buffer.LockNotificationHandle(held));
+            Assert.Equal(30, buffer.Read(new byte[50], 0, 50));
+
+            buffer = new CircularBuffer(4096);
+            int raised = 0;
+            buffer.Notify += (s, e) => raised++;
+            buffer.Write(new byte[100], 0, 100);
+            buffer.SetNotification(90);
+            buffer.SetNotification(80);
+            Assert.Equal(50, buffer.Read(new byte[50], 0, 50));
+            Assert.Equal(2, raised);
+        }
+
+        [Fact]
+        public void CircularBufferWritesFromAStreamAndCountsIt()
+        {
+            // Only 1096 bytes are free and the writer does not wait for more.
+            var buffer = new CircularBuffer(4096) { NonBlockingWriterThread = true };
+            buffer.Write(new byte[3000], 0, 3000);
+            Assert.Equal(1096, buffer.Write(new MemoryStream(new byte[3000]), 3000));
+
+            // A source that runs short.
+            buffer = new CircularBuffer(4096);
+            buffer.Write(new byte[3000], 0, 3000);
+            Assert.Equal(500, buffer.Write(new MemoryStream(new byte[500]), 3000));
+        }
+
+        [Fact]
+        public void CircularBufferUndoesWritesWhileTheReaderWaits()
+        {
+            var buffer = new CircularBuffer(4096);
+            var chunk = new byte[10];
+            int read = 0, undone = -1;
+            var reader = new Thread(() => read = buffer.Read(chunk, 0, 10)) { IsBackground = true };
+            reader.Start();
+            Thread.Sleep(200);
+            // Nothing written is left to take back while the reader waits for data.
+            var undo = new Thread(() => undone = buffer.UndoWrittenBytes(5)) { IsBackground = true };
+            undo.Start();
+            Assert.True(undo.Join(3000));
+            Assert.Equal(0, undone);
+            buffer.Write(Counting(0, 10), 0, 10);
+            Assert.True(reader.Join(3000));
+            Assert.Equal(10, read);
+            Assert.Equal(Counting(0, 10), chunk);
         }
 
         [Fact]

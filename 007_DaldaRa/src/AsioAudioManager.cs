@@ -121,8 +121,8 @@ namespace DaldaRa
         /// </summary>
         public static void InitializeAudioDriver(string driverName, int[] inputChannels, int[] outputChannels)
         {
-            // Asking again for the driver already loaded does not close it first.
-            if (_isInitialized && driverName != D.GetCurrentDriverName()) CloseAudioDriver();
+            // A driver already running, the asked one too, is closed first.
+            if (_isInitialized) CloseAudioDriver();
 
 
             if (!D.LoadDriver(driverName))
@@ -393,7 +393,15 @@ namespace DaldaRa
 
         private static void ExceptionOnAsioDriverOccured(Exception ex)
         {
-            File.WriteAllText(@"c:\Asio Driver Thread Error Report Dont Delete.txt", ex.ToString());
+            try
+            {
+                File.WriteAllText(@"c:\Asio Driver Thread Error Report Dont Delete.txt", ex.ToString());
+            }
+            catch (Exception)
+            {
+                // A report that cannot be written is dropped, as nothing may escape into the
+                // driver's thread.
+            }
         }
 
         /// <summary>

@@ -102,7 +102,8 @@ namespace DaldaRa
 
 				int i = 0;
 
-				while (i < totalBytesRead)
+				// Only whole blocks are written, as many as the count returned below.
+				while (i < totalBytesRead - totalBytesRead % _blockAlign)
 				{
 					// A zero low byte is written before each little-endian 16-bit sample; for
 					// example, bytes 0x34 0x12 become 0x00 0x34 0x12, which is the same value

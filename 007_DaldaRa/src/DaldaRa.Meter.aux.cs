@@ -27,14 +27,14 @@ namespace DaldaRa
 
 
         private int deltaT;
-        private TimeSpan lastUpdate;
+        private DateTime lastUpdate;
 
 
 
 
         public FreeFallNumber(double initialNumber)
         {
-            this.lastUpdate = DateTime.Now.TimeOfDay;
+            this.lastUpdate = DateTime.Now;
             this.V0 = 0;
             this.groundPos = initialNumber;
             this.h = 0;
@@ -47,7 +47,7 @@ namespace DaldaRa
         public double GetCurrentNumber()
         {
 
-            this.deltaT = DateTime.Now.TimeOfDay.Subtract(this.lastUpdate).Milliseconds;
+            this.deltaT = (int)DateTime.Now.Subtract(this.lastUpdate).TotalMilliseconds;
 
             // deltaT is in milliseconds, so G is per millisecond squared.
             h += (0.5 * (f - g) * this.deltaT * this.deltaT) + this.V0 * this.deltaT;
@@ -59,7 +59,9 @@ namespace DaldaRa
             }
 
 
-            V0 = (f - g) * this.deltaT;
+            // The velocity grows by the net acceleration over the step, and stays 0 on the ground.
+            if (h > 0)
+                V0 += (f - g) * this.deltaT;
 
 
             // While pushed up the value stops at the target instead of overshooting; while falling
@@ -81,7 +83,7 @@ namespace DaldaRa
                 }
             }
 
-            this.lastUpdate = DateTime.Now.TimeOfDay;
+            this.lastUpdate = DateTime.Now;
             return h + this.groundPos;
         }
 

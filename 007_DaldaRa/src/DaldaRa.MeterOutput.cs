@@ -25,6 +25,8 @@ namespace DaldaRa
         /// _iWrite.
         /// </summary>
         private int _iRead, _iWrite, _iAvailableBytesToRead, _internalBufferLength;
+        // Held by the writer and the worker thread while they move _iRead or the count.
+        private readonly object _ringLock = new object();
         private int _internalSampleBufferSampleSize;
 
 
@@ -191,7 +193,8 @@ namespace DaldaRa
 
             // Room is made first by dropping the oldest unread bytes, so the new samples always
             // fit.
-            this.OpenSpaceInInternalBuffer(sampleCount * _bytesPerSample);
+            lock (_ringLock)
+                this.OpenSpaceInInternalBuffer(sampleCount * _bytesPerSample);
 
 
             int tmp;
@@ -238,7 +241,8 @@ namespace DaldaRa
 
                 }
                 _iWrite = (_iWrite + _bytesPerSample) % _internalBufferLength;
-                _iAvailableBytesToRead += _bytesPerSample;
+                lock (_ringLock)
+                    _iAvailableBytesToRead += _bytesPerSample;
             }
 
             // The first write starts the clock, so the worker's first read covers only time since
@@ -311,7 +315,8 @@ namespace DaldaRa
                 if (_requestReset)
                 {
                     Array.Clear(_window, 0, _window.Length);
-                    _iRead = _iWrite = _iAvailableBytesToRead = 0;
+                    lock (_ringLock)
+                        _iRead = _iWrite = _iAvailableBytesToRead = 0;
                     _requestReset = false;
                 }
 
@@ -348,17 +353,25 @@ namespace DaldaRa
                             }
 
                             int sum = 0;
-                            for (int j = _bytesPerSample - 1; j >= 0; j--)
+                            lock (_ringLock)
                             {
-                                sum = sum * 256 + _internalBuffer[(_iRead + j) % _internalBufferLength];
+                                // Bytes the writer has dropped meanwhile are not there to read.
+                                if (_iAvailableBytesToRead < _bytesPerSample)
+                                {
+                                    break;
+                                }
+                                for (int j = _bytesPerSample - 1; j >= 0; j--)
+                                {
+                                    sum = sum * 256 + _internalBuffer[(_iRead + j) % _internalBufferLength];
+                                }
+                                if (_internalBuffer[(_iRead + _bytesPerSample - 1) % _internalBufferLength] >= 128)
+                                {
+                                    // negative
+                                    sum = _largestValue - sum;
+                                }
+                                _iAvailableBytesToRead -= _bytesPerSample;
+                                _iRead = (_iRead + _bytesPerSample) % _internalBufferLength;
                             }
-                            if (_internalBuffer[(_iRead + _bytesPerSample - 1) % _internalBufferLength] >= 128)
-                            {
-                                // negative
-                                sum = _largestValue - sum;
-                            }
-                            _iAvailableBytesToRead -= _bytesPerSample;
-                            _iRead = (_iRead + _bytesPerSample) % _internalBufferLength;
                             i += _bytesPerSample;
 
 

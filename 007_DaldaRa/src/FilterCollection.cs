@@ -432,8 +432,8 @@ namespace DaldaRa
 
 					output.Write(_internalBuffer, 0, _totalBytesRead);
 
-					// This branch returns bytes, while the filter branches return block counts.
-					return _totalBytesRead;
+					// Like the filter branches, this returns a count of blocks.
+					return _totalBytesRead / _inputSampleFormat.BlockAlign;
 				}
 				else if (_filters.Count == 1)
 					return _filters[0].Apply(input, output, inputSampleBlockCountToProcess);

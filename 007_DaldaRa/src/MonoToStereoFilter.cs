@@ -112,15 +112,14 @@ namespace DaldaRa
 			else
 			{
 				int i = 0;
-				while (i < totalBytesRead)
+				while (i < totalBytesRead - totalBytesRead % _blockAlign)
 				{
 					// Each mono frame is written twice, as left then right; for 16-bit audio, 2
 					// bytes become 4.
 					output.Write(_internalBuffer, i, _blockAlign);
 					output.Write(_internalBuffer, i, _blockAlign);
 
-					// If the last read was short and left a partial frame, the final Write runs
-					// past the valid data by up to one frame.
+					// A partial frame left by a short last read is not written.
 					i += _blockAlign;
 				}
 			}

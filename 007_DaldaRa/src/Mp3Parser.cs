@@ -91,6 +91,11 @@ namespace DaldaRa
                 throw new ArgumentNullException("mediaStream");
             }
 
+            // Media opened before is closed first, with its converter and cached wave stream.
+            if (_mediaStream != null && _mediaStream != mediaStream)
+            {
+                CloseMedia();
+            }
             _mediaStream = mediaStream;
 
             Stream stream = mediaStream;
@@ -145,8 +150,8 @@ namespace DaldaRa
         int IMediaParser.ParseResult { get { return (int)ParseResult; } }
 
         /// <summary>
-        /// Built on first access and cached for non-live media; live media gets a fresh output
-        /// stream on each access because nothing caches it.
+        /// Built on first access and cached until the media is closed, for live media too, so
+        /// that one converter reads the source.
         /// </summary>
         public Stream WavSampleStream
         {
@@ -193,7 +198,7 @@ namespace DaldaRa
                 // length or seeking.
                 if (this.MediaFormat.IsLive)
                 {
-                    return outputStream;
+                    return _waveSampleStream = outputStream;
                 }
 
                 // Non-live source
@@ -454,7 +459,7 @@ namespace DaldaRa
                     {3, -1}});
         }
 
-        private Mp3Parser.WaveStreamWrapper _waveSampleStream;
+        private Stream _waveSampleStream;
         private Stream _mediaStream;
         /// <summary>
         /// Keeps the four header bytes in stream order after parsing, because the converter is
@@ -694,14 +699,15 @@ namespace DaldaRa
                 bytesToSkip = (int)(offset % WavSampleStreamFormat.BlockAlign);
                 double seekTargetTimeInSeconds = targetSampleIndex / WavSampleStreamFormat.SamplesPerSecond;
                 int byteRateInMp3 = MediaFormat.ByteRate;
-                long seekPos = (long)(seekTargetTimeInSeconds * byteRateInMp3);
+                // The frames start after any leading tag.
+                long seekPos = FirstFramePosInMediaStream + (long)(seekTargetTimeInSeconds * byteRateInMp3);
                 long actualSeekPos = _mediaStream.Seek(seekPos, SeekOrigin.Begin);
 
                 // If the source lands elsewhere, for example clamped at its end, the wave offset
                 // is recomputed from where it actually landed and aligned to a frame.
                 if (actualSeekPos != seekPos)
                 {
-                    seekTargetTimeInSeconds = actualSeekPos / (double)byteRateInMp3;
+                    seekTargetTimeInSeconds = (actualSeekPos - FirstFramePosInMediaStream) / (double)byteRateInMp3;
                     offset = (long)(seekTargetTimeInSeconds * WavSampleStreamFormat.ByteRate);
                     offset -= offset % WavSampleStreamFormat.BlockAlign;
                     bytesToSkip = 0;
@@ -854,9 +860,8 @@ namespace DaldaRa
                         t = offset + _position;
                         break;
                     case SeekOrigin.End:
-                        // Unlike Stream convention, an End offset is subtracted, so a positive
-                        // value moves back from the end.
-                        t = _length - offset;
+                        // As streams do, a negative offset moves back from the end.
+                        t = _length + offset;
                         break;
                 }
 

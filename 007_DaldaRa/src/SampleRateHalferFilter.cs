@@ -94,6 +94,8 @@ namespace DaldaRa
         /// </summary>
         public long QueryOutputLength(long inputByteLength)
         {
+            if (inputByteLength == -1)
+                return -1;
             // With input BlockAlign 4, 20 bytes are 5 samples, giving 3 output samples, times the
             // output BlockAlign.
             return this.QueryOutputSampleCount((uint)(inputByteLength / _inputFormat.BlockAlign)) * _outputFormat.BlockAlign;
@@ -106,6 +108,8 @@ namespace DaldaRa
         /// </summary>
         public long QueryInputLength(long outputByteLength)
         {
+            if (outputByteLength == -1)
+                return -1;
             return this.QueryInputSampleCount((uint)(outputByteLength / _outputFormat.BlockAlign)) * _inputFormat.BlockAlign;
         }
 

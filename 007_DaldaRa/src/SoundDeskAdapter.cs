@@ -696,17 +696,19 @@ namespace DaldaRa
         /// <param name="pin"></param>
         protected void OnFaderOpened(FaderOnPin pin)
         {
-            if (FaderOpenedHandler != null)
+            FaderChangedHandler handler = FaderOpenedHandler;
+            if (handler != null)
             {
                 // Without a synchronizer subscribers run on the serial port or timer thread that
                 // saw the change.
                 if (_eventSynchronizer == null)
-                    FaderOpenedHandler(this, new FaderChangedEventArgs(pin));
-                else InvokeDelegateOnEventSynchronizer(new MethodInvoker(delegate
+                    handler(this, new FaderChangedEventArgs(pin));
+                else BeginInvokeDelegateOnEventSynchronizer(new MethodInvoker(delegate
                 {
-                    // The handler field is read when the delegate runs; if all subscribers left
-                    // before then, this call fails on null.
-                    FaderOpenedHandler(this, new FaderChangedEventArgs(pin));
+                    // Queued, not waited for: the serial port's thread must not wait on the
+                    // synchronizer's thread, which may be closing the port. The subscribers of
+                    // the moment the change was seen are called.
+                    handler(this, new FaderChangedEventArgs(pin));
                 }));
             }
         }
@@ -717,14 +719,15 @@ namespace DaldaRa
         /// <param name="pin"></param>
         protected void OnFaderClosed(FaderOnPin pin)
         {
-            if (FaderClosedHandler != null)
+            FaderChangedHandler handler = FaderClosedHandler;
+            if (handler != null)
             {
                 if (_eventSynchronizer == null)
-                    FaderClosedHandler(this, new FaderChangedEventArgs(pin));
-                else InvokeDelegateOnEventSynchronizer(new MethodInvoker(delegate
+                    handler(this, new FaderChangedEventArgs(pin));
+                else BeginInvokeDelegateOnEventSynchronizer(new MethodInvoker(delegate
                 {
-                    // Same late read of the handler field as in OnFaderOpened.
-                    FaderClosedHandler(this, new FaderChangedEventArgs(pin));
+                    // Queued as in OnFaderOpened.
+                    handler(this, new FaderChangedEventArgs(pin));
                 }));
             }
         }

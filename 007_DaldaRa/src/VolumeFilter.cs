@@ -82,6 +82,13 @@ namespace DaldaRa
 				// earlier, larger call, but only totalBytesRead bytes are written out.
 				for (int sampleStart = 0; sampleStart < _internalBuffer.Length; sampleStart += _bytesPerSample)
 				{
+					// 8-bit PCM is unsigned, with silence at 128.
+					if (_bytesPerSample == 1)
+					{
+						_internalBuffer[sampleStart] = (byte)(128 + (int)((_internalBuffer[sampleStart] - 128) * _volumeFactor));
+						continue;
+					}
+
 					_sum = 0;
 
 					//signed bit

@@ -46,6 +46,8 @@ namespace DaldaRa.MediaTypeParsers
                 ParseResult = GeneralURIParseResult.FileNotFound;
                 return false;
             }
+            // Media opened before is closed first, with its converter and cached wave stream.
+            CloseMedia();
             MediaUri = mediaURI;
             try
             {
@@ -124,7 +126,7 @@ namespace DaldaRa.MediaTypeParsers
                 {
                     throw new InvalidOperationException(ParseResultMessage);
                 }
-                if (_dsConverter == null)
+                if (_dsConverter == null || _dsConverter.IsDisposed)
                 {
                     throw new InvalidOperationException("No media is open.");
                 }
@@ -430,9 +432,8 @@ namespace DaldaRa.MediaTypeParsers
                         p = offset + _position;
                         break;
                     case SeekOrigin.End:
-                        // SeekOrigin.End subtracts offset, so a positive offset moves back from
-                        // the end.
-                        p = _length - offset;
+                        // As streams do, a negative offset moves back from the end.
+                        p = _length + offset;
                         break;
                 }
                 // Past-end seeks are clamped to Length without seeking the converter.

@@ -425,7 +425,16 @@ namespace XStreams
             while( Interlocked.CompareExchange( ref _undoBytesLock, 1, 0 ) != 0 )
                 ;
 
-            ProcessSkip();
+            try
+            {
+                ProcessSkip();
+            }
+            catch
+            {
+                // A skip refused by a prevent lock lets go of the flag before the exception leaves.
+                _undoBytesLock = 0;
+                throw;
+            }
 
             // Returns 0 only when the writer has finished and nothing is left, which is the usual
             // end-of-stream signal.
@@ -548,7 +557,9 @@ namespace XStreams
                             continue;
                         }
 
-                        // wait for data in buffer
+                        // wait for data in buffer; the flag is let go meanwhile, so the writer can
+                        // undo bytes while this waits for it.
+                        _undoBytesLock = 0;
                         if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                         {
                             _readLocker.WaitOne();
@@ -557,6 +568,8 @@ namespace XStreams
                         {
                             Thread.Sleep( _readerBusyWaitingSleepDuration );
                         }
+                        while( Interlocked.CompareExchange( ref _undoBytesLock, 1, 0 ) != 0 )
+                            ;
 
                         Monitor.Enter( _resetLock );
                     }
@@ -618,7 +631,16 @@ namespace XStreams
             while( Interlocked.CompareExchange( ref _undoBytesLock, 1, 0 ) != 0 )
                 ;
 
-            ProcessSkip();
+            try
+            {
+                ProcessSkip();
+            }
+            catch
+            {
+                // A skip refused by a prevent lock lets go of the flag before the exception leaves.
+                _undoBytesLock = 0;
+                throw;
+            }
 
             if( _hasDataWriteFinished && _availableBytesToRead == 0 )
             {
@@ -724,7 +746,9 @@ namespace XStreams
                             continue;
                         }
 
-                        // wait for data in buffer
+                        // wait for data in buffer; the flag is let go meanwhile, so the writer can
+                        // undo bytes while this waits for it.
+                        _undoBytesLock = 0;
                         if( _synchronizationMode == SynchronizationMode.ThreadBlock )
                         {
                             _readLocker.WaitOne();
@@ -733,6 +757,8 @@ namespace XStreams
                         {
                             Thread.Sleep( _readerBusyWaitingSleepDuration );
                         }
+                        while( Interlocked.CompareExchange( ref _undoBytesLock, 1, 0 ) != 0 )
+                            ;
 
                         Monitor.Enter( _resetLock );
                     }
@@ -888,6 +914,8 @@ namespace XStreams
                 return 0;
 
             _releaseWriterThread = false;
+            // What the nested writes below have taken counts in the total returned.
+            int written = 0;
 
             while( _requiredSpaceByWriterThread.AtomicIfSet(()=> _internalBuffer.Length - _availableBytesToRead < size, ()=> size - ( _internalBuffer.Length - _availableBytesToRead ) ) )
             {
@@ -896,7 +924,7 @@ namespace XStreams
                     int seizableSpace = _internalBuffer.Length - _availableBytesToRead;
                     if( seizableSpace > 0 )
                     {
-                        Write( sourceStream, seizableSpace = Math.Min( size, seizableSpace ) );
+                        written += Write( sourceStream, seizableSpace = Math.Min( size, seizableSpace ) );
                         size -= seizableSpace;
                         continue;
                     }
@@ -905,7 +933,7 @@ namespace XStreams
                     {
                         size = Math.Min( size, _internalBuffer.Length - _availableBytesToRead );
                         if( size == 0 )
-                            return 0;
+                            return written;
                         break;
                     }
 
@@ -919,7 +947,7 @@ namespace XStreams
                     if( _releaseWriterThread )
                     {
                         _releaseWriterThread = false;
-                        return 0;
+                        return written;
                     }
 
                     // wait for space in buffer
@@ -954,7 +982,7 @@ namespace XStreams
             }
 
             if( r == 0 )
-                return 0;
+                return written;
 
             _writeHead = ( _writeHead + r ) % _internalBuffer.Length;
 
@@ -968,7 +996,7 @@ namespace XStreams
                 _readLocker.Set();
             }
 
-            return r;
+            return written + r;
         }
 
         public override long Seek( long offset, SeekOrigin origin )
@@ -1038,9 +1066,9 @@ namespace XStreams
                     }
                     else
                     {
-                        // This skips the following handle as well as the loop's own increment, so
-                        // a handle just after one that matches no case is never examined.
-                        ++i;
+                        // A handle that matches no case is not in the read's way; the next one is
+                        // examined.
+                        continue;
                     }
                 }
             }
@@ -1060,10 +1088,10 @@ namespace XStreams
                     {
                         OnNotify( new NotificationEventArgs( _notifications[ i ] ) );
                         _notifications[ i ].Dispose();
-                        // After RemoveAt the next handle moves into slot i and the loop's
-                        // increment passes over it, so back-to-back marked handles may need
-                        // another call to be raised.
+                        // After RemoveAt the next handle moves into slot i, which is looked at
+                        // next.
                         _notifications.RemoveAt( i );
+                        i--;
                     }
                 }
             }
@@ -1139,7 +1167,7 @@ namespace XStreams
                     // When the read head already lies between skipFromPosition and the snapshot,
                     // counting around the wrap, there is nothing to drop, so the request is
                     // cleared.
-                    if( skipFromPosition <= t && t <= v || v < skipFromPosition && skipFromPosition <= t )
+                    if( skipFromPosition <= t && t <= v || v < skipFromPosition && ( skipFromPosition <= t || t <= v ) )
                     {
                         _bytesRequestedToBeLeftAfterSkip = -1; // noop
                         return;
