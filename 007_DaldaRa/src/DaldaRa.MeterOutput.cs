@@ -53,6 +53,7 @@ namespace DaldaRa
         DateTime _lastWindowUpdate = DateTime.MinValue;
 
         bool _requestReset;
+        volatile bool _disposed;
 
 
         internal MeterOutput()
@@ -310,7 +311,7 @@ namespace DaldaRa
 
         private void UpdateWindow()
         {
-            while (true)
+            while (!_disposed)
             {
                 if (_requestReset)
                 {
@@ -323,8 +324,8 @@ namespace DaldaRa
                 // Waits about 512 samples' time. Example: 48000 Hz gives 10 ms.
                 Thread.Sleep(512000 / _sampleRate);
 
-                // Blocks while disabled; a reset request also lets it through.
-                while (!_enabled && !_requestReset)
+                // Blocks while disabled; a reset request or Dispose also lets it through.
+                while (!_enabled && !_requestReset && !_disposed)
                 {
                     _enabledAutoRe.WaitOne();
                 }
@@ -424,7 +425,9 @@ namespace DaldaRa
 
         public void Dispose()
         {
-            _windowUpdaterThread.Abort();
+            // The worker ends at its next pass; aborting it could take the runtime down with it.
+            _disposed = true;
+            _enabledAutoRe.Set();
         }
 
         #endregion
