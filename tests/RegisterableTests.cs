@@ -34,6 +34,11 @@ namespace Tests
             {
                 return Request(null, holder, r => r.Name == name, name);
             }
+
+            public Resource Hold(Resource resource, object holder)
+            {
+                return Request(resource, holder, null);
+            }
         }
 
         [Fact]
@@ -85,6 +90,16 @@ namespace Tests
             Resource a3 = manager.Get("a", holderA);
             Assert.NotSame(a1, a3);
             Assert.False(a3.Disposed);
+
+            // A resource handed in is tracked once and held for each holder.
+            var c = new Resource("c");
+            Assert.Same(c, manager.Hold(c, holderA));
+            Assert.Same(c, manager.Hold(c, holderB));
+            Assert.Equal(2, c.Registereds.Count);
+            Assert.Same(c, manager.Get("c", null));
+            c.Release(holderA);
+            c.Release(holderB);
+            Assert.DoesNotContain(c, manager.Registrables);
         }
 
         [Fact]

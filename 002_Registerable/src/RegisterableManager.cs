@@ -19,9 +19,10 @@ namespace Registerable
         protected abstract TRegistrable CreateNewRegisterable(object[] constructorParameters);
 
         /// <summary>
-        /// A supplied registerable is returned as is. Otherwise the first tracked one matching
-        /// predicate is reused, or a new one is created, tracked and subscribed. A null registered
-        /// skips registration.
+        /// A supplied registerable is tracked and subscribed the first time and returned. Otherwise
+        /// the first tracked one matching predicate is reused, or a new one is created, tracked and
+        /// subscribed. Either way it is registered for registered; a null registered skips
+        /// registration.
         /// </summary>
         protected TRegistrable Request(TRegistrable registerable, object registered, Func<TRegistrable, bool> predicate, params object[] constructorParameters)
         {
@@ -29,10 +30,11 @@ namespace Registerable
             {
                 if (!_registerables.Contains(registerable))
                 {
+                    _registerables.Add(registerable);
                     registerable.BeforDispose += Registerable_BeforDispose;
-                    if (registered != null)
-                        registerable.Register(registered);
                 }
+                if (registered != null)
+                    registerable.Register(registered);
 
                 return registerable;
             }
