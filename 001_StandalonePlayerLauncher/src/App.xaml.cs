@@ -17,7 +17,7 @@ namespace StandalonePlayerLauncher
                 return;
             }
 
-            // Stays null if the argument check failed.
+            // Stays null if the argument check failed, and the window then loads nothing.
             MediaPath = e.Args[0];
         }
 

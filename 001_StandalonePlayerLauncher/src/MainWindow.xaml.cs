@@ -53,7 +53,8 @@ namespace StandalonePlayerLauncher
                 }
             }
 
-            if (commandLineArguments.Length == 0)
+            // With no single argument the startup has already said so and shuts down.
+            if (string.IsNullOrEmpty(commandLineArguments))
             {
                 return;
             }
