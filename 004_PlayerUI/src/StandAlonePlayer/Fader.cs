@@ -101,24 +101,29 @@ namespace StandAlonePlayer
         /// </summary>
         internal void PinChanged()
         {
-            // Debounce: a change is taken only when no settle window is running. After the delay
-            // the pin is read again, so a state that changed during the window is still picked up.
-            if (this._faderStatus != this.GetCurrentFaderStatus() && !this._latentStarted)
+            // The serial port's thread and the settle callback both come here; one at a time
+            // checks and flips the state.
+            lock (this)
             {
-                // The stored state is flipped rather than read back, so it stays a strict
-                // alternation of open and closed.
-                this._faderStatus = !this._faderStatus;
-                this.OnFaderStatusChangd(EventArgs.Empty);
-                this._latentStarted = true;
-                ThreadPool.QueueUserWorkItem(
-                    state =>
-                        {
-                            // The settle time comes from Settings, in milliseconds, as
-                            // Thread.Sleep expects.
-                            Thread.Sleep(Setting.Settings.DebounceTimeInterval);
-                            this._latentStarted = false;
-                            this.PinChanged();
-                        });
+                // Debounce: a change is taken only when no settle window is running. After the delay
+                // the pin is read again, so a state that changed during the window is still picked up.
+                if (this._faderStatus != this.GetCurrentFaderStatus() && !this._latentStarted)
+                {
+                    // The stored state is flipped rather than read back, so it stays a strict
+                    // alternation of open and closed.
+                    this._faderStatus = !this._faderStatus;
+                    this.OnFaderStatusChangd(EventArgs.Empty);
+                    this._latentStarted = true;
+                    ThreadPool.QueueUserWorkItem(
+                        state =>
+                            {
+                                // The settle time comes from Settings, in milliseconds, as
+                                // Thread.Sleep expects.
+                                Thread.Sleep(Setting.Settings.DebounceTimeInterval);
+                                this._latentStarted = false;
+                                this.PinChanged();
+                            });
+                }
             }
         }
 

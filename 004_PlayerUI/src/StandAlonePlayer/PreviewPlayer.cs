@@ -290,9 +290,8 @@ namespace StandAlonePlayer
             lock (this)
             {
                 // The extension without its leading dot picks the parser, so "a.wav" gives "wav".
-                // A uri with no extension makes Remove throw; an extension with no parser is
-                // refused.
-                IMediaParser parser = MediaParserProvider.GetParser(Path.GetExtension(uri).Remove(0, 1));
+                // A uri with no extension, or an extension with no parser, is refused.
+                IMediaParser parser = MediaParserProvider.GetParser(Path.GetExtension(uri).TrimStart('.'));
                 if (parser != null && parser.OpenMedia(new MediaUri(uri)))
                 {
                     var playItem = new PlayItem(parser.WavSampleStream, parser.WavSampleStreamFormat);

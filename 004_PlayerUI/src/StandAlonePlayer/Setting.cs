@@ -72,9 +72,8 @@ namespace StandAlonePlayer
             if (File.Exists(filePath))
             {
                 //if exist 
-                var fStream = File.OpenRead(filePath);
-                settings = (Setting) xmlSerializer.Deserialize(fStream);
-                fStream.Close();
+                using (var fStream = File.OpenRead(filePath))
+                    settings = (Setting) xmlSerializer.Deserialize(fStream);
             }
             else
             {
