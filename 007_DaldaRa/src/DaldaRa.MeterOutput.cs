@@ -242,9 +242,10 @@ namespace DaldaRa
 
                 }
                 _iWrite = (_iWrite + _bytesPerSample) % _internalBufferLength;
-                lock (_ringLock)
-                    _iAvailableBytesToRead += _bytesPerSample;
             }
+            // The new bytes are counted once all are in, under the lock the worker reads with.
+            lock (_ringLock)
+                _iAvailableBytesToRead += sampleCount * _bytesPerSample;
 
             // The first write starts the clock, so the worker's first read covers only time since
             // audio arrived.

@@ -533,22 +533,23 @@ namespace DaldaRa
                 }
                 IMediaParser parser;
                 ParseHighLevelError error;
+                WaveFormat preferredFormat = nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty;
                 if (_uri == null)
                 {
                     // A media stream has no extension to pick its parser by: WAV is tried first,
                     // then MP3 from the same place in the stream.
                     long start = _mediaStream.CanSeek ? _mediaStream.Position : 0;
                     parser = new WavParser();
-                    if (!parser.OpenMedia(_mediaStream, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, false) && _mediaStream.CanSeek)
+                    if (!parser.OpenMedia(_mediaStream, preferredFormat, false) && _mediaStream.CanSeek)
                     {
                         _mediaStream.Position = start;
                         parser = new Mp3Parser();
-                        parser.OpenMedia(_mediaStream, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, false);
+                        parser.OpenMedia(_mediaStream, preferredFormat, false);
                     }
                     error = parser.HighLevelError;
                 }
                 else
-                    error = MediaParserProvider.OpenMedia(_uri, nextItemFunctionEnabled ? new WaveFormat(2, 24, 48000) : WaveFormat.Empty, out parser);
+                    error = MediaParserProvider.OpenMedia(_uri, preferredFormat, out parser);
                 if (parser == null)
                 {
                     throw new NotSupportedException("No parser is registered for media at:" + _uri.ToString());
