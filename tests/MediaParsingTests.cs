@@ -141,6 +141,23 @@ namespace Tests
             return tag.ToArray();
         }
 
+        /// <summary>
+        /// length bytes: head, then a four-byte MPEG audio frame header every frameSize bytes.
+        /// </summary>
+        static byte[] Mp3Frames(byte[] head, int length, int frameSize, byte versionAndLayer, byte rateBits, byte modeBits)
+        {
+            var data = new byte[length];
+            head.CopyTo(data, 0);
+            for (int frame = head.Length; frame + 4 <= data.Length; frame += frameSize)
+            {
+                data[frame] = 0xFF;
+                data[frame + 1] = versionAndLayer;
+                data[frame + 2] = rateBits;
+                data[frame + 3] = modeBits;
+            }
+            return data;
+        }
+
         [Theory]
         [InlineData(0x00, MpegChannelMode.Stereo, Channels.Stereo)]
         [InlineData(0xC0, MpegChannelMode.Mono, Channels.Mono)]
@@ -148,15 +165,7 @@ namespace Tests
         {
             // An ID3 tag, then frames of MPEG-1 Layer III, 128 kbit/s, 44100 Hz.
             byte[] tag = Id3Tag("Morning news");
-            var data = new byte[tag.Length + 16000];
-            tag.CopyTo(data, 0);
-            for (int frame = tag.Length; frame + 4 <= data.Length; frame += 417)
-            {
-                data[frame] = 0xFF;
-                data[frame + 1] = 0xFB;
-                data[frame + 2] = 0x90;
-                data[frame + 3] = modeBits;
-            }
+            byte[] data = Mp3Frames(tag, tag.Length + 16000, 417, 0xFB, 0x90, modeBits);
             var parser = new Mp3Parser();
             Assert.True(parser.OpenMedia(new MemoryStream(data)));
 
@@ -176,14 +185,7 @@ namespace Tests
         {
             // MPEG-1 Layer III, 160 kbit/s, 48000 Hz behind a UTF-16 title, as read from an http URL.
             byte[] tag = Id3Tag("Evening news");
-            var data = new byte[tag.Length + 8000];
-            tag.CopyTo(data, 0);
-            for (int frame = tag.Length; frame + 4 <= data.Length; frame += 480)
-            {
-                data[frame] = 0xFF;
-                data[frame + 1] = 0xFB;
-                data[frame + 2] = 0xA4;
-            }
+            byte[] data = Mp3Frames(tag, tag.Length + 8000, 480, 0xFB, 0xA4, 0);
             var zipped = new MemoryStream();
             using (var zip = new GZipStream(zipped, CompressionMode.Compress, true))
             {
@@ -210,15 +212,8 @@ namespace Tests
         public void Mp3FrameSizeFollowsLayerAndVersion(byte versionAndLayer, int sampleRate, int frameSize)
         {
             // MPEG-1 Layer II at 128 kbit/s, or MPEG-2 Layer III at 64 kbit/s.
-            var data = new byte[16000];
-            for (int frame = 0; frame + 4 <= data.Length; frame += frameSize)
-            {
-                data[frame] = 0xFF;
-                data[frame + 1] = versionAndLayer;
-                data[frame + 2] = 0x80;
-            }
             var parser = new Mp3Parser();
-            Assert.True(parser.OpenMedia(new MemoryStream(data)));
+            Assert.True(parser.OpenMedia(new MemoryStream(Mp3Frames(new byte[0], 16000, frameSize, versionAndLayer, 0x80, 0))));
             Assert.Equal(sampleRate, parser.MediaFormat.SamplesPerSecond);
             Assert.Equal(frameSize, parser.MediaFormat.FrameSize);
         }
