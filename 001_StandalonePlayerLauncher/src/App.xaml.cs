@@ -10,7 +10,7 @@ namespace StandalonePlayerLauncher
         {
             // Exactly one argument is accepted; shutting down here does not stop MainWindow from
             // being created from StartupUri.
-            if (e.Args.Length < 1 || e.Args.Length > 1)
+            if (e.Args.Length != 1)
             {
                 MessageBox.Show("Invalid Input Parameters", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Application.Current.Shutdown();

@@ -33,9 +33,9 @@ namespace StandalonePlayerLauncher
         public void SetPlayerByCommandLineArguments(string commandLineArguments)
         {
 
-            Process[] localByName = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
 
-            foreach (Process p in localByName)
+            foreach (Process p in processes)
             {
                 // Remembers another process named Player so it can be killed only after this
                 // instance starts playing.
@@ -148,11 +148,10 @@ namespace StandalonePlayerLauncher
             try
             {
                 IMediaParser mediaParser = MediaParserProvider.GetParser(Path.GetExtension(path).Remove(0, 1));
-                var f = mediaParser.OpenMedia(new MediaUri(path));
-                var a = mediaParser.WavSampleStream;
-                var b = mediaParser.WavSampleStreamFormat;
+                bool opened = mediaParser.OpenMedia(new MediaUri(path));
+                _ = mediaParser.WavSampleStream;
                 mediaParser.CloseMedia();
-                return f;
+                return opened;
             }
             catch (Exception)
             {
