@@ -39,16 +39,16 @@ namespace Registerable
         /// A null argument is ignored. Ok is ANDed, so merging true with false gives false, and it
         /// cannot become true again through Add.
         /// </summary>
-        public void Add(InitializationResult logginResult)
+        public void Add(InitializationResult initializationResult)
         {
-            if (logginResult == null) return;
-            this.Ok &= logginResult.Ok;
-            this.ProblemMessages.AddRange(logginResult.ProblemMessages);
+            if (initializationResult == null) return;
+            this.Ok &= initializationResult.Ok;
+            this.ProblemMessages.AddRange(initializationResult.ProblemMessages);
             // Runs after the base merge, so subclasses already see the combined Ok and messages.
-            ChildAdd(logginResult);
+            ChildAdd(initializationResult);
         }
 
-        protected virtual void ChildAdd(InitializationResult logginResult)
+        protected virtual void ChildAdd(InitializationResult initializationResult)
         {
         }
 
@@ -57,8 +57,8 @@ namespace Registerable
             InitializationStatusChangedEventArgs eventArgs = new InitializationStatusChangedEventArgs(initializationResult);
             // The handler is copied to a local so an unsubscribe between the check and the call
             // cannot leave it null. The sender is null because the event is static.
-            var h = InitializationStatusChanged;
-            if (h != null) h(null, eventArgs);
+            var handler = InitializationStatusChanged;
+            if (handler != null) handler(null, eventArgs);
         }
 
         public override string ToString()

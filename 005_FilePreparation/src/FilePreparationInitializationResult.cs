@@ -10,9 +10,9 @@ namespace FilePreparation
     {
         public FilePreparationStatus FilePreparationStatus { get; set; }
 
-        protected override void ChildAdd(InitializationResult logginResult)
+        protected override void ChildAdd(InitializationResult initializationResult)
         {
-            var other = logginResult as FilePreparationInitializationResult;
+            var other = initializationResult as FilePreparationInitializationResult;
             if (other == null || other.FilePreparationStatus == FilePreparationStatus.NoError || other.FilePreparationStatus == FilePreparationStatus)
                 return;
             FilePreparationStatus = FilePreparationStatus == FilePreparationStatus.NoError
