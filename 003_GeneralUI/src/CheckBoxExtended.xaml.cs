@@ -60,7 +60,6 @@ namespace GeneralUI
         }
         private static bool IsCheckedvalidateValueRequested(object value)
         {
-            bool isNewValueOk = (bool)value;
             return true;
         }
         #endregion
@@ -90,7 +89,6 @@ namespace GeneralUI
 
         private static bool CheckedBrushvalidateValueRequested(object value)
         {
-            Brush isNewValueOk = (Brush)value;
             return true;
         }
         #endregion
@@ -114,7 +112,6 @@ namespace GeneralUI
 
         private static bool UnCheckedBrushvalidateValueRequested(object value)
         {
-            Brush isNewValueOk = (Brush)value;
             return true;
         }
         #endregion

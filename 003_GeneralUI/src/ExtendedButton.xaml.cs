@@ -45,7 +45,6 @@ namespace GeneralUI
 
         private static bool NormalElementvalidateValueRequested(object value)
         {
-            UIElement isNewValueOk = (UIElement)value;
             return true;
         }
         #endregion
@@ -70,7 +69,6 @@ namespace GeneralUI
 
         private static bool MouseOverElementvalidateValueRequested(object value)
         {
-            UIElement isNewValueOk = (UIElement)value;
             return true;
         }
         #endregion
@@ -93,7 +91,6 @@ namespace GeneralUI
 
         private static bool PressedElementvalidateValueRequested(object value)
         {
-            UIElement isNewValueOk = (UIElement)value;
             return true;
         }
         #endregion
@@ -119,7 +116,6 @@ namespace GeneralUI
 
         private static bool DisabledElementvalidateValueRequested(object value)
         {
-            UIElement isNewValueOk = (UIElement)value;
             return true;
         }
         #endregion
@@ -144,7 +140,6 @@ namespace GeneralUI
 
         private static bool ActiveElementvalidateValueRequested(object value)
         {
-            UIElement isNewValueOk = (UIElement)value;
             return true;
         }
         #endregion
@@ -174,7 +169,6 @@ namespace GeneralUI
 
         private static bool IsActivevalidateValueRequested(object value)
         {
-            bool isNewValueOk = (bool)value;
             return true;
         }
         #endregion

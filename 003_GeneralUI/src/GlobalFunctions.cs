@@ -8,11 +8,7 @@ namespace GeneralUI {
         /// TotalMinutes so hours fold in, and tenths truncate rather than round.
         /// </summary>
         public static string TimeSpanToStr(TimeSpan duration) {
-            return Math.Floor(duration.TotalMinutes).ToString("000") + ":" + duration.Seconds.ToString("00") + "." + (duration.Milliseconds / 100).
-                                                                                                                       ToString(
-                                                                                                                                CultureInfo
-                                                                                                                                    .
-                                                                                                                                    InvariantCulture);
+            return Math.Floor(duration.TotalMinutes).ToString("000") + ":" + duration.Seconds.ToString("00") + "." + (duration.Milliseconds / 100).ToString(CultureInfo.InvariantCulture);
         }
     }
 }
