@@ -107,9 +107,7 @@ namespace PlayerUI
         /// </returns>
         private static bool EnableLabelvalidateValueRequested(object value)
         {
-            // Every value is accepted; the cast only throws if the value is not a bool.
-            var requestedValue = (bool)value;
-
+            // Every value is accepted.
             return true;
         }
 
@@ -170,8 +168,6 @@ namespace PlayerUI
         /// </returns>
         private static bool EnableBackBordervalidateValueRequested(object value)
         {
-            var requestedValue = (bool)value;
-
             return true;
         }
 

@@ -111,7 +111,6 @@ namespace PlayerUI
         /// </returns>
         private static bool PlayStatevalidateValueRequested(object value)
         {
-            var requestedValue = (PlayPauseState)value;
             return true;
         }
 

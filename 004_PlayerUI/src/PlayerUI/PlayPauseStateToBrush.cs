@@ -39,35 +39,34 @@ namespace PlayerUI
         {
             // New brushes are built on every call, and all three are built even though only one is
             // returned.
-            var tmpBrush = new RadialGradientBrush();
+            var grey = new RadialGradientBrush();
             var green = new RadialGradientBrush();
-            var blue = new RadialGradientBrush();
-            tmpBrush.GradientStops.Add(new GradientStop(Color.FromArgb(255, 212, 212, 212), 0.88));
+            var red = new RadialGradientBrush();
+            grey.GradientStops.Add(new GradientStop(Color.FromArgb(255, 212, 212, 212), 0.88));
             // The 0.78 and 0.88 stops share one colour, so everything inside 0.88 is flat. The
             // stops are added out of order, which is harmless because WPF sorts them by offset.
-            tmpBrush.GradientStops.Add(new GradientStop(Color.FromArgb(255, 212, 212, 212), 0.78));
-            tmpBrush.GradientStops.Add(new GradientStop(Color.FromArgb(255, 160, 160, 160), 0.977));
-            tmpBrush.GradientStops.Add(new GradientStop(Colors.White, 0.982));
-            tmpBrush.GradientStops.Add(new GradientStop(Colors.DimGray, 1.0));
+            grey.GradientStops.Add(new GradientStop(Color.FromArgb(255, 212, 212, 212), 0.78));
+            grey.GradientStops.Add(new GradientStop(Color.FromArgb(255, 160, 160, 160), 0.977));
+            grey.GradientStops.Add(new GradientStop(Colors.White, 0.982));
+            grey.GradientStops.Add(new GradientStop(Colors.DimGray, 1.0));
             green.GradientStops.Add(new GradientStop(Color.FromArgb(255, 154, 203, 0), 0.88));
             green.GradientStops.Add(new GradientStop(Color.FromArgb(255, 154, 203, 0), 0.78));
             green.GradientStops.Add(new GradientStop(Color.FromArgb(255, 121, 196, 18), 0.977));
             green.GradientStops.Add(new GradientStop(Colors.White, 0.982));
             green.GradientStops.Add(new GradientStop(Colors.Green, 1.0));
-            // The variable is named blue but holds red tones; it is the Playing colour.
-            blue.GradientStops.Add(new GradientStop(Color.FromArgb(255, 240, 130, 100), 0.88));
-            blue.GradientStops.Add(new GradientStop(Color.FromArgb(255, 240, 130, 100), 0.78));
-            blue.GradientStops.Add(new GradientStop(Color.FromArgb(255, 240, 87, 69), 0.977));
-            blue.GradientStops.Add(new GradientStop(Colors.White, 0.982));
-            blue.GradientStops.Add(new GradientStop(Colors.DarkRed, 1.0));
+            red.GradientStops.Add(new GradientStop(Color.FromArgb(255, 240, 130, 100), 0.88));
+            red.GradientStops.Add(new GradientStop(Color.FromArgb(255, 240, 130, 100), 0.78));
+            red.GradientStops.Add(new GradientStop(Color.FromArgb(255, 240, 87, 69), 0.977));
+            red.GradientStops.Add(new GradientStop(Colors.White, 0.982));
+            red.GradientStops.Add(new GradientStop(Colors.DarkRed, 1.0));
             switch ((PlayPauseState)value)
             {
                 case PlayPauseState.NotLoaded:
-                    return tmpBrush;
+                    return grey;
                 case PlayPauseState.Paused:
                     return green;
                 case PlayPauseState.Playing:
-                    return blue;
+                    return red;
                 default:
                     throw new ArgumentOutOfRangeException("value");
             }

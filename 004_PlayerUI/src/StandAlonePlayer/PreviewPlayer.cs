@@ -266,7 +266,7 @@ namespace StandAlonePlayer
                 // With nothing loaded, the method returns false and no events are raised.
                 if (this._underlyingPlayer.CurrentPlayingItem != null)
                 {
-                    this._underlyingPlayer.Load((PlayItem)null);
+                    this._underlyingPlayer.Load(null);
                     this.LoadedUri = string.Empty;
                     this.IsLoaded = false;
                     return true;

@@ -33,12 +33,10 @@ namespace StandAlonePlayer
                                         CloseablevalidateValueRequested);
 
         /// <summary>
-        /// Accepts every value; the cast still requires a bool.
+        /// Accepts every value.
         /// </summary>
         private static bool CloseablevalidateValueRequested(object value)
         {
-            bool val = (bool) value;
-
             return true;
         }
 
