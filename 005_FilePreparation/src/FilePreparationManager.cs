@@ -116,8 +116,7 @@ namespace FilePreparation
 
             private FilePreparationInitializationResult ValidPlugin(PluginItem pluginItem)
             {
-                var result = new FilePreparationInitializationResult();
-                return result;
+                return new FilePreparationInitializationResult();
             }
 
             #region static
@@ -131,8 +130,7 @@ namespace FilePreparation
             /// </summary>
             public static FilePreparationInitializationResult Initialize()
             {
-                var result = Instance._initializationResult;
-                return result;
+                return Instance._initializationResult;
             }
             #endregion
 
@@ -578,11 +576,11 @@ namespace FilePreparation
                 {
                     var removedList = new List<DownloadItem.DownloadItemInFile>();
                     var errorInRemovedList = new List<DownloadItem.DownloadItemInFile>();
-                    var result = from item in PluginManager.Instance.PluginItems
-                                 select item.DownloadPath;
-                    foreach (var s in result)
+                    var downloadPaths = from item in PluginManager.Instance.PluginItems
+                                        select item.DownloadPath;
+                    foreach (var downloadPath in downloadPaths)
                     {
-                        CheckDirectoryOldFile(s, removedList, errorInRemovedList);
+                        CheckDirectoryOldFile(downloadPath, removedList, errorInRemovedList);
                     }
                 }
                 catch (Exception)
@@ -1033,11 +1031,9 @@ namespace FilePreparation
                     var fileSystem = loginedInToken.LoginToken.Root.FileSystem as FileSystem.FileSystem;
                     if (fileSystem != null)
                     {
-                        FileItemExtra result =
-                            new FileItemExtra(fileSystem.GetItemFromExternalPath(externalPath,
-                                                                            loginedInToken.LoginToken as FileSystem.LoginToken),
-                                              loginTokenExtra);
-                        return result;
+                        return new FileItemExtra(fileSystem.GetItemFromExternalPath(externalPath,
+                                                                               loginedInToken.LoginToken as FileSystem.LoginToken),
+                                                 loginTokenExtra);
                     }
                 }
                 return null;

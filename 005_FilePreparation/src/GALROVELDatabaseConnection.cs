@@ -39,7 +39,7 @@ namespace FilePreparation
                     throw new ArgumentOutOfRangeException();
             }
 
-            var uis = new List<UserInfo>();
+            var users = new List<UserInfo>();
             var connectionString = string.Format("Server={0};UID=radio-erp;PWD=YOUR_DB_PASSWORD;Database={1};",
                                                  GlobalSettings.Instance.ServerName,
                                                  GlobalSettings.Instance.DatabaseName);
@@ -57,18 +57,18 @@ namespace FilePreparation
                     {
                         while (sqlDataReader.Read())
                         {
-                            var u = new UserInfo
+                            var user = new UserInfo
                                 {
                                     UserId = sqlDataReader.GetInt64(sqlDataReader.GetOrdinal("id")),
                                     UserName = sqlDataReader.GetString(sqlDataReader.GetOrdinal("UserName")),
                                     Password = sqlDataReader.GetString(sqlDataReader.GetOrdinal("Password")),
                                 };
-                            uis.Add(u);
+                            users.Add(user);
                         }
                     }
                     connection.Close();
                 }
-            return uis;
+            return users;
         }
 
         public static FtpInfo GetFtpPath()

@@ -118,7 +118,7 @@ namespace FilePreparation.Downloader
                     // Pause stops only the reader. The writer keeps writing blocks already queued.
                     // The pause is polled every 1000 ms, and a cancel or an error ends it.
                     while (this._paused && !this._canceled && !this._errored)
-                        Thread.Sleep(_maxQueueSize);
+                        Thread.Sleep(1000);
                     if (this._canceled || this._errored) continue;
                     // A new array is made for every block because queued blocks keep their arrays
                     // until written. Reusing one array would overwrite pending data.

@@ -121,13 +121,13 @@ namespace FilePreparation.ListProviding
                         aplFile.Save();
                 }
 
-                var di = _externalItemDictinary.Where(item => !externalIds.Any(s => s.Equals(item.Key))).Select(item => item.Key).ToList();
-                foreach (var key in di)
+                var droppedIds = _externalItemDictinary.Where(item => !externalIds.Any(s => s.Equals(item.Key))).Select(item => item.Key).ToList();
+                foreach (var key in droppedIds)
                 {
-                    var d = _externalItemDictinary[key];
-                    d.CorrespondingAplFile = null;
-                    d.CorrespondingAplItem = null;
-                    d.Release(this);
+                    var droppedItem = _externalItemDictinary[key];
+                    droppedItem.CorrespondingAplFile = null;
+                    droppedItem.CorrespondingAplItem = null;
+                    droppedItem.Release(this);
                     _externalItemDictinary.Remove(key);
                 }
                 return list;

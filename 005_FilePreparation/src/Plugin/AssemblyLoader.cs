@@ -37,10 +37,10 @@ namespace FilePreparation.Plugin
 
             var dir = Path.GetDirectoryName(path);
 
-            var reqAssembl = _requestedAssemblies.FirstOrDefault(assembly => assembly.Location.Equals(loadAssembly.Location));
-            if (reqAssembl != null)
+            var requestedAssembly = _requestedAssemblies.FirstOrDefault(assembly => assembly.Location.Equals(loadAssembly.Location));
+            if (requestedAssembly != null)
             {
-                UnloadAssembly(reqAssembl);
+                UnloadAssembly(requestedAssembly);
             }
             _requestedAssemblies.Add(loadAssembly);
 
@@ -74,9 +74,9 @@ namespace FilePreparation.Plugin
         public static void UnloadAssembly(Assembly assembly)
         {
             var path = Path.GetDirectoryName(assembly.Location);
-            var reqAsm =
-                _requestedAssemblies.Where(assembly1 => path.Equals(Path.GetDirectoryName(assembly1.Location))).ToList();
-            if (reqAsm.Count == 1 && _assemblyDirectoryInfos.ContainsKey(path))
+            var requestedInPath =
+                _requestedAssemblies.Where(requested => path.Equals(Path.GetDirectoryName(requested.Location))).ToList();
+            if (requestedInPath.Count == 1 && _assemblyDirectoryInfos.ContainsKey(path))
             {
                 _assemblyDirectoryInfos.Remove(path);
             }

@@ -59,7 +59,7 @@ namespace FilePreparation.Plugin
                 }
                 var assembly = Assembly.LoadFile(DllPath);
                 var fileSystemType =
-                    assembly.GetTypes().Select(o => new{o,t =  typeof(IFileSystem)}).Where(e => e.t.IsAssignableFrom(e.o)).Select(e=>e.o).FirstOrDefault();
+                    assembly.GetTypes().FirstOrDefault(o => typeof(IFileSystem).IsAssignableFrom(o));
                 if (fileSystemType != null)
                 {
                     FileSystem = Activator.CreateInstance(fileSystemType) as IFileSystem;
