@@ -36,9 +36,9 @@ namespace DaldaRa.ManagedDirectX
         /// <summary>
         /// Both paths end in Release, since Destroy does nothing else.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool t)
+        protected virtual void Dispose(bool disposing)
         {
-            if (t)
+            if (disposing)
             {
                 Destroy();
             }

@@ -36,9 +36,9 @@ namespace DaldaRa.ManagedDirectX
         /// <summary>
         /// Either path reaches Release, as Destroy only calls it.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool t)
+        protected virtual void Dispose(bool disposing)
         {
-            if (t)
+            if (disposing)
             {
                 Destroy();
             }

@@ -41,9 +41,9 @@ namespace DaldaRa.ManagedDirectX
             Release();
         }
 
-        protected virtual void Dispose([MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool t)
+        protected virtual void Dispose(bool disposing)
         {
-            if (t)
+            if (disposing)
             {
                 Destroy();
             }
