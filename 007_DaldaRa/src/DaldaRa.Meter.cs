@@ -74,8 +74,8 @@ namespace DaldaRa
 
             // 121 labels, indexed by whole dB below full scale from 0 to 120; the right-to-left
             // ones put the minus sign after the digits.
-            this.rightToLeftMarkers = new string[0x79];
-            this.leftToRightMarkers = new string[0x79];
+            this.rightToLeftMarkers = new string[121];
+            this.leftToRightMarkers = new string[121];
             this.leftToRightMarkers[0] = this.rightToLeftMarkers[0] = "0";
             for (int i = 1; i <= 120; i++)
             {
@@ -196,7 +196,7 @@ namespace DaldaRa
                         tickValue = (float)Math.Round((double)(-this.range * this.GetInversePoint(i / this.totalHeight)), 0, MidpointRounding.ToEven);
                         y = (this.totalHeight * this.GetPoint((-tickValue / ((float)this.range))) + m);
                         layoutRectangle.Y = y + this.scaleNumberPositionOffset;
-                        g.DrawLine(this.p, (float)(x - 3), y, x, y);
+                        g.DrawLine(this.p, x - 3, y, x, y);
                         g.DrawString(strArray[(int)tickValue], this.Font, this.scaleBrush, layoutRectangle, format);
                     }
 
@@ -210,7 +210,7 @@ namespace DaldaRa
                     for (float i = 0; i <= this.totalHeight; i += t)
                     {
                         tickValue = (float)Math.Round((double)(-this.range * this.GetInversePoint(i / totalHeight)), 0, MidpointRounding.ToEven);
-                        y = (float)(totalHeight * this.GetPoint(-tickValue / range) + m);
+                        y = totalHeight * this.GetPoint(-tickValue / range) + m;
                         layoutRectangle.Y = y + this.scaleNumberPositionOffset;
                         g.DrawLine(this.p, x, y, x + 3, y);
                         g.DrawString(strArray[(int)tickValue], this.Font, this.scaleBrush, layoutRectangle, format);
@@ -237,7 +237,7 @@ namespace DaldaRa
 
             h = (float)(-vSlowNum.GetCurrentNumber());
             // The 5-pixel hold marker sits just above its level, clamped to the top edge.
-            g.FillRectangle(this.pickDelayBrush, (float)(Margin.Left), Math.Max(0, h + (float)(Margin.Top - 5)), (float)(Width - Margin.Horizontal), (float)(5));
+            g.FillRectangle(this.pickDelayBrush, (float)(Margin.Left), Math.Max(0, h + (float)(Margin.Top - 5)), (float)(Width - Margin.Horizontal), 5);
         }
 
         #region UI Invalidation
@@ -274,7 +274,7 @@ namespace DaldaRa
 
         #endregion
 
-        private void tmrDistanceUpdate_Tick(object sender, EventArgs e)
+        private void tmrDestinationUpdate_Tick(object sender, EventArgs e)
         {
             // RMS drives both the level and the hold marker; they differ only in gravity and rise
             // factor.
@@ -286,7 +286,7 @@ namespace DaldaRa
         }
 
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void tmrUIUpdate_Tick(object sender, EventArgs e)
         {
             this.Invalidate(this.meterRect, false);
         }
@@ -631,12 +631,12 @@ namespace DaldaRa
             // tmrUIUpdate
             // 
             this.tmrUIUpdate.Interval = 1;
-            this.tmrUIUpdate.Tick += new System.EventHandler(this.timer1_Tick);
+            this.tmrUIUpdate.Tick += new System.EventHandler(this.tmrUIUpdate_Tick);
             // 
             // tmrDestinationUpdate
             // 
             this.tmrDestinationUpdate.Interval = 20;
-            this.tmrDestinationUpdate.Tick += new System.EventHandler(this.tmrDistanceUpdate_Tick);
+            this.tmrDestinationUpdate.Tick += new System.EventHandler(this.tmrDestinationUpdate_Tick);
             // 
             // Meter
             // 
