@@ -17,7 +17,7 @@ namespace DaldaRa
 
         private static bool _isInitialized;
 
-        private static readonly Drivers D = new Drivers();
+        private static readonly Drivers DriverList = new Drivers();
 
         /// <summary>
         /// One half of the double buffer, in samples. It is the driver's maximum size, or 512 when
@@ -45,44 +45,44 @@ namespace DaldaRa
 
         /// <summary>
         /// The add and remove accessors use a compare-and-swap loop so subscribers can change from
-        /// any thread while the driver thread reads bx. If another thread swaps the delegate
-        /// between the read and the exchange, the loop retries with the newer value, so no handler
-        /// is lost.
+        /// any thread while the driver thread reads _processBuffer. If another thread swaps the
+        /// delegate between the read and the exchange, the loop retries with the newer value, so no
+        /// handler is lost.
         /// </summary>
         internal static event BufferSwitch ProcessBuffer
         {
             add
             {
                 BufferSwitch prevHandler;
-                BufferSwitch currentHandler = bx;
+                BufferSwitch currentHandler = _processBuffer;
                 do
                 {
                     prevHandler = currentHandler;
                     BufferSwitch newHandler = (BufferSwitch)System.Delegate.Combine(
                         prevHandler, value);
                     currentHandler = System.Threading.Interlocked.CompareExchange<BufferSwitch>(
-                        ref bx, newHandler, prevHandler);
+                        ref _processBuffer, newHandler, prevHandler);
                 }
                 while (currentHandler != prevHandler);
             }
             remove
             {
                 BufferSwitch prevHandler;
-                BufferSwitch currentHandler = bx;
+                BufferSwitch currentHandler = _processBuffer;
                 do
                 {
                     prevHandler = currentHandler;
                     BufferSwitch newHandler = (BufferSwitch)System.Delegate.Remove(
                         prevHandler, value as BufferSwitch);
                     currentHandler = System.Threading.Interlocked.CompareExchange<BufferSwitch>(
-                        ref bx, newHandler, prevHandler);
+                        ref _processBuffer, newHandler, prevHandler);
                 }
                 while (currentHandler != prevHandler);
             }
         }
         public static Drivers DriverManager
         {
-            get { return D; }
+            get { return DriverList; }
 
         }
         public static int SamplesInEachBufferHalf
@@ -106,7 +106,7 @@ namespace DaldaRa
 
         public static string[] GetDriverNames()
         {
-            return D.GetDriverNames();
+            return DriverList.GetDriverNames();
         }
 
         public static void InitializeAudioDriver(string driverName)
@@ -125,7 +125,7 @@ namespace DaldaRa
             if (_isInitialized) CloseAudioDriver();
 
 
-            if (!D.LoadDriver(driverName))
+            if (!DriverList.LoadDriver(driverName))
                 throw new ApplicationException("Could not load driver: " + driverName);
 
             if (_criticalResetThread == null)
@@ -137,11 +137,11 @@ namespace DaldaRa
 
             // ASIO reports the buffer sizes only after init.
             ManagedAsio.ManagedAsio.Init();
-            BufferSizeInfo ba = ManagedAsio.ManagedAsio.BufferSize;
+            BufferSizeInfo bufferSize = ManagedAsio.ManagedAsio.BufferSize;
             // A MaxSize of 0 is taken as "no size reported" and falls back to 512 samples.
-            if (ba.MaxSize == 0)
+            if (bufferSize.MaxSize == 0)
                 _bufferLen = 512; //default
-            else _bufferLen = ba.MaxSize;
+            else _bufferLen = bufferSize.MaxSize;
 
             if (ManagedAsio.ManagedAsio.SetSampleRate(48000) != ErrorCode.OK)
                 throw new ApplicationException("Unable to set sample rate.");
@@ -359,7 +359,7 @@ namespace DaldaRa
         /// <summary>
         /// This runs on the driver thread once per half-buffer.
         /// </summary>
-        private static void BufferSwitchCB(int doubleBufferIndex, bool b)
+        private static void BufferSwitchCB(int doubleBufferIndex, bool directProcess)
         {
             try
             {
@@ -369,7 +369,7 @@ namespace DaldaRa
                 {
                     buff.ClearSoundcardBuffer(doubleBufferIndex);
                 }
-                if (bx != null) bx(doubleBufferIndex, b);
+                if (_processBuffer != null) _processBuffer(doubleBufferIndex, directProcess);
                 //If not clear the output board, deffective buffers will be outputted.
 
                 if (_supportsOutputReady)
@@ -384,9 +384,9 @@ namespace DaldaRa
 
         }
 
-        static BufferSwitch bx;
+        static BufferSwitch _processBuffer;
 
-        private static Time BufferSwitchTimeInfoCB(DaldaRa.ManagedAsio.Time paramas, int doubleBufferIndex, bool directProcess)
+        private static Time BufferSwitchTimeInfoCB(DaldaRa.ManagedAsio.Time timeInfo, int doubleBufferIndex, bool directProcess)
         {
             return new Time();
         }

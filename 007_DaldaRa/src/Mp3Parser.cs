@@ -852,21 +852,21 @@ namespace DaldaRa
                     throw new InvalidOperationException("Stream is closed.");
                 }
 
-                long t = offset;
+                long target = offset;
 
                 switch (origin)
                 {
                     case SeekOrigin.Current:
-                        t = offset + _position;
+                        target = offset + _position;
                         break;
                     case SeekOrigin.End:
                         // As streams do, a negative offset moves back from the end.
-                        t = _length + offset;
+                        target = _length + offset;
                         break;
                 }
 
                 // truncate it !
-                if (t > _length)
+                if (target > _length)
                 {
                     _position = Length;
                     return _position;
@@ -875,7 +875,7 @@ namespace DaldaRa
 
                 // The parser may return a different position than the one asked for, when the
                 // source could not seek to the exact spot.
-                return _position = _owner.SeekWaveStream(t, out _bytesToSkip);
+                return _position = _owner.SeekWaveStream(target, out _bytesToSkip);
 
             }
 

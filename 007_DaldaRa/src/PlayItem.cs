@@ -689,9 +689,9 @@ namespace DaldaRa
             {
                 throw new NotSupportedException("Live Play Item does not support Notification");
             }
-            var i = new PositionNotificationHandle(samplePosition, duration);
-            _notifications.Add(i);
-            return i;
+            var handle = new PositionNotificationHandle(samplePosition, duration);
+            _notifications.Add(handle);
+            return handle;
         }
 
         /// <summary>

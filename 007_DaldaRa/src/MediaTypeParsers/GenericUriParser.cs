@@ -142,10 +142,10 @@ namespace DaldaRa.MediaTypeParsers
                 WavSampleStreamFormat = _dsConverter.OutputFormat;                
                 
                 _dsConverter.Run();
-                var d = _dsConverter.Duration.TotalSeconds;
+                var seconds = _dsConverter.Duration.TotalSeconds;
                 // Example: 10.0 s at 288000 B/s gives 2880000 bytes, already a multiple of
                 // BlockAlign 6.
-                var length = (long) (d*WavSampleStreamFormat.ByteRate);
+                var length = (long) (seconds*WavSampleStreamFormat.ByteRate);
                 // Length of stream is not exactly duration*byteRate
                 // Shrink it to be multiple of BlockAlign
                 length -= length%WavSampleStreamFormat.BlockAlign;
@@ -425,24 +425,24 @@ namespace DaldaRa.MediaTypeParsers
                 {
                     throw new InvalidOperationException("Stream is closed.");
                 }
-                long p = offset;
+                long target = offset;
                 switch (origin)
                 {
                     case SeekOrigin.Current:
-                        p = offset + _position;
+                        target = offset + _position;
                         break;
                     case SeekOrigin.End:
                         // As streams do, a negative offset moves back from the end.
-                        p = _length + offset;
+                        target = _length + offset;
                         break;
                 }
                 // Past-end seeks are clamped to Length without seeking the converter.
-                if (p > _length)
+                if (target > _length)
                 {
                     _position = Length;
                     return _position;
                 }
-                return _position = _owner.SeekWaveStream(p, out _bytesToSkip);
+                return _position = _owner.SeekWaveStream(target, out _bytesToSkip);
             }
 
             public override void SetLength(long value)

@@ -268,11 +268,11 @@ namespace XStreams
         /// </summary>
         public int AvailableBytesAfterNotificationPosition( CircularBufferNotificationHandle handle )
         {
-            var f = _writeHead - handle.NotificationPos;
-            if( f < 0 )
-                return f + _internalBuffer.Length;
+            var bytes = _writeHead - handle.NotificationPos;
+            if( bytes < 0 )
+                return bytes + _internalBuffer.Length;
 
-            return f;
+            return bytes;
         }
 
         /// <summary>
@@ -281,12 +281,12 @@ namespace XStreams
         /// </summary>
         public int AvailableBytesToReadToNotificationPosition( CircularBufferNotificationHandle handle )
         {
-            var p = handle.NotificationPos;
+            var notificationPos = handle.NotificationPos;
             
-            if( _readHead > p )
-                return _internalBuffer.Length - ( _readHead - p );
+            if( _readHead > notificationPos )
+                return _internalBuffer.Length - ( _readHead - notificationPos );
             else
-                return p - _readHead;
+                return notificationPos - _readHead;
         }
 
         /// <summary>
@@ -349,16 +349,16 @@ namespace XStreams
             lock (_notificationCollectionModifyLock)
             {
                 // Example with length 100, write head 5 and offset 10: position 95.
-                var v = _writeHead - notifyOffset;
-                if (v < 0)
+                var notificationPos = _writeHead - notifyOffset;
+                if (notificationPos < 0)
                 {
-                    v += _internalBuffer.Length;
+                    notificationPos += _internalBuffer.Length;
                 }
 
-                var h = new InternalCircularBufferNotification(_writeHead, v, userData);
-                _notifications.Add(h);
+                var notification = new InternalCircularBufferNotification(_writeHead, notificationPos, userData);
+                _notifications.Add(notification);
 
-                return h;
+                return notification;
             }
 
         }
@@ -372,9 +372,9 @@ namespace XStreams
         {
             lock (_notificationCollectionModifyLock)
             {
-                var h = (InternalCircularBufferNotification)handle;
-                h.Dispose();
-                return _notifications.Remove(h);
+                var notification = (InternalCircularBufferNotification)handle;
+                notification.Dispose();
+                return _notifications.Remove(notification);
             }
         }
 
