@@ -326,12 +326,12 @@ namespace DaldaRa {
                 // skip chunk-wise until we reach the position we want to go
                 byte[] b = new byte[Math.Min(skipCount, 1024)];
                 while (skipCount > 0) {
-                    int hr = s.Read(b, 0, b.Length);
-                    if (hr == 0) {
+                    int read = s.Read(b, 0, b.Length);
+                    if (read == 0) {
                         // potential end of stream
                         return;
                     }
-                    skipCount -= hr;
+                    skipCount -= read;
                 }
                 return;
             }

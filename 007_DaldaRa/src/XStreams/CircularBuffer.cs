@@ -966,37 +966,37 @@ namespace XStreams
                 }
             }
 
-            int r;
+            int readCount;
             var partialLength = _internalBuffer.Length - _writeHead;
             if( partialLength >= size )
             {
-                r = ReadFromStreamToBuffer( sourceStream, _internalBuffer, _writeHead, size );
+                readCount = ReadFromStreamToBuffer( sourceStream, _internalBuffer, _writeHead, size );
             }
             else
             {
-                r = ReadFromStreamToBuffer( sourceStream, _internalBuffer, _writeHead, partialLength );
+                readCount = ReadFromStreamToBuffer( sourceStream, _internalBuffer, _writeHead, partialLength );
                 // The second part is read only when the first filled up completely; otherwise the
                 // source is exhausted.
-                if( r == partialLength )
-                    r += ReadFromStreamToBuffer( sourceStream, _internalBuffer, 0, size - partialLength );
+                if( readCount == partialLength )
+                    readCount += ReadFromStreamToBuffer( sourceStream, _internalBuffer, 0, size - partialLength );
             }
 
-            if( r == 0 )
+            if( readCount == 0 )
                 return written;
 
-            _writeHead = ( _writeHead + r ) % _internalBuffer.Length;
+            _writeHead = ( _writeHead + readCount ) % _internalBuffer.Length;
 
 
-            Interlocked.Add( ref _availableBytesToRead, r );
+            Interlocked.Add( ref _availableBytesToRead, readCount );
 
             if( _synchronizationMode == SynchronizationMode.ThreadBlock &&
-                _requiredSpaceByReaderThread != -1 && r > 0 &&
+                _requiredSpaceByReaderThread != -1 && readCount > 0 &&
                  _availableBytesToRead >= _requiredSpaceByReaderThread )
             {
                 _readLocker.Set();
             }
 
-            return written + r;
+            return written + readCount;
         }
 
         public override long Seek( long offset, SeekOrigin origin )
@@ -1161,13 +1161,13 @@ namespace XStreams
                     if( skipFromPosition < 0 )
                         skipFromPosition += _internalBuffer.Length;
 
-                    var v = _writeHeadPositionOnSkipRequest;
-                    var t = _readHead;
+                    var snapshot = _writeHeadPositionOnSkipRequest;
+                    var readHead = _readHead;
 
                     // When the read head already lies between skipFromPosition and the snapshot,
                     // counting around the wrap, there is nothing to drop, so the request is
                     // cleared.
-                    if( skipFromPosition <= t && t <= v || v < skipFromPosition && ( skipFromPosition <= t || t <= v ) )
+                    if( skipFromPosition <= readHead && readHead <= snapshot || snapshot < skipFromPosition && ( skipFromPosition <= readHead || readHead <= snapshot ) )
                     {
                         _bytesRequestedToBeLeftAfterSkip = -1; // noop
                         return;
@@ -1310,7 +1310,7 @@ namespace XStreams
         /// </summary>
         class AtomicCheckSetValue< T >
         {
-            int l;
+            int locked;
             T value;
 
             /// <summary>
@@ -1320,7 +1320,7 @@ namespace XStreams
             /// </summary>
             public bool AtomicIfSet( Func< bool > condition, Func< T > newValue )
             {
-                while( Interlocked.CompareExchange( ref l, 1, 0 ) != 0 )
+                while( Interlocked.CompareExchange( ref locked, 1, 0 ) != 0 )
                     ;
 
                 try
@@ -1335,7 +1335,7 @@ namespace XStreams
                 }
                 finally
                 {
-                    l = 0;
+                    locked = 0;
                 }
             }
 
@@ -1346,7 +1346,7 @@ namespace XStreams
 
             T Read()
             {
-                while( System.Threading.Interlocked.CompareExchange( ref l, 1, 0 ) != 0 )
+                while( System.Threading.Interlocked.CompareExchange( ref locked, 1, 0 ) != 0 )
                     ;
 
                 try
@@ -1355,7 +1355,7 @@ namespace XStreams
                 }
                 finally
                 {
-                    l = 0;
+                    locked = 0;
                 }
             }
 
