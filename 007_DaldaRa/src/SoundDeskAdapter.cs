@@ -129,7 +129,7 @@ namespace DaldaRa
             }
         }
 
-        void PerformAction(FaderAction a, AudioUnit unit)
+        void PerformAction(FaderAction action, AudioUnit unit)
         {
             // Blocks the pin thread while BeginCritical is in effect, so no fader action reaches a
             // unit until EndCritical.
@@ -138,13 +138,13 @@ namespace DaldaRa
             // Without a synchronizer the action runs on the serial port's event thread; otherwise
             // it is queued and this method does not wait.
             if (_eventSynchronizer == null)
-                PerformActionInternal(a, unit);
-            else BeginInvokeDelegateOnEventSynchronizer(new PeformActionDelegate(PerformActionInternal), new object[] { a, unit });
+                PerformActionInternal(action, unit);
+            else BeginInvokeDelegateOnEventSynchronizer(new PeformActionDelegate(PerformActionInternal), new object[] { action, unit });
         }
 
-        void PerformActionInternal(FaderAction a, AudioUnit unit)
+        void PerformActionInternal(FaderAction action, AudioUnit unit)
         {
-            switch (a)
+            switch (action)
             {
                 case FaderAction.None:
                     break;
@@ -177,15 +177,15 @@ namespace DaldaRa
                     break;
 
                 case FaderAction.PauseOnNext:
-                    Player player1 = unit as Player;
+                    Player pausingPlayer = unit as Player;
                     // PauseOnNext differs from Next only by passing true.
-                    if (player1 != null && player1.HasNextItem)
-                        player1.Next(true);
+                    if (pausingPlayer != null && pausingPlayer.HasNextItem)
+                        pausingPlayer.Next(true);
                     break;
             }
         }
 
-        private delegate void PeformActionDelegate(FaderAction a, AudioUnit unit);
+        private delegate void PeformActionDelegate(FaderAction action, AudioUnit unit);
 
         /// <summary>
         /// Invokes a delegate on the sync thread where the event synchronizer object was created on
@@ -459,8 +459,8 @@ namespace DaldaRa
         /// </summary>
         public void SetAllFadersDisabled()
         {
-            foreach (Pin o in _pins.Values)
-                o.Enabled = false;
+            foreach (Pin pin in _pins.Values)
+                pin.Enabled = false;
         }
 
         /// <summary>
