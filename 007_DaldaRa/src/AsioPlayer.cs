@@ -237,7 +237,7 @@ namespace DaldaRa {
 			AsioChannel[] channels = new AsioChannel[channelInfo.Output / SAMPLE_CHANNELS];
 			for (int i = 0; i < channels.Length; i++) {
 				channels[i] = new AsioChannel(driverName,
-											i * 2, i * 2 + 1, false);
+											i * SAMPLE_CHANNELS, i * SAMPLE_CHANNELS + 1, false);
 			}
 
 			return channels;
