@@ -26,7 +26,7 @@ namespace PelteLix
                 digit.SetLEDs((int)digit.DigitValue);
             }
             else
-                digit.SetLEDs(10);
+                digit.SetLEDs((int)Digits.None);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace PelteLix
             if(d.TurnedOn)
                 d.SetLEDs((int)(Digits)e.NewValue);
             else
-                d.SetLEDs(10);
+                d.SetLEDs((int)Digits.None);
         }
 
         public static readonly DependencyProperty MinOpacityProperty = DependencyProperty.Register("MinOpacity", typeof(double), typeof(Digit),
@@ -136,10 +136,10 @@ namespace PelteLix
         {
             //Check Value
             if (value < 0 || value > 9)
-                value = 10;
+                value = (int)Digits.None;
 
             if (!TurnedOn)
-                value = 10;
+                value = (int)Digits.None;
             
             // Unlit segments go to MinOpacity rather than zero, so they stay faintly visible. With
             // the default 0.2, a 1 leaves five segments at 0.2.

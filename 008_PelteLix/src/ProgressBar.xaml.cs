@@ -40,16 +40,12 @@ namespace PelteLix
 
         private static void OnMousePositionDurationChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ProgressBar progressBar = (ProgressBar)d;
-
-            TimeSpan timeSpan = (TimeSpan)e.NewValue;
         }
 
         //..............Functions & Events...........//..
 
         private static bool MousePositionDurationvalidateValueRequested(object value)
         {
-            TimeSpan timeSpan = (TimeSpan)value;
             return true;
         }
 
@@ -139,10 +135,9 @@ namespace PelteLix
         {
             ProgressBar progressBar = (ProgressBar)d;
 
-            TimeSpan z = new TimeSpan();
             // A zero Duration passes all zeros. RefreshUi then takes its zero-duration branch and
             // shows the untrimmed layout before any division by Duration.
-            if (z.Equals(((TimeSpan)e.NewValue)))
+            if (TimeSpan.Zero.Equals((TimeSpan)e.NewValue))
                 progressBar.RefreshUi(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero);
             else
                 progressBar.RefreshUi(progressBar.MarkIn, progressBar.MarkOut, progressBar.Position);
@@ -209,22 +204,18 @@ namespace PelteLix
         /// </summary>
         private void RefreshUi(TimeSpan markIn, TimeSpan markOut, TimeSpan position)
         {
-            TimeSpan z = new TimeSpan();
-            if (!z.Equals(markIn) && position < markIn)
+            if (!TimeSpan.Zero.Equals(markIn) && position < markIn)
             {
                 position = markIn;
             }
 
-            z = new TimeSpan();
-            if (!z.Equals(markOut) && position > Duration - markOut)
+            if (!TimeSpan.Zero.Equals(markOut) && position > Duration - markOut)
             {
                 position = Duration - markOut;
             }
 
-            z = new TimeSpan();
-
             // This check comes after clamping but before any division by dur below.
-            if (z.Equals(Duration))
+            if (TimeSpan.Zero.Equals(Duration))
             {
                 MakeProgressDefualt();
                 return;
@@ -271,11 +262,10 @@ namespace PelteLix
             _clmdDataFree.Width = new GridLength(temp, GridUnitType.Star);
 
 
-            z = new TimeSpan();
             // With both marks zero nothing is trimmed, so the overlays stay hidden. Otherwise the
             // star columns are fractions of Duration: with the example that is 0.1, 0.7 and 0.2.
             // They share the width left after the two 10-pixel mark columns.
-            if (z.Equals(markIn) && z.Equals(markOut))
+            if (TimeSpan.Zero.Equals(markIn) && TimeSpan.Zero.Equals(markOut))
             {
                 MakeProgressDefualt();
             }
@@ -286,8 +276,6 @@ namespace PelteLix
                 _clmdData.Width = new GridLength((dataTS) / dur, GridUnitType.Star);
                 _clmdMarkOut.Width = new GridLength(10, GridUnitType.Pixel);
                 _clmdAfterMarkOut.Width = new GridLength((mOut) / dur, GridUnitType.Star);
-
-                _brdDataUsed.CornerRadius = new CornerRadius(5);
 
                 _brdDataUsed.CornerRadius = new CornerRadius(0);
 

@@ -248,28 +248,28 @@ namespace PelteLix
             
             if (mmmDetected)
             {
-                string temp = "000";
+                string fractionFormat = "000";
                 // Milliseconds per shown digit's unit: 1 for thousandths, 10 for hundredths and
                 // 100 for tenths.
                 int unit = 1;
                 if (TimeFormat.EndsWith("fff"))
                 {
-                    temp = "000";
+                    fractionFormat = "000";
                 }
                 else if (TimeFormat.EndsWith("ff"))
                 {
-                    temp = "00";
+                    fractionFormat = "00";
                     unit = 10;
                 }
                 else
                 {
-                    temp = "0";
+                    fractionFormat = "0";
                     unit = 100;
                 }
 
                 // Example: 125.5 s gives "002" + ":" + "05" + "." + "500" = "002:05.500", ten
                 // characters for "mmm:ss.fff".
-                s = Math.Floor(duration.TotalMinutes).ToString("000") + ":" + duration.Seconds.ToString("00") + "." + (duration.Milliseconds / unit).ToString(temp);
+                s = Math.Floor(duration.TotalMinutes).ToString("000") + ":" + duration.Seconds.ToString("00") + "." + (duration.Milliseconds / unit).ToString(fractionFormat);
             }
             else
             {
@@ -285,8 +285,8 @@ namespace PelteLix
                 }
             }
 
-            Digit dig = null;
-            int tempInt;
+            Digit digit = null;
+            int digitValue;
 
             // The loop stops at the shorter of the string and the children. Separator positions
             // are skipped, and so are characters that do not parse as a single digit.
@@ -294,13 +294,13 @@ namespace PelteLix
             {
                 if (!s[i].Equals(':') && !s[i].Equals('.'))
                 {
-                    if (int.TryParse(s[i].ToString(), out tempInt))
+                    if (int.TryParse(s[i].ToString(), out digitValue))
                     {
                         // The "as" cast leaves any child that is not a Digit unchanged.
-                        dig = _sp.Children[i] as Digit;
-                        if (dig != null)
+                        digit = _sp.Children[i] as Digit;
+                        if (digit != null)
                         {
-                            dig.DigitValue = (Digits)tempInt;
+                            digit.DigitValue = (Digits)digitValue;
                         }
                     }
                 }

@@ -97,7 +97,6 @@ namespace PelteLix
 
         private static bool WaveFormDatasvalidateValueRequested(object value)
         {
-            WaveFormData valueVal = (WaveFormData)value;
             return true;
         }
         #endregion
@@ -124,13 +123,10 @@ namespace PelteLix
 
         private static void OnWaveFormGeometryChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            WaveFormSingleChannel obj = (WaveFormSingleChannel)d;
-            Geometry newValue = (Geometry)e.NewValue;
         }
 
         private static bool WaveFormGeometryvalidateValueRequested(object value)
         {
-            Geometry valueVal = (Geometry)value;
             return true;
         }
         #endregion
@@ -167,7 +163,6 @@ namespace PelteLix
 
         private static bool GridLineBrushvalidateValueRequested(object value)
         {
-            Brush valueVal = (Brush)value;
             return true;
         }
 
@@ -194,14 +189,14 @@ namespace PelteLix
                     c.LineTo(new Point(position, 1 - ((0.5 * (waveValuesMax[i])) + 0.5)), false, false);
                     // The step equals 1/(n-1), so the n points span 0 to 1 exactly. With n = 5
                     // they fall at 0, 0.25, 0.5, 0.75 and 1.
-                    position += (double)(1 + (1d / (waveValuesMax.Count - 1))) / waveValuesMax.Count;
+                    position += (1 + (1d / (waveValuesMax.Count - 1))) / waveValuesMax.Count;
                 }
                 c.LineTo(new Point(1, 0.5), true, false);
                 position = 1;
                 for (int i = waveValuesMin.Count - 1; i >= 0; i--)
                 {
                     c.LineTo(new Point(position, 1 - ((0.5 * (waveValuesMin[i])) + 0.5)), false, false);
-                    position -= (double)(1 + (1d / (waveValuesMax.Count - 1))) / waveValuesMax.Count;
+                    position -= (1 + (1d / (waveValuesMax.Count - 1))) / waveValuesMax.Count;
                 }
                 c.LineTo(new Point(0, 0.5), true, false);
             }
@@ -212,8 +207,8 @@ namespace PelteLix
 
         private void Viewbox_MouseWheel(object sender, MouseWheelEventArgs e)
         {
-            Point scbPosi = e.MouseDevice.GetPosition(_vbWave);
-            double pos = scbPosi.X / _vbWave.ActualWidth;
+            Point mousePosition = e.MouseDevice.GetPosition(_vbWave);
+            double pos = mousePosition.X / _vbWave.ActualWidth;
             if (Scrolled != null)
                 Scrolled(this, new ScrolledEventArgs(pos, e.Delta));
         }

@@ -93,13 +93,10 @@ namespace PelteLix
 
         private static void OnDurationChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            WaveForm obj = (WaveForm)d;
-            TimeSpan newValue = (TimeSpan)e.NewValue;
         }
 
         private static bool DurationvalidateValueRequested(object value)
         {
-            TimeSpan valueVal = (TimeSpan)value;
             return true;
         }
         #endregion
@@ -131,7 +128,7 @@ namespace PelteLix
             WaveForm obj = (WaveForm)d;
             int newValue = (int)e.NewValue;
             // Nothing is loaded before Initialize has supplied the streams.
-            if (Math.Abs(obj.Duration.TotalMilliseconds - 0) > 0.0001)
+            if (Math.Abs(obj.Duration.TotalMilliseconds) > 0.0001)
                 obj.RefreshList(newValue, obj.Position);
 
             // The scroll bar range is 0 to 1, so a viewport of 1/(Zoom-1) makes the thumb 1/Zoom
@@ -145,7 +142,6 @@ namespace PelteLix
 
         private static bool ZoomvalidateValueRequested(object value)
         {
-            var valueVal = (int)value;
             return true;
         }
         #endregion
@@ -175,13 +171,12 @@ namespace PelteLix
         {
             WaveForm obj = (WaveForm)d;
             double newValue = (double)e.NewValue;
-            if (Math.Abs(obj.Duration.TotalMilliseconds - 0) > 0.0001)
+            if (Math.Abs(obj.Duration.TotalMilliseconds) > 0.0001)
                 obj.RefreshList(obj.Zoom, newValue);
         }
 
         private static bool PositionvalidateValueRequested(object value)
         {
-            var valueVal = (double)value;
             return true;
         }
         #endregion
@@ -218,7 +213,6 @@ namespace PelteLix
 
         private static bool GridLineBrushvalidateValueRequested(object value)
         {
-            Brush valueVal = (Brush)value;
             return true;
         }
         #endregion
@@ -241,7 +235,7 @@ namespace PelteLix
 
                     var waveformSingleChannel = new WaveFormSingleChannel();
                     _grChannels.Children.Add(waveformSingleChannel);
-                    WaveFormSingleChannels = Enumerable.Repeat(waveformSingleChannel, 1).ToArray();
+                    WaveFormSingleChannels = new[] { waveformSingleChannel };
                     break;
 
                 case Channels.Stereo:
@@ -276,8 +270,7 @@ namespace PelteLix
                     Grid.SetRow(horizonLine, 1);
                     Grid.SetRow(rightWaveformSingleChannel, 2);
 
-                    WaveFormSingleChannels = Enumerable.Concat(Enumerable.Repeat(leftWaveformSingleChannel, 1),
-                        Enumerable.Repeat(rightWaveformSingleChannel, 1)).ToArray();
+                    WaveFormSingleChannels = new[] { leftWaveformSingleChannel, rightWaveformSingleChannel };
                     break;
             }
 
@@ -402,8 +395,8 @@ namespace PelteLix
         /// </summary>
         private void _scbPosition_MouseWheel(object sender, MouseWheelEventArgs e)
         {
-            Point scbPosi = e.MouseDevice.GetPosition(_scbPosition);
-            double pos = scbPosi.X / _scbPosition.ActualWidth;
+            Point mousePosition = e.MouseDevice.GetPosition(_scbPosition);
+            double pos = mousePosition.X / _scbPosition.ActualWidth;
             waveFormSingleChannel_Scrolled(this, new ScrolledEventArgs(pos, e.Delta));
         }
 
@@ -421,11 +414,12 @@ namespace PelteLix
             if (newZoom <= _maxZoom && newZoom >= 1)
             {
                 // This reads the old Zoom and Position, so it must come before either changes.
-                // With d = 0.6 and a new Zoom of 4 the new Position is 0.6 - 1/8 = 0.475.
-                double d = global::WaveForm.WaveForm.GetSpkDataPosition(_spkSampleStream.Length, (short)_waveFromat.Channels, Zoom, Position, e.Position);
+                // With a pointer position of 0.6 and a new Zoom of 4 the new Position is 0.6 - 1/8
+                // = 0.475.
+                double pointerPosition = global::WaveForm.WaveForm.GetSpkDataPosition(_spkSampleStream.Length, (short)_waveFromat.Channels, Zoom, Position, e.Position);
                 // Position is set first so that the reload from the Zoom change already uses the
                 // new position.
-                Position = Math.Max(0, Math.Min(1, d - (1d / (newZoom * 2))));
+                Position = Math.Max(0, Math.Min(1, pointerPosition - (1d / (newZoom * 2))));
                 Zoom = newZoom;
             }
         }
