@@ -21,18 +21,18 @@ namespace GALROVEL.LOGGER.StorageCom
     [Guid("DF489B73-17DB-4850-8318-D23D46F690C7")]
     public class Storage : IStorage
     {
-        private Dictionary<UInt32, Logger> Dic;
+        private Dictionary<UInt32, Logger> LoggersByHandle;
 
         public Storage()
 	    {
-            Dic = new Dictionary<UInt32, Logger>();
+            LoggersByHandle = new Dictionary<UInt32, Logger>();
 	    }
 
         public UInt16 CreateLogger(UInt32 LoggerHandle, UInt16 ProgramID, string ProgramName, DateTime DateH, UInt32 LoggerID) {
             
             // Dictionary.Add throws ArgumentException if the handle is already registered, so each
             // handle can be created once per Storage instance.
-            Dic.Add(LoggerHandle, PStrater.newLogger(ProgramID, ProgramName, DateH, LoggerID));
+            LoggersByHandle.Add(LoggerHandle, PStrater.newLogger(ProgramID, ProgramName, DateH, LoggerID));
             return 1;
         }
 
@@ -40,9 +40,9 @@ namespace GALROVEL.LOGGER.StorageCom
 
             // The indexer throws KeyNotFoundException for a handle never passed to CreateLogger,
             // so the null check only guards a handle explicitly mapped to null.
-            Logger L = Dic[LoggerHandle];
-            if (L != null) {
-                L.AddLog(LOGType, LOGCode, DateH);
+            Logger logger = LoggersByHandle[LoggerHandle];
+            if (logger != null) {
+                logger.AddLog(LOGType, LOGCode, DateH);
             }
             // Always returns 1, so callers cannot tell a skipped call from a performed one.
             return 1;
@@ -50,20 +50,20 @@ namespace GALROVEL.LOGGER.StorageCom
 
         public UInt16 AddField(UInt32 LoggerHandle, UInt16 FieldNum, string FieldName, string FieldValue) {
 
-            Logger L = Dic[LoggerHandle];
+            Logger logger = LoggersByHandle[LoggerHandle];
             // Fields attach to whatever entry ActiveLog holds; before any CreateLOG on this logger
             // they are silently dropped.
-            if (L != null && L.ActiveLog != null) {
-                L.ActiveLog.AddField(FieldNum, FieldName, FieldValue);
+            if (logger != null && logger.ActiveLog != null) {
+                logger.ActiveLog.AddField(FieldNum, FieldName, FieldValue);
             }
             return 1;
         }
 
         public UInt16 SaveLOG(UInt32 LoggerHandle) {
 
-            Logger L = Dic[LoggerHandle];
-            if (L != null && L.ActiveLog != null) {
-                L.ActiveLog.Save();
+            Logger logger = LoggersByHandle[LoggerHandle];
+            if (logger != null && logger.ActiveLog != null) {
+                logger.ActiveLog.Save();
             }
             return 1;
         }
