@@ -159,13 +159,13 @@ namespace DaldaRa
         public static WMChannel[] GetOutputChannels(bool includePrimary)
         {
             int primaryCount = includePrimary ? 1 : 0;
-            int num = ManagedWM.ManagedWM.GetWaveoutDevNum() + primaryCount;
-            var chs = new WMChannel[num];
-            for (int i = 0; i < num - primaryCount; i++)
-                chs[i + primaryCount] = new WMChannel(i, false, ManagedWM.ManagedWM.GetWaveOutDevCaps(i).ProductName);
+            int channelCount = ManagedWM.ManagedWM.GetWaveoutDevNum() + primaryCount;
+            var channels = new WMChannel[channelCount];
+            for (int i = 0; i < channelCount - primaryCount; i++)
+                channels[i + primaryCount] = new WMChannel(i, false, ManagedWM.ManagedWM.GetWaveOutDevCaps(i).ProductName);
             if (includePrimary)
-                chs[0] = new WMChannel(-1, false, ManagedWM.ManagedWM.GetWaveOutDevCaps().ProductName);
-            return chs;
+                channels[0] = new WMChannel(-1, false, ManagedWM.ManagedWM.GetWaveOutDevCaps().ProductName);
+            return channels;
         }
     }
 }

@@ -156,21 +156,21 @@ namespace DaldaRa
         public static WMChannel[] GetInputChannels(bool includePrimary)
         {
             int primaryCount = includePrimary ? 1 : 0;
-            int num = ManagedWM.ManagedWM.GetWaveinDevNum() + primaryCount;
-            WMChannel[] chs = new WMChannel[num];
+            int channelCount = ManagedWM.ManagedWM.GetWaveinDevNum() + primaryCount;
+            WMChannel[] channels = new WMChannel[channelCount];
 
-            for (int i = 0; i < num - primaryCount; i++)
+            for (int i = 0; i < channelCount - primaryCount; i++)
             {
                 WaveInCaps caps = ManagedWM.ManagedWM.GetWaveInDevCaps(i);
-                chs[i + primaryCount] = new WMChannel(i, true, caps.ProductName);
+                channels[i + primaryCount] = new WMChannel(i, true, caps.ProductName);
             }
 
             if (includePrimary)
             {
                 WaveInCaps caps = ManagedWM.ManagedWM.GetWaveInDevCaps();
-                chs[0] = new WMChannel(-1, true, caps.ProductName);
+                channels[0] = new WMChannel(-1, true, caps.ProductName);
             }
-            return chs;
+            return channels;
         }
     }
 }
