@@ -275,7 +275,7 @@ namespace DaldaRa
             get { return _loop; }
             set
             {
-                if (value == true && IsLive)
+                if (value && IsLive)
                 {
                     throw new NotSupportedException("Live play item does not support loop.");
                 }
